@@ -55,7 +55,7 @@ public class SmtpConfig
         // The key depends on the machine and Windows user, so a password stored elsewhere or by
         // another account decrypts to empty.
         string semilla = "HomeManager:" + Environment.MachineName + ":" + Environment.UserName;
-        return SHA256.HashData(Encoding.UTF8.GetBytes(semilla));
+        return SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(semilla));
     }
 
     private static string CifrarAes(string texto)
@@ -63,7 +63,8 @@ public class SmtpConfig
         byte[] clave = DerivarClave();
         // A fresh 16-byte IV each time means the same password encrypts to a different string on
         // every call.
-        byte[] iv = RandomNumberGenerator.GetBytes(16);
+        byte[] iv = new byte[16];
+        RandomNumberGenerator.Create().GetBytes(iv);
         byte[] datos = Encoding.UTF8.GetBytes(texto);
 
         using var aes = Aes.Create();
@@ -91,8 +92,8 @@ public class SmtpConfig
             if (completo.Length < 17) return string.Empty; // 16 IV + mínimo datos
 
             byte[] clave = DerivarClave();
-            byte[] iv = completo[..16];
-            byte[] cifrado = completo[16..];
+            byte[] iv = completo.Take(16).ToArray();
+            byte[] cifrado = completo.Skip(16).ToArray();
 
             using var aes = Aes.Create();
             aes.Key = clave;

@@ -124,13 +124,14 @@ namespace HomeManager.Repositories
             // Combina aplicación + máquina + usuario para derivar la clave AES.
             var identidad = "HomeManager:" + Environment.MachineName
                           + ":" + Environment.UserName;
-            return SHA256.HashData(Encoding.UTF8.GetBytes(identidad));
+            return SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(identidad));
         }
 
         private static string CifrarAes(string texto)
         {
             var clave      = DerivarClave();
-            var iv         = RandomNumberGenerator.GetBytes(16);
+            var iv         = new byte[16];
+            RandomNumberGenerator.Create().GetBytes(iv);
             var bytes      = Encoding.UTF8.GetBytes(texto);
 
             using var aes  = Aes.Create();
@@ -138,10 +139,10 @@ namespace HomeManager.Repositories
             aes.IV         = iv;
 
             using var ms   = new MemoryStream();
-            ms.Write(iv);
+            ms.Write(iv, 0, iv.Length);
             using var cs   = new CryptoStream(ms, aes.CreateEncryptor(),
                                               CryptoStreamMode.Write);
-            cs.Write(bytes);
+            cs.Write(bytes, 0, bytes.Length);
             cs.Close();
             return Convert.ToBase64String(ms.ToArray());
         }
@@ -153,8 +154,8 @@ namespace HomeManager.Repositories
                 var cipher = Convert.FromBase64String(base64);
                 if (cipher.Length < 17) return string.Empty;
                 var clave  = DerivarClave();
-                var iv     = cipher[..16];
-                var datos  = cipher[16..];
+                var iv     = cipher.Take(16).ToArray();
+                var datos  = cipher.Skip(16).ToArray();
                 using var aes = Aes.Create();
                 aes.Key       = clave;
                 aes.IV        = iv;

@@ -132,7 +132,7 @@ namespace HomeManager.Repositories
 
             // Separa el script por punto y coma y ejecuta cada sentencia
             var sentencias = script.Split(
-                ';',
+                new[] { ';' },
                 StringSplitOptions.RemoveEmptyEntries);
 
             foreach (var sentencia in sentencias)

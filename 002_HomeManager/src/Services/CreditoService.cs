@@ -282,13 +282,13 @@ public static class CreditoService
                 IdCuenta      = idCuentaSoporte,
                 IdCategoria   = idCategoriaCargo,
                 IdUsuario     = idUsuario,
-                Tipo          = TipoMovimiento.Gasto,
+                Tipo          = (int)TipoMovimiento.Gasto,
                 Importe       = importe,
                 Descripcion   = string.Format(
                     IdiomaHelper.T("Cre_DescripcionCargo"), cuentaCredito.NombreCorto, descripcion),
-                Estado        = EstadoMovimiento.Planificado,
+                Estado        = (int)EstadoMovimiento.Pendiente,
                 FechaPrevista = fechaMovimiento,
-                Periodicidad  = Periodicidad.Unica,
+                Periodicidad  = (int)Periodicidad.Unico,
                 EsPlantilla   = false,
                 FechaCreacion = DateTime.Now
             };
@@ -310,13 +310,13 @@ public static class CreditoService
                     IdCuenta      = cuentaCredito.IdCuenta,
                     IdCategoria   = idCategoriaCargo,
                     IdUsuario     = idUsuario,
-                    Tipo          = TipoMovimiento.Ingreso,
+                    Tipo          = (int)TipoMovimiento.Ingreso,
                     Importe       = importe,
                     Descripcion   = string.Format(
                         IdiomaHelper.T("Cre_PagoTarjeta"), cuentaCredito.NombreCorto, descripcion),
-                    Estado        = EstadoMovimiento.Planificado,
+                    Estado        = (int)EstadoMovimiento.Pendiente,
                     FechaPrevista = fechaMovimiento,
-                    Periodicidad  = Periodicidad.Unica,
+                    Periodicidad  = (int)Periodicidad.Unico,
                     EsPlantilla   = false,
                     FechaCreacion = DateTime.Now
                 };
@@ -335,7 +335,7 @@ public static class CreditoService
         }
         catch (Exception ex)
         {
-            return ResultadoOperacion.Fallo("Error al cerrar el ciclo: " + ex.Message, excepcion: ex);
+            return ResultadoOperacion.Fallo("Error al cerrar el ciclo: " + ex.Message, error: ex);
         }
     }
 
@@ -376,7 +376,7 @@ public static class CreditoService
                                     $"({i}/{numCuotas})",
                     Estado        = movOriginal.Estado,
                     FechaPrevista = movOriginal.FechaPrevista.AddMonths(i - 1),
-                    Periodicidad  = Periodicidad.Unica,
+                    Periodicidad  = (int)Periodicidad.Unico,
                     EsPlantilla   = false,
                     EsCuotaTarjeta     = true,
                     TotalCuotasTarjeta = numCuotas,
@@ -399,7 +399,7 @@ public static class CreditoService
         catch (Exception ex)
         {
             return ResultadoOperacion.Fallo(
-                "Error al dividir en cuotas: " + ex.Message, excepcion: ex);
+                "Error al dividir en cuotas: " + ex.Message, error: ex);
         }
     }
 
@@ -438,7 +438,7 @@ public static class CreditoService
         catch (Exception ex)
         {
             return ResultadoOperacion.Fallo(
-                "Error al posponer movimiento: " + ex.Message, excepcion: ex);
+                "Error al posponer movimiento: " + ex.Message, error: ex);
         }
     }
 

@@ -296,7 +296,7 @@ namespace HomeManager.Services
                 Orden = orden,
                 Activo = true
             };
-            var resultado = CategoriaService.Crear(cat);
+            var resultado = CategoriaService.Crear(cat, 0);
             if (!resultado.Exitoso)
                 throw new Exception($"Error creando categoría {nombre}: {resultado.Mensaje}");
             return resultado.IdGenerado;

@@ -380,7 +380,7 @@ namespace HomeManager.Services
                 {
                     // Sin movimiento pero sí marcar cuota
                     CuotaDeudaService.MarcarPagada(
-                        proximaCuota.IdCuotaDeuda);
+                        proximaCuota.IdCuotaDeuda, null);
                 }
 
                 LogService.Confirmar(

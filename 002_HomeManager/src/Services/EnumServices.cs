@@ -54,3 +54,48 @@ public enum FormatoBackup
     Sql,
     Csv
 }
+
+/// <summary>
+/// Tipo de cuenta (ver Cuenta.TipoDescripcion)
+/// </summary>
+public enum TipoCuenta
+{
+    Corriente = 1,
+    Ahorro = 2,
+    Debito = 3,
+    Credito = 4,
+    TarjetaCredito = 4,
+    Efectivo = 5,
+    Cripto = 6,
+    Otra = 7
+}
+
+/// <summary>
+/// Tipo de categoría
+/// </summary>
+public enum TipoCategoria
+{
+    Gasto = 1,
+    Ingreso = 2,
+    Ambos = 3
+}
+
+/// <summary>
+/// Estado de un ciclo de tarjeta de crédito (CierreCredito.Estado, campo int)
+/// </summary>
+public static class EstadoCierre
+{
+    public const int Abierto = 0;
+    public const int Cerrado = 1;
+    public const int Pagado = 2;
+}
+
+/// <summary>
+/// Rol de un usuario
+/// </summary>
+public enum RolUsuario
+{
+    Administrador = 1,
+    Adulto = 2,
+    Menor = 3
+}

@@ -148,7 +148,7 @@ public static class MigracionBDService
         DesactivarFK(p, motor);
         try
         {
-            foreach (var tabla in OrdenTablas.Reverse())
+            foreach (var tabla in Enumerable.Reverse(OrdenTablas))
             {
                 if (!p.ExisteTabla(tabla)) continue;
 

@@ -19,7 +19,7 @@ public static class ModuloService
     /// <summary>
     /// Indica si estamos en plataforma Android.
     /// </summary>
-    public static bool EsAndroid => OperatingSystem.IsAndroid();
+    public static bool EsAndroid => System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Create("ANDROID"));
 
     /// <summary>
     /// Devuelve true si el módulo está habilitado (siempre true en este caso).

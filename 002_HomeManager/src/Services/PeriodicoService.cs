@@ -383,7 +383,7 @@ namespace HomeManager.Services
                 Descripcion = p.Nombre,
                 Estado = (int)EstadoMovimiento.Pendiente,
                 FechaPrevista = fecha,
-                Periodicidad = (int)PeriodicidadMovimiento.SinRepeticion,
+                Periodicidad = (int)Periodicidad.Unico,
                 EsPlantilla = false,
                 IdMovimientoPeriodico = p.IdPeriodico
             };

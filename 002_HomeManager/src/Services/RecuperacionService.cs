@@ -119,8 +119,9 @@ namespace HomeManager.Services
 
         private static string GenerarToken6Digitos()
         {
-            var bytes = RandomNumberGenerator.GetBytes(4);
-            var numero = Math.Abs(BitConverter.ToInt32(bytes)) % 1_000_000;
+            var bytes = new byte[4];
+            RandomNumberGenerator.Create().GetBytes(bytes);
+            var numero = Math.Abs(BitConverter.ToInt32(bytes, 0)) % 1_000_000;
             return numero.ToString("D6");
         }
 
