@@ -89,7 +89,7 @@ namespace HomeManager.Repositories
 
         public long UltimoIdInsertado()
         {
-            var resultado = EjecutarEscalar("SELECT SCOPE_IDENTITY();");
+            var resultado = EjecutarEscalar("SELECT @@IDENTITY;");
             return resultado == null ? 0 : Convert.ToInt64(resultado);
         }
 

@@ -41,7 +41,9 @@ public static class UpdateService
             // copy.
             cliente.DefaultRequestHeaders.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true, NoStore = true };
 
-            string json = await cliente.GetStringAsync(UrlVersionJson);
+            // La variable de entorno HOMEMANAGER_UPDATE_URL, si existe, sustituye a la URL por defecto.
+            string json = await cliente.GetStringAsync(
+                Environment.GetEnvironmentVariable("HOMEMANAGER_UPDATE_URL") ?? UrlVersionJson);
             var versionInfo = JsonSerializer.Deserialize<VersionInfo>(json, new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true
