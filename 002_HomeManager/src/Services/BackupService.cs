@@ -798,8 +798,10 @@ namespace HomeManager.Services
             else if (tabla == "TransferenciaInterna")
             {
                 sql = @"SELECT ti.* FROM TransferenciaInterna ti
+                            INNER JOIN Movimiento m
+                                ON ti.IdMovimientoOrigen = m.IdMovimiento
                             INNER JOIN Cuenta c
-                                ON ti.IdCuentaOrigen = c.IdCuenta
+                                ON m.IdCuenta = c.IdCuenta
                             WHERE c.IdAmbito = @idAmbito";
             }
             else
@@ -883,8 +885,9 @@ namespace HomeManager.Services
                 {
                     if (row[col] == DBNull.Value)
                         valores.Add("NULL");
-                    else if (col.DataType == typeof(string) ||
-                             col.DataType == typeof(DateTime))
+                    else if (col.DataType == typeof(DateTime))
+                        valores.Add($"'{(DateTime)row[col]:yyyy-MM-dd HH:mm:ss}'");
+                    else if (col.DataType == typeof(string))
                     {
                         string v = row[col].ToString().Replace("'", "''");
                         valores.Add($"'{v}'");
@@ -892,7 +895,7 @@ namespace HomeManager.Services
                     else if (col.DataType == typeof(bool))
                         valores.Add((bool)row[col] ? "1" : "0");
                     else
-                        valores.Add(row[col].ToString());
+                        valores.Add(Convert.ToString(row[col], System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 sb.AppendLine(

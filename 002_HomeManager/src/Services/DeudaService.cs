@@ -426,10 +426,11 @@ namespace HomeManager.Services
                         "No se encontró la deuda.");
 
                 // Reaching ImporteTotal forces state 2 and sets today's settlement date. Below it,
-                // the current state is kept, but FechaLiquidacion is still cleared to NULL.
+                // a settled debt goes back to 1 and any other state is kept; FechaLiquidacion is
+                // cleared to NULL.
                 var liquidada = nuevoPagado >= deuda.ImporteTotal;
                 var nuevoEstado = liquidada
-                    ? 2 : deuda.Estado;
+                    ? 2 : (deuda.Estado == 2 ? 1 : deuda.Estado);
 
                 const string sql = @"UPDATE Deuda SET
                                 ImportePagado    = @importePagado,

@@ -53,7 +53,7 @@ public static class FraccionamientoService
     public static List<Movimiento> ObtenerCuotas(int idFraccionamiento)
     {
         const string sql =
-            "SELECT * FROM Movimiento\r\n                        WHERE IdFraccionamiento = @id\r\n                        ORDER BY FechaPrevista ASC;";
+            "SELECT * FROM Movimiento\r\n                        WHERE IdFraccionamiento = @id\r\n                          AND IdMovimiento NOT IN (SELECT COALESCE(IdMovimientoOrigen, 0) FROM FraccionamientoCredito WHERE IdFraccionamiento = @id)\r\n                        ORDER BY FechaPrevista ASC;";
         var tabla = DataProviderFactory.Instancia
             .EjecutarConsulta(sql, new() { ["@id"] = idFraccionamiento });
         var lista = new List<Movimiento>();

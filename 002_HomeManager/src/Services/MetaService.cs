@@ -375,8 +375,8 @@ namespace HomeManager.Services
         }
 
         /// <summary>
-        /// Checks the amount and the goal's state but never stores importe; the only effect is the
-        /// achievement check on the current totals.
+        /// Checks the amount and the goal's state, adds importe to the stored amount and then runs
+        /// the achievement check on the new totals.
         /// </summary>
         public static ResultadoOperacion AnadirAportacion(int idMeta, decimal importe)
         {
@@ -391,6 +391,10 @@ namespace HomeManager.Services
 
                 if (meta.Estado != 1)
                     return ResultadoOperacion.Fallo("Solo se pueden hacer aportaciones a metas en progreso.");
+
+                DataProviderFactory.Instancia.EjecutarComando(
+                    "UPDATE Meta SET ImporteActual = ImporteActual + @importe WHERE IdMeta = @id;",
+                    new Dictionary<string, object> { { "@importe", importe }, { "@id", idMeta } });
 
                 return VerificarYMarcarConseguida(idMeta);
             }

@@ -1,0 +1,145 @@
+using HomeManager.Helpers;
+using HomeManager.Models;
+using HomeManager.Repositories;
+using HomeManager.Services;
+using static HomeManager.Tests.CuentasMovimientosTests;
+using static HomeManager.Tests.PresupuestosMetasDeudasTests;
+
+namespace HomeManager.Tests;
+
+/// <summary>Backup y restauración (FormBackup / BackupViewModel), importación C43 y migración de motor.</summary>
+public class BackupImportacionMigracionTests
+{
+    static string CarpetaTemporal()
+    {
+        var ruta = Path.Combine(Path.GetTempPath(), "hm-bk-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(ruta);
+        return ruta;
+    }
+
+    [Theory]
+    [InlineData("SQLite")]
+    [InlineData("MariaDB")]
+    public void Backup_completo_restaurado_en_una_base_nueva_devuelve_los_datos(string motor)
+    {
+        string destino = CarpetaTemporal();
+        var cultura = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("es-ES"); // fechas y decimales como en el equipo de un usuario
+        try
+        {
+            string carpeta;
+            int idCuenta;
+            using (var bd = new BaseDatosPrueba(motor))
+            {
+                idCuenta = CrearCuenta(bd, "Corriente", 1000m);
+                MovimientoService.Crear(NuevoMovimiento(bd, idCuenta, TipoMovimiento.Gasto, 250.5m, DateTime.Today));
+                carpeta = BackupService.EjecutarBackupCompleto(destino, incluirFicheros: false);
+            }
+
+            using var nueva = new BaseDatosPrueba(motor, crearAdmin: false);
+            Assert.True(InicializacionService.VerificarEstadoInicial().NecesitaCrearAdmin);
+            BackupService.RestaurarBackupCompleto(carpeta, restaurarFicheros: false);
+
+            Assert.False(InicializacionService.VerificarEstadoInicial().NecesitaCrearAdmin);
+            Assert.NotNull(UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin));
+            Assert.Equal(749.5m, CuentaService.CalcularSaldoActual(idCuenta));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = cultura; Directory.Delete(destino, true); }
+    }
+
+    [Fact]
+    public void Backup_personal_json_restaurado_devuelve_cuentas_movimientos_y_traspasos()
+    {
+        string destino = CarpetaTemporal();
+        try
+        {
+            string carpeta;
+            int a, b, idSalida;
+            using (var bd = new BaseDatosPrueba())
+            {
+                a = CrearCuenta(bd, "A", 1000m);
+                b = CrearCuenta(bd, "B", 0m);
+                Assert.True(MovimientoService.CrearTransferencia(NuevoMovimiento(bd, a, TipoMovimiento.Gasto, 200m, DateTime.Today),
+                    NuevoMovimiento(bd, b, TipoMovimiento.Ingreso, 200m, DateTime.Today)).Exitoso);
+                idSalida = MovimientoService.ObtenerPorCuenta(a, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1)).Single().IdMovimiento;
+                var usuario = UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin)!;
+                carpeta = BackupService.EjecutarBackupPersonal(usuario, [bd.IdAmbito], destino, FormatoBackup.Json, false);
+            }
+
+            using var nueva = new BaseDatosPrueba();
+            BackupService.RestaurarBackupPersonal(carpeta, restaurarFicheros: false);
+
+            Assert.Equal(800m, CuentaService.CalcularSaldoActual(a));
+            Assert.Equal(200m, CuentaService.CalcularSaldoActual(b));
+            Assert.NotNull(MovimientoService.ObtenerMovimientoVinculado(idSalida));
+        }
+        finally { Directory.Delete(destino, true); }
+    }
+
+    /// <summary>Fichero C43 con la disposición que lee ImportadorC43Service.Parsear.</summary>
+    static string[] FicheroC43() =>
+    [
+        "11" + "2100" + "0001" + "2" + "3" + "0123456789" + "010525" + "310525" + "H" + "00000000100000" + "EUR",
+        R22("030525", gasto: true, "00000000004530", "COMPRA SUPER"),
+        R22("050525", gasto: false, "00000000120000", "NOMINA MAYO"),
+        "23" + "EMPRESA SA".PadRight(38) + "REF 77".PadRight(38),
+        "33".PadRight(52) + "H" + "00000000215470",
+        "88",
+    ];
+
+    static string R22(string fecha, bool gasto, string importe, string concepto) =>
+        "22" + fecha + fecha + "12" + "00" + (gasto ? "2" : "1") + importe + "REF1".PadRight(19) + "".PadRight(9) + concepto.PadRight(19);
+
+    [Fact]
+    public void Importar_c43_crea_los_movimientos_nuevos_y_omite_los_duplicados()
+    {
+        using var bd = new BaseDatosPrueba();
+        int cuenta = CrearCuenta(bd, "Corriente", 1000m);
+        int cat = CrearCategoria(bd, "Varios");
+        // Ya registrado a mano: la compra del 3 de mayo
+        MovimientoService.Crear(NuevoMovimiento(bd, cuenta, TipoMovimiento.Gasto, 45.30m, new DateTime(2025, 5, 3)));
+        string ruta = Path.Combine(bd.Carpeta, "extracto.c43");
+        File.WriteAllLines(ruta, FicheroC43());
+
+        // ImportadorC43ViewModel: parsear → marcar duplicados → importar los incluidos
+        var extracto = Assert.Single(ImportadorC43Service.Parsear(ruta));
+        Assert.Equal(("0123456789", 1000m, 2154.70m), (extracto.NumeroCuenta, extracto.SaldoInicial, extracto.SaldoFinal));
+        Assert.Equal(new[] { 45.30m, 1200m }, extracto.Movimientos.Select(m => m.Importe));
+        Assert.Equal("NOMINA MAYO EMPRESA SA REF 77", extracto.Movimientos[1].Descripcion);
+        ImportadorC43Service.MarcarDuplicados(extracto, cuenta);
+        Assert.Equal(new[] { true, false }, extracto.Movimientos.Select(m => m.EsDuplicadoProbable));
+
+        var res = ImportadorC43Service.ImportarMovimientos(extracto.Movimientos.Where(m => !m.EsDuplicadoProbable),
+            cuenta, cat, bd.IdAmbito, bd.IdTenant, bd.IdUsuario);
+        Assert.True(res.Exitoso, res.MensajeError);
+        Assert.Equal(1, res.Importados);
+        var nomina = MovimientoService.ObtenerPorMes(bd.IdAmbito, 2025, 5).Single(m => m.Tipo == (int)TipoMovimiento.Ingreso);
+        Assert.Equal((1200m, new DateTime(2025, 5, 5), cat), (nomina.Importe, nomina.FechaPrevista, nomina.IdCategoria));
+        Assert.Equal(2, MovimientoService.ObtenerPorMes(bd.IdAmbito, 2025, 5).Count);
+    }
+
+    [Fact]
+    public void Migrar_de_SQLite_a_MariaDB_copia_los_datos_y_se_sigue_entrando()
+    {
+        using var bd = new BaseDatosPrueba();
+        int cuenta = CrearCuenta(bd, "Corriente", 1000m);
+        int cat = CrearCategoria(bd, "Comida");
+        MovimientoService.Crear(Mov(bd, cuenta, TipoMovimiento.Gasto, 120.75m, DateTime.Today, cat));
+        int idDeuda = CrearDeuda(bd, 500m);
+        DeudaService.RegistrarPago(idDeuda, 200m);
+
+        // MigracionBDViewModel: migrar y guardar la nueva conexión como activa
+        var destino = BaseDatosPrueba.ConfigMariaDB();
+        Assert.Null(MigracionBDService.Migrar(destino));
+        ConfiguracionHelper.GuardarJson(ConfiguracionHelper.RutaFicheroConexion, destino);
+        Assert.True(DataProviderFactory.Inicializar(destino));
+
+        Assert.False(InicializacionService.VerificarEstadoInicial().NecesitaCrearAdmin);
+        Assert.NotNull(UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin));
+        Assert.Equal(879.25m, CuentaService.CalcularSaldoActual(cuenta));
+        Assert.Equal("Comida", CategoriaService.ObtenerPorId(cat)?.Nombre);
+        Assert.Equal(300m, DeudaService.ObtenerPorId(idDeuda)!.ImportePendiente);
+        // Los nuevos registros siguen la numeración migrada
+        Assert.True(CrearCuenta(bd, "Nueva", 0m) > cuenta);
+    }
+}
