@@ -848,6 +848,7 @@ namespace HomeManager
             this.btnCancelar.Click += new EventHandler(this.btnCancelar_Click);
             this.btnEliminar.Click += new EventHandler(this.btnEliminar_Click);
             this.cmbFiltro.SelectedIndexChanged += new EventHandler(this.cmbFiltro_SelectedIndexChanged);
+            this.Load += new EventHandler(this.FormAlertas_Load);
 
             this.ResumeLayout(false);
         }

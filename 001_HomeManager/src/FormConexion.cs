@@ -340,14 +340,14 @@ namespace HomeManager
             else
                 cfg.Puerto = cfg.PuertoDefecto;
 
-            // A typed password is encrypted with the scope the user picks; cancelling that dialog
-            // aborts both test and save.
+            // A typed password is encrypted (the core uses AES whatever scope the user picks);
+            // cancelling the scope dialog aborts both test and save.
             if (!string.IsNullOrEmpty(txtPasswordBD.Text))
             {
                 using var scopeDlg = new FormDpapiScope();
                 if (scopeDlg.ShowDialog(this) != DialogResult.OK)
                     return null;
-                cfg.EstablecerPassword(txtPasswordBD.Text, scopeDlg.ScopeElegido);
+                cfg.EstablecerPassword(txtPasswordBD.Text);
             }
             else
             {

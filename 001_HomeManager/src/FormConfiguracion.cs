@@ -381,16 +381,16 @@ public class FormConfiguracion : FormBase
             ConfiguracionAppService.GuardarConfiguracionCompleta(
                 _usuario.IdTenant, _usuario.IdUsuario,
                 idioma: idiomaCodigo,
-                tamañoFuente: fuenteKey,
+                tamanoFuente: fuenteKey,
                 moneda: moneda,
                 simbolo: simbolo,
                 formatoFecha: fmtFecha,
                 formatoNumero: fmtNum,
                 primerDia: primerDia,
-                diasAvisoGarantia: (int)nudDiasGarantia.Value,
-                diasAvisoDeuda: (int)nudDiasDeuda.Value,
-                diasAvisoTarjeta: (int)nudDiasTarjeta.Value,
-                diasAvisoPresupuesto: (int)nudPctPresupuesto.Value);
+                diasGarantia: (int)nudDiasGarantia.Value,
+                diasDeuda: (int)nudDiasDeuda.Value,
+                diasTarjeta: (int)nudDiasTarjeta.Value,
+                pctPresupuesto: (int)nudPctPresupuesto.Value);
 
             // Guardar nombre de familia si es Admin
             if (_usuario.Rol == 1 && !string.IsNullOrWhiteSpace(txtNombreFamilia.Text))

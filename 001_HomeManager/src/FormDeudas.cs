@@ -1051,13 +1051,13 @@ namespace HomeManager
                 IdUsuario = _usuario.IdUsuario,
                 IdCuenta = cuenta.IdCuenta,
                 IdCategoria = categoria.IdCategoria,
-                Tipo = deuda.DeboDinero ? TipoMovimiento.Ingreso : TipoMovimiento.Gasto,
+                Tipo = (int)(deuda.DeboDinero ? TipoMovimiento.Ingreso : TipoMovimiento.Gasto),
                 Importe = importe,
                 Descripcion = deuda.Nombre,
                 Notas = "Movimiento inicial — " + deuda.DireccionDescripcion,
-                Estado = EstadoMovimiento.Pendiente,
+                Estado = (int)EstadoMovimiento.Pendiente,
                 FechaPrevista = dtpFecha.Value.Date,
-                Periodicidad = Periodicidad.Unico,
+                Periodicidad = (int)Periodicidad.Unico,
                 EsPlantilla = false
             });
 

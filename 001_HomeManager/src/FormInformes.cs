@@ -406,9 +406,16 @@ namespace HomeManager
             if (!string.IsNullOrEmpty(ruta))
             {
                 MostrarExito($"{T("Inf_ExportarExito")}", "Operación completada");
-                // Abrir el explorador en la carpeta
-                System.Diagnostics.Process.Start("explorer.exe",
-                    "/select,\"" + ruta + "\"");
+                // Abrir el explorador en la carpeta; si no se puede (no hay Explorer), se avisa
+                try
+                {
+                    System.Diagnostics.Process.Start("explorer.exe",
+                        "/select,\"" + ruta + "\"");
+                }
+                catch (Exception ex)
+                {
+                    MostrarError("No se pudo abrir la carpeta: " + ex.Message, T("App_Error"));
+                }
             }
             else
             {

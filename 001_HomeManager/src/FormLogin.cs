@@ -218,7 +218,8 @@ namespace HomeManager
         private void AbrirFormularioPrincipal(HomeManager.Models.Usuario usuario)
         {
             // Cerrar cualquier otro formulario abierto antes de mostrar el principal
-            foreach (Form f in Application.OpenForms)
+            // A copy is enumerated: closing a form removes it from Application.OpenForms.
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
                 // This form is skipped because closing it here would end the process before the
                 // main form is shown.

@@ -780,14 +780,14 @@ public class FormMovimientos : FormBase
         cmbDeuda.SelectedIndex = 0;
         if (pnlDeuda.Visible && mov.IdMovimiento > 0)
         {
-            // Item1 of the link is the debt id, and Item2 is the amount this movement paid towards
-            // it (as used in btnGuardar_Click).
+            // IdDeuda of the link is the debt id, and ImporteAplicado is the amount this movement
+            // paid towards it (as used in btnGuardar_Click).
             var vinculo = MovimientoDeudaService.ObtenerPorMovimiento(mov.IdMovimiento);
             if (vinculo.HasValue)
             {
                 for (int i = 1; i < cmbDeuda.Items.Count; i++)
                 {
-                    if (cmbDeuda.Items[i] is ComboDeudaItem cdi && cdi.Deuda?.IdDeuda == vinculo.Value.Item1)
+                    if (cmbDeuda.Items[i] is ComboDeudaItem cdi && cdi.Deuda?.IdDeuda == vinculo.Value.IdDeuda)
                     { cmbDeuda.SelectedIndex = i; break; }
                 }
             }
@@ -1152,7 +1152,7 @@ public class FormMovimientos : FormBase
             if (_movimientoSeleccionado != null)
             {
                 var existente = MovimientoDeudaService.ObtenerPorMovimiento(_movimientoSeleccionado.IdMovimiento);
-                if (existente != null) aportacionPrevia = existente.Value.Item2;
+                if (existente != null) aportacionPrevia = existente.Value.ImporteAplicado;
             }
 
             decimal pendienteDisponible = deudaItemPrevio.Deuda.ImportePendiente + aportacionPrevia;
@@ -1195,9 +1195,7 @@ public class FormMovimientos : FormBase
 
             // The link record is only written if the payment succeeded. A failure leaves the
             // movement saved but not linked.
-            var pagoDeudaRes = DeudaService.RegistrarPago(deudaItem.Deuda.IdDeuda, importe);
-            if (pagoDeudaRes.Exitoso)
-                MovimientoDeudaService.ActualizarOCrear(idMovReal, deudaItem.Deuda.IdDeuda, importe);
+            var pagoDeudaRes = DeudaService.RegistrarPago(deudaItem.Deuda.IdDeuda, importe, idMovReal);
 
             if (!pagoDeudaRes.Exitoso)
                 MostrarAviso(pagoDeudaRes.Mensaje, T("App_Aviso"));

@@ -393,8 +393,8 @@ namespace HomeManager
 
             pnlDashboard.Controls.Add(CrearTarjeta(
                 T("Ppal_DeudaPendiente"),
-                $"{deudasRes.PendienteCobro:N2} €",
-                deudasRes.PendienteCobro > 0 ? ColorNaranjaAviso : ColorVerdePrincipal,
+                $"{deudasRes.TotalDebo:N2} €",
+                deudasRes.TotalDebo > 0 ? ColorNaranjaAviso : ColorVerdePrincipal,
                 new Point((cardW + gap) * 3, yFila2), new Size(cardW, cardH)));
 
             // ── Lista de cuentas ───────────────────────────────────────────

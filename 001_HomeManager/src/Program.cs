@@ -31,29 +31,41 @@ namespace HomeManager
             {
                 ApplicationConfiguration.Initialize();
 
-                // Aplica el idioma guardado (o el del SO) antes de cargar cualquier formulario
-                AplicarIdiomaInicialDesdeConfig();
+                // El programa sigue mientras quede un formulario visible: cada formulario muestra
+                // el siguiente antes de ocultarse o cerrarse, y al no quedar ninguno termina.
+                Application.Idle += (_, _) =>
+                {
+                    if (!Application.OpenForms.Cast<Form>().Any(f => f.Visible))
+                        Application.ExitThread();
+                };
 
                 // --- inicialización ---
                 var resultado = InicializacionService.Inicializar();
 
+                // Aplica el idioma guardado (o el del SO) antes de cargar cualquier formulario,
+                // ya con la conexión abierta
+                AplicarIdiomaInicialDesdeConfig();
+
                 // Comprueba y crea la tabla MovimientoDeuda si las tablas ya existían
                 InicializacionBDService.CrearTablaMovimientoDeudaSiNoExiste();
                 InicializacionBDService.AplicarMigracionV105SiNecesario();
+                InicializacionBDService.AplicarMigracionV106SiNecesario();
 
                 // The checks run in order: connection setup, then admin creation, then login. Each
-                // branch returns, so only one form runs.
+                // branch returns, so only one form starts the chain.
                 if (!resultado.Exitoso || resultado.NecesitaConfiguracion)
                 {
                     Log.Warning("Abriendo configuración de conexión...");
-                    Application.Run(new FormConexion());
+                    new FormConexion().Show();
+                    Application.Run();
                     return;
                 }
 
                 if (resultado.NecesitaCrearAdmin)
                 {
                     Log.Warning("Abriendo creación de administrador...");
-                    Application.Run(new FormCrearAdmin());
+                    new FormCrearAdmin().Show();
+                    Application.Run();
                     return;
                 }
 

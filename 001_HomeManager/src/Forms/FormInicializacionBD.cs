@@ -12,7 +12,7 @@ namespace HomeManager.Forms
         private readonly Ambito  _ambito;
 
         private InicializacionBDService.OpcionAdmin     _opAdmin = InicializacionBDService.OpcionAdmin.Mantener;
-        private InicializacionBDService.OpcionCategorias _opCat  = InicializacionBDService.OpcionCategorias.DeixarIGuardar;
+        private InicializacionBDService.OpcionCategorias _opCat  = InicializacionBDService.OpcionCategorias.Respetar;
 
         private System.ComponentModel.IContainer components;
 
@@ -503,14 +503,14 @@ namespace HomeManager.Forms
                 : InicializacionBDService.OpcionAdmin.Recrear;
 
             // Three-way mapping of the category radios: Respetar keeps the existing categories,
-            // Estandar replaces them with the standard set, and any other state falls through to
-            // plain replacement. Because Respetar may be disabled when there are no categories,
-            // the fallback order matters.
+            // Estandar loads the standard set, and any other state falls through to replacing the
+            // existing ones with the standard set. Because Respetar may be disabled when there are
+            // no categories, the fallback order matters.
             _opCat = rbCatRespetar.Checked
-                ? InicializacionBDService.OpcionCategorias.DeixarIGuardar
+                ? InicializacionBDService.OpcionCategorias.Respetar
                 : (rbCatEstandar.Checked
-                    ? InicializacionBDService.OpcionCategorias.ReemplazarConEstandar
-                    : InicializacionBDService.OpcionCategorias.Reemplazar);
+                    ? InicializacionBDService.OpcionCategorias.CargarEstandar
+                    : InicializacionBDService.OpcionCategorias.ReemplazarConEstandar);
 
             if (_opAdmin == InicializacionBDService.OpcionAdmin.Recrear)
             {

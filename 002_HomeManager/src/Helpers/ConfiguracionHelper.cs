@@ -26,7 +26,7 @@ public static class ConfiguracionHelper
     /// Directorio base de la aplicación
     /// </summary>
     public static string RutaBase => _directorioBase ?? Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "HomeManager");
 
     /// <summary>Ruta del fichero de configuración de conexión</summary>

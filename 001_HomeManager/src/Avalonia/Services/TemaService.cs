@@ -34,6 +34,8 @@ public static class TemaService
         Set(r, "TextoPrincipal",     "texto_principal");
         // Alias: TextoPrimario gets the same colour as TextoPrincipal.
         Set(r, "TextoPrimario",      "texto_principal");
+        // Alias: Texto gets the same colour as TextoPrincipal.
+        Set(r, "Texto",              "texto_principal");
         Set(r, "TextoSecundario",    "texto_secundario");
         Set(r, "BadgeBetaFondo",     "badge_beta_fondo");
         Set(r, "BadgeBetaTexto",     "badge_beta_texto");

@@ -60,7 +60,7 @@ public partial class AmbitosViewModel : ViewModelBase
         // Old messages are cleared so they don't stay next to the dialog.
         MensajeError = MensajeExito = string.Empty;
         // A null area opens the dialog for a new one.
-        Dialog = new EditarAmbitoViewModel(_main, null, onSaved: () =>
+        Dialog = new EditarAmbitoViewModel(_main, null, onCerrado: () =>
         {
             Dialog       = null;
             MensajeExito = HomeManager.Helpers.IdiomaHelper.T("Amb_ExitoGuardado");
@@ -73,7 +73,7 @@ public partial class AmbitosViewModel : ViewModelBase
     {
         if (AmbitoSeleccionado is null) return;
         MensajeError = MensajeExito = string.Empty;
-        Dialog = new EditarAmbitoViewModel(_main, AmbitoSeleccionado, onSaved: () =>
+        Dialog = new EditarAmbitoViewModel(_main, AmbitoSeleccionado, onCerrado: () =>
         {
             Dialog       = null;
             MensajeExito = HomeManager.Helpers.IdiomaHelper.T("Amb_ExitoGuardado");

@@ -60,7 +60,7 @@ public partial class AnadirAportacionViewModel : ViewModelBase
             // The service call runs off the UI thread; the window stays open with the error shown
             // when the result is not successful.
             var resultado = await Task.Run(() =>
-                Services.MetaService.AnadirAportacion(_meta.IdMeta, importe));
+                HomeManager.Services.MetaService.AnadirAportacion(_meta.IdMeta, importe));
 
             if (resultado.Exitoso)
                 _onCerrado();

@@ -68,7 +68,7 @@ public partial class BackupViewModel : ViewModelBase
             var progreso = new Progress<string>(msg => ProgresoTexto = msg);
 
             await Task.Run(() =>
-                BackupService.EjecutarBackupCompleto(carpeta, silencioso: false, progreso));
+                BackupService.EjecutarBackupCompleto(carpeta, incluirFicheros: false, progreso));
 
             // The time and success message are set only after the backup returns without throwing;
             // the config is reloaded before saving so other settings are kept.

@@ -48,12 +48,12 @@ public partial class CategoriasViewModel : ViewModelBase
                 return new ObservableCollection<CategoriaFila>(
                     origen.OrderBy(c => c.CategoriaPadre?.Nombre ?? c.Nombre)
                           .ThenBy(c => c.EsRaiz ? string.Empty : c.Nombre)
-                          .Select(c => new CategoriaFila(c, conjerarquia: true)));
+                          .Select(c => new CategoriaFila(c, vistaArbol: true)));
             }
 
             return new ObservableCollection<CategoriaFila>(
                 origen.OrderBy(c => c.Nombre)
-                      .Select(c => new CategoriaFila(c, conjerarquia: false)));
+                      .Select(c => new CategoriaFila(c, vistaArbol: false)));
         }
     }
 

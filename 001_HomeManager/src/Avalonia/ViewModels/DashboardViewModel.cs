@@ -114,25 +114,25 @@ public partial class DashboardViewModel : ViewModelBase
     private void IrAIngresos()
     {
         // Passes the dashboard's selected month, so the detail screen opens on the same period.
-        _main.NavegarAMovimientos(tipo: 2, anio: Anio, mes: Mes);
+        _main.NavegarAMovimientos(tipoFiltro: 2, anio: Anio, mes: Mes);
     }
 
     [RelayCommand]
     private void IrAGastos()
     {
-        _main.NavegarAMovimientos(tipo: 1, anio: Anio, mes: Mes);
+        _main.NavegarAMovimientos(tipoFiltro: 1, anio: Anio, mes: Mes);
     }
 
     [RelayCommand]
     private void IrAMovimientos()
     {
-        _main.NavegarAMovimientos(tipo: 0, anio: Anio, mes: Mes);
+        _main.NavegarAMovimientos(tipoFiltro: 0, anio: Anio, mes: Mes);
     }
 
     [RelayCommand]
     private void IrAPendientes()
     {
-        _main.NavegarAMovimientos(tipo: 0, anio: Anio, mes: Mes, vista: 2);
+        _main.NavegarAMovimientos(tipoFiltro: 0, anio: Anio, mes: Mes, estadoFiltro: 2);
     }
 
     [RelayCommand] private void IrACuentas()     => _main.NavegarASeccion("Cuentas");
@@ -329,7 +329,7 @@ public partial class DashboardViewModel : ViewModelBase
             // --- Filas de conceptos ---
             foreach (var fila in tabla.Filas)
             {
-                var esIngreso = fila.Tipo == TipoMovimiento.Ingreso;
+                var esIngreso = fila.Tipo == (int)TipoMovimiento.Ingreso;
                 // Every cell in a category row carries the row's income flag. The balance row
                 // below flags each month by its own sign instead.
                 var celdas = fila.ImportesPorMes

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using HomeManager.Models;
-using HomeManager.Models.Constantes;
 using HomeManager.Helpers;
 using HomeManager.Services;
 

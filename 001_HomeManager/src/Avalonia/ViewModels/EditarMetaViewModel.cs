@@ -38,6 +38,7 @@ namespace HomeManager.Avalonia.ViewModels
         private DateTime? _fechaInicio = DateTime.Today;
 
         [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(TextoFechaFinWizard))]
         private DateTime? _fechaObjetivo;
 
         [ObservableProperty]

@@ -8,9 +8,6 @@ using HomeManager.Services;
 
 namespace HomeManager.Avalonia.ViewModels;
 
-/// <summary>Filtro de la lista de fraccionamientos (Id: 0=Activos, 1=Todos, 2=Completados).</summary>
-public record FiltroItem(int Id, string Nombre);
-
 public partial class FraccionamientosViewModel : ViewModelBase
 {
     private readonly MainWindowViewModel _main;

@@ -207,7 +207,7 @@ public partial class DeudasViewModel : ViewModelBase
     {
         // The callback clears the dialog and reloads the list, so the screen shows the saved
         // changes.
-        Dialog = new EditarDeudaViewModel(_main, null, onGuardado: () => { Dialog = null; _ = CargarAsync(); });
+        Dialog = new EditarDeudaViewModel(_main, null, onCerrado: () => { Dialog = null; _ = CargarAsync(); });
     }
 
     [RelayCommand]
@@ -215,7 +215,7 @@ public partial class DeudasViewModel : ViewModelBase
     {
         if (DeudaSeleccionada is null) return;
         Dialog = new EditarDeudaViewModel(_main, DeudaSeleccionada,
-            onGuardado: () => { Dialog = null; _ = CargarAsync(); });
+            onCerrado: () => { Dialog = null; _ = CargarAsync(); });
     }
 
     [RelayCommand]
@@ -223,7 +223,7 @@ public partial class DeudasViewModel : ViewModelBase
     {
         if (DeudaSeleccionada is null) return;
         Dialog = new RegistrarPagoDeudaViewModel(_main, DeudaSeleccionada,
-            onGuardado: () => { Dialog = null; _ = CargarAsync(); });
+            onCerrado: () => { Dialog = null; _ = CargarAsync(); });
     }
 
     [RelayCommand]
@@ -239,6 +239,9 @@ public partial class DeudasViewModel : ViewModelBase
         else MensajeError = r.Mensaje;
     }
 }
+
+/// <summary>Entidad a la que se adjuntan documentos (una columna de Documento cada una).</summary>
+public enum TipoEntidadDocumento { Movimiento, Deuda, Garantia, Periodico }
 
 /// <summary>
 /// ViewModel reutilizable de los documentos adjuntos a una entidad (movimiento, deuda,
@@ -327,12 +330,12 @@ public partial class DocumentosViewModel : ViewModelBase
                     if (ruta is null) continue;
                     // Exactly one of the four ids carries the entity id, chosen by _tipo; the
                     // other three stay null.
-                    var doc = DocumentoService.Adjuntar(ruta,
+                    var doc = DocumentoService.Adjuntar(ruta, null,
                         idMovimiento: _tipo == TipoEntidadDocumento.Movimiento ? _idEntidad : null,
                         idDeuda: _tipo == TipoEntidadDocumento.Deuda ? _idEntidad : null,
                         idGarantia: _tipo == TipoEntidadDocumento.Garantia ? _idEntidad : null,
                         idPeriodico: _tipo == TipoEntidadDocumento.Periodico ? _idEntidad : null,
-                        idUsuario: 1);
+                        idTenant: 1);
                     // Each attached document is posted back to the UI thread because this loop
                     // runs inside Task.Run; the collection is bound to the view, so it must only
                     // be changed on the UI thread. Insert at index 0 puts new files at the top of

@@ -113,10 +113,7 @@ public partial class PerfilViewModel : ViewModelBase
 
                 // Guardar preferencias
                 if (IdiomaSeleccionado is not null)
-                {
-                    IdiomaHelper.CambiarIdioma(IdiomaSeleccionado.Codigo);
                     ConfiguracionAppService.GuardarUsuario(u.IdTenant, u.IdUsuario, "Cfg_Idioma", IdiomaSeleccionado.Codigo, "", 1);
-                }
                 // Only id 1 counts as dark, so a null selection saves "claro".
                 var esOscuro = TemaSeleccionado?.Id == 1;
                 ConfiguracionAppService.GuardarUsuario(u.IdTenant, u.IdUsuario, "Cfg_Tema", esOscuro ? "oscuro" : "claro", "", 1);
@@ -124,6 +121,15 @@ public partial class PerfilViewModel : ViewModelBase
             });
 
             if (error is not null) { MensajeError = error; return; }
+
+            // El idioma se cambia en el hilo de la interfaz y fuera de este método async: CambiarIdioma
+            // solo afecta al hilo que lo llama, y un cambio de cultura hecho dentro de un método async
+            // se pierde al volver de él.
+            if (IdiomaSeleccionado is not null)
+            {
+                var codigo = IdiomaSeleccionado.Codigo;
+                global::Avalonia.Threading.Dispatcher.UIThread.Post(() => IdiomaHelper.CambiarIdioma(codigo));
+            }
 
             // Aplicar tema visual
             var modoOscuro = TemaSeleccionado?.Id == 1;

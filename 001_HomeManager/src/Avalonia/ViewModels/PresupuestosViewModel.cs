@@ -82,6 +82,8 @@ namespace HomeManager.Avalonia.ViewModels
                 int anio = Anio;
                 int mes = Mes;
                 var lista = await Task.Run(() => PresupuestoService.ObtenerConGasto(ambito, anio, mes));
+                // La consulta sólo trae IdCategoria: la columna Categoría muestra Categoria.Nombre.
+                await Task.Run(() => lista.ForEach(p => p.Categoria = CategoriaService.ObtenerPorId(p.IdCategoria)));
                 _todos.Clear();
                 foreach (var p in lista) _todos.Add(p);
                 OnPropertyChanged(nameof(PresupuestosFiltrados));

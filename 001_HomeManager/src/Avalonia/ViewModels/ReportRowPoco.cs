@@ -1,5 +1,12 @@
 namespace HomeManager.Avalonia.ViewModels
 {
+    /// <summary>Fila del resumen mensual: ingresos, gastos y balance de un mes.</summary>
+    public record ResumenRow(
+        int Mes,
+        decimal Ingresos,
+        decimal Gastos,
+        decimal Balance);
+
     /// <summary>Fila del reporte "por categoría" (gasto/ingreso agregado).</summary>
     public record CategoriaRow(
         string Categoria,

@@ -7,7 +7,7 @@ public partial class CierreCreditoView : UserControl
 {
     public CierreCreditoView()
     {
-        // Loads the paired markup; its bindings expect a MainWindowViewModel DataContext.
+        // Loads the paired markup; its bindings expect a CierreCreditoViewModel DataContext.
         InitializeComponent();
     }
 }

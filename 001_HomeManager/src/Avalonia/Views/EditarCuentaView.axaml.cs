@@ -6,7 +6,7 @@ public partial class EditarCuentaView : UserControl
 {
     public EditarCuentaView()
     {
-        // Loads the markup, whose bindings expect a CuentaViewModel DataContext.
+        // Loads the markup, whose bindings expect an EditarCuentaViewModel DataContext.
         InitializeComponent();
     }
 }

@@ -15,9 +15,18 @@ namespace HomeManager.Avalonia.Views
 {
     public partial class ImportadorC43View : UserControl
     {
+        private Button? BtnSeleccionarFichero;
+
+        /// <summary>La vista no tiene .axaml: la construye BuildContent.</summary>
+        private void InitializeComponent()
+        {
+            BuildContent(null!, this);
+            BtnSeleccionarFichero = this.FindControl<Button>("BtnSeleccionarFichero");
+        }
+
         /// <summary>
         /// Builds the whole view tree in code: four stacked panels in one Grid, each shown only
-        /// while its Mostrar* (or similar) flag on the DataContext is true, so only one step of the
+        /// while its EsPaso* flag on the DataContext is true, so only one step of the
         /// import flow is visible at a time.
         /// </summary>
         private static void BuildContent(IServiceProvider serviceProvider, ImportadorC43View view)
@@ -44,14 +53,14 @@ namespace HomeManager.Avalonia.Views
             }
 
             // Each step gets its own banner instance because a control can have only one parent;
-            // all of them show the same Error property and hide when it is null or empty.
+            // all of them show the same MensajeError property and hide when it is null or empty.
             Border ErrorBanner()
             {
                 var banner = new Border { Padding = new Thickness(12, 8) };
                 Resource(banner, Border.BackgroundProperty, "ColorErrorBrush");
-                banner.Bind(Visual.IsVisibleProperty, new Binding("Error") { Converter = StringConverters.IsNotNullOrEmpty });
+                banner.Bind(Visual.IsVisibleProperty, new Binding("MensajeError") { Converter = StringConverters.IsNotNullOrEmpty });
                 var texto = new TextBlock { Foreground = blanco, TextWrapping = TextWrapping.Wrap };
-                texto.Bind(TextBlock.TextProperty, new Binding("Error"));
+                texto.Bind(TextBlock.TextProperty, new Binding("MensajeError"));
                 banner.Child = texto;
                 return banner;
             }
@@ -86,7 +95,7 @@ namespace HomeManager.Avalonia.Views
 
             // File selection
             var seleccionScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-            seleccionScroll.Bind(Visual.IsVisibleProperty, new Binding("MostrarSeleccion"));
+            seleccionScroll.Bind(Visual.IsVisibleProperty, new Binding("EsPaso0"));
             grid.Children.Add(seleccionScroll);
 
             var seleccionPanel = new StackPanel { Margin = new Thickness(24), Spacing = 20, MaxWidth = 560 };
@@ -122,7 +131,7 @@ namespace HomeManager.Avalonia.Views
             ficheroPanel.Children.Add(btnSeleccionarFichero);
 
             var archivoPanel = new StackPanel { Spacing = 4 };
-            archivoPanel.Bind(Visual.IsVisibleProperty, new Binding("TieneArchivo"));
+            archivoPanel.Bind(Visual.IsVisibleProperty, new Binding("TieneFichero"));
             ficheroPanel.Children.Add(archivoPanel);
 
             var ficheroSeleccionado = new TextBlock { FontSize = 12, FontWeight = FontWeight.SemiBold };
@@ -131,7 +140,7 @@ namespace HomeManager.Avalonia.Views
             archivoPanel.Children.Add(ficheroSeleccionado);
 
             var archivo = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
-            archivo.Bind(TextBlock.TextProperty, new Binding("ArchivoSeleccionado"));
+            archivo.Bind(TextBlock.TextProperty, new Binding("RutaFichero"));
             Resource(archivo, TextBlock.ForegroundProperty, "PrimarioBrush");
             archivoPanel.Children.Add(archivo);
 
@@ -139,7 +148,7 @@ namespace HomeManager.Avalonia.Views
             Tr(sinFichero, TextBlock.TextProperty, "C43_SinFichero");
             // The "!" prefix negates the bound value, so this placeholder is shown exactly when
             // the file panel above is hidden.
-            sinFichero.Bind(Visual.IsVisibleProperty, new Binding("!TieneArchivo"));
+            sinFichero.Bind(Visual.IsVisibleProperty, new Binding("!TieneFichero"));
             Resource(sinFichero, TextBlock.ForegroundProperty, "TextoSecundarioBrush");
             ficheroPanel.Children.Add(sinFichero);
 
@@ -165,11 +174,11 @@ namespace HomeManager.Avalonia.Views
             };
             btnAnalizar.Classes.Add("primario");
             Tr(btnAnalizar, ContentControl.ContentProperty, "C43_Analizar");
-            btnAnalizar.Bind(Button.CommandProperty, new Binding("AnalizarCommand"));
-            // Enabled and visibility both follow TieneArchivo, so the analyse command can only be
+            btnAnalizar.Bind(Button.CommandProperty, new Binding("AnalizarFicheroCommand"));
+            // Enabled and visibility both follow TieneFichero, so the analyse command can only be
             // triggered once a file has been chosen.
-            btnAnalizar.Bind(InputElement.IsEnabledProperty, new Binding("TieneArchivo"));
-            btnAnalizar.Bind(Visual.IsVisibleProperty, new Binding("TieneArchivo"));
+            btnAnalizar.Bind(InputElement.IsEnabledProperty, new Binding("TieneFichero"));
+            btnAnalizar.Bind(Visual.IsVisibleProperty, new Binding("TieneFichero"));
             seleccionPanel.Children.Add(btnAnalizar);
 
             var progresoAnalisis = new ProgressBar
@@ -178,14 +187,14 @@ namespace HomeManager.Avalonia.Views
                 Height = 4,
                 CornerRadius = new CornerRadius(2)
             };
-            // The same IsLoading flag drives the progress bars on the selection, mapping and
+            // The same Procesando flag drives the progress bars on the selection, mapping and
             // preview steps; only the one inside the visible step is ever seen.
-            progresoAnalisis.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
+            progresoAnalisis.Bind(Visual.IsVisibleProperty, new Binding("Procesando"));
             seleccionPanel.Children.Add(progresoAnalisis);
 
             // Account mapping
             var mapeoScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-            mapeoScroll.Bind(Visual.IsVisibleProperty, new Binding("MostrarMapeo"));
+            mapeoScroll.Bind(Visual.IsVisibleProperty, new Binding("EsPaso1"));
             grid.Children.Add(mapeoScroll);
 
             var mapeoPanel = new StackPanel { Margin = new Thickness(24), Spacing = 20, MaxWidth = 680 };
@@ -203,7 +212,7 @@ namespace HomeManager.Avalonia.Views
                 FontSize = 12
             };
             DockPanel.SetDock(btnVolver, Dock.Left);
-            btnVolver.Bind(Button.CommandProperty, new Binding("IrAtrasCommand"));
+            btnVolver.Bind(Button.CommandProperty, new Binding("RetrocederCommand"));
             Resource(btnVolver, TemplatedControl.ForegroundProperty, "TextoSecundarioBrush");
             cabeceraMapeo.Children.Add(btnVolver);
 
@@ -235,9 +244,9 @@ namespace HomeManager.Avalonia.Views
             // must be MapeoC43Item for the template to match.
             var mapeos = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<MapeoC43Item>((_, _) => (Control)XamlClosure_13.Build_1(serviceProvider))
+                ItemTemplate = new FuncDataTemplate<MapeoC43Item>((_, _) => CrearFilaCuenta())
             };
-            mapeos.Bind(ItemsControl.ItemsSourceProperty, new Binding("MapeosPreview"));
+            mapeos.Bind(ItemsControl.ItemsSourceProperty, new Binding("Mapeos"));
             cuentasPanel.Children.Add(mapeos);
 
             var categoriaCard = Card(16);
@@ -260,10 +269,10 @@ namespace HomeManager.Avalonia.Views
                 HorizontalAlignment = HorizontalAlignment.Stretch
             };
             categorias.Bind(ItemsControl.ItemsSourceProperty, new Binding("Categorias"));
-            // SelectedItem is two-way by default, so picking a category writes CategoriaDefecto
+            // SelectedItem is two-way by default, so picking a category writes CategoriaSeleccionada
             // back to the view model.
-            categorias.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("CategoriaDefecto"));
-            // Placeholder text is shown while no category is selected, i.e. when CategoriaDefecto
+            categorias.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("CategoriaSeleccionada"));
+            // Placeholder text is shown while no category is selected, i.e. when CategoriaSeleccionada
             // is null.
             Tr(categorias, ComboBox.PlaceholderTextProperty, "C43_SinCategoria");
             categoriaPanel.Children.Add(categorias);
@@ -285,7 +294,7 @@ namespace HomeManager.Avalonia.Views
             };
             btnVerPreview.Classes.Add("primario");
             Tr(btnVerPreview, ContentControl.ContentProperty, "C43_VerPreview");
-            btnVerPreview.Bind(Button.CommandProperty, new Binding("GenerarPreviewCommand"));
+            btnVerPreview.Bind(Button.CommandProperty, new Binding("IrAPreviewCommand"));
             accionesMapeo.Children.Add(btnVerPreview);
 
             var progresoPreview = new ProgressBar
@@ -296,12 +305,12 @@ namespace HomeManager.Avalonia.Views
                 CornerRadius = new CornerRadius(2),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            progresoPreview.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
+            progresoPreview.Bind(Visual.IsVisibleProperty, new Binding("Procesando"));
             accionesMapeo.Children.Add(progresoPreview);
 
             // Movement preview
             var previewPanel = new DockPanel();
-            previewPanel.Bind(Visual.IsVisibleProperty, new Binding("MostrarPreview"));
+            previewPanel.Bind(Visual.IsVisibleProperty, new Binding("EsPaso2"));
             grid.Children.Add(previewPanel);
 
             var cabeceraPreview = new Border { Padding = new Thickness(16, 12) };
@@ -322,7 +331,7 @@ namespace HomeManager.Avalonia.Views
                 BorderThickness = new Thickness(0)
             };
             DockPanel.SetDock(btnAtras, Dock.Left);
-            btnAtras.Bind(Button.CommandProperty, new Binding("IrAtrasCommand"));
+            btnAtras.Bind(Button.CommandProperty, new Binding("RetrocederCommand"));
             Resource(btnAtras, TemplatedControl.ForegroundProperty, "PrimarioTextoBrush");
             cabeceraDock.Children.Add(btnAtras);
 
@@ -343,7 +352,7 @@ namespace HomeManager.Avalonia.Views
                 Width = 100,
                 Height = 4
             };
-            progresoImportar.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
+            progresoImportar.Bind(Visual.IsVisibleProperty, new Binding("Procesando"));
             accionesPreview.Children.Add(progresoImportar);
 
             var btnImportar = new Button
@@ -355,7 +364,7 @@ namespace HomeManager.Avalonia.Views
             Tr(btnImportar, ContentControl.ContentProperty, "C43_Importar");
             btnImportar.Bind(Button.CommandProperty, new Binding("ImportarCommand"));
             // Disabled while loading so an import cannot be started twice in parallel.
-            btnImportar.Bind(InputElement.IsEnabledProperty, new Binding("!IsLoading"));
+            btnImportar.Bind(InputElement.IsEnabledProperty, new Binding("!Procesando"));
             accionesPreview.Children.Add(btnImportar);
 
             var tituloPreviewPanel = new StackPanel
@@ -420,13 +429,13 @@ namespace HomeManager.Avalonia.Views
                 return column;
             }
 
-            movimientos.Columns.Add(TextColumn("Fecha", "Mov_Fecha", new DataGridLength(100)));
-            movimientos.Columns.Add(TextColumn("Tipo", "Mov_Tipo", new DataGridLength(90)));
+            movimientos.Columns.Add(TextColumn("FechaTexto", "Mov_Fecha", new DataGridLength(100)));
+            movimientos.Columns.Add(TextColumn("TipoTexto", "Mov_Tipo", new DataGridLength(90)));
             movimientos.Columns.Add(TextColumn("Importe", "Mov_Importe", new DataGridLength(110)));
             // The description column takes all width left over after the fixed-width columns, e.g.
             // 100+90+110+150+60+90 = 600 pixels reserved for the others.
             movimientos.Columns.Add(TextColumn("Descripcion", "Mov_Descripcion", new DataGridLength(1, DataGridLengthUnitType.Star)));
-            movimientos.Columns.Add(TextColumn("Cuenta", "Mov_Cuenta", new DataGridLength(150)));
+            movimientos.Columns.Add(TextColumn("NombreCuenta", "Mov_Cuenta", new DataGridLength(150)));
 
             // The duplicate column uses a template cell; the row type must be MovimientoC43Item
             // for it to apply.
@@ -434,14 +443,14 @@ namespace HomeManager.Avalonia.Views
             {
                 Width = new DataGridLength(90),
                 IsReadOnly = true,
-                CellTemplate = new FuncDataTemplate<MovimientoC43Item>((_, _) => (Control)XamlClosure_13.Build_2(serviceProvider))
+                CellTemplate = new FuncDataTemplate<MovimientoC43Item>((_, _) => CrearMarcaDuplicado())
             };
             Tr(colDuplicado, DataGridColumn.HeaderProperty, "C43_Duplicado");
             movimientos.Columns.Add(colDuplicado);
 
             // Import result
             var resultadoScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-            resultadoScroll.Bind(Visual.IsVisibleProperty, new Binding("MostrarResultado"));
+            resultadoScroll.Bind(Visual.IsVisibleProperty, new Binding("EsPaso3"));
             grid.Children.Add(resultadoScroll);
 
             var resultadoPanel = new StackPanel { Margin = new Thickness(24), Spacing = 20, MaxWidth = 560 };
@@ -454,7 +463,7 @@ namespace HomeManager.Avalonia.Views
             Resource(exitoCard, Border.BackgroundProperty, "ColorExitoBrush");
             // Success and error cards bind to the same flag with opposite sense, so exactly one of
             // them is shown.
-            exitoCard.Bind(Visual.IsVisibleProperty, new Binding("ImportacionExitosa"));
+            exitoCard.Bind(Visual.IsVisibleProperty, new Binding("ResultadoExitoso"));
             resultadoPanel.Children.Add(exitoCard);
 
             var exitoPanel = new StackPanel { Spacing = 6 };
@@ -465,12 +474,12 @@ namespace HomeManager.Avalonia.Views
             exitoPanel.Children.Add(exitoTitulo);
 
             var resumenExito = new TextBlock { FontSize = 13, Foreground = blanco, TextWrapping = TextWrapping.Wrap };
-            resumenExito.Bind(TextBlock.TextProperty, new Binding("ResumenResultado"));
+            resumenExito.Bind(TextBlock.TextProperty, new Binding("TextoResultado"));
             exitoPanel.Children.Add(resumenExito);
 
             var errorCard = new Border { CornerRadius = new CornerRadius(8), Padding = new Thickness(16) };
             Resource(errorCard, Border.BackgroundProperty, "ColorErrorBrush");
-            errorCard.Bind(Visual.IsVisibleProperty, new Binding("!ImportacionExitosa"));
+            errorCard.Bind(Visual.IsVisibleProperty, new Binding("!ResultadoExitoso"));
             resultadoPanel.Children.Add(errorCard);
 
             var errorPanel = new StackPanel { Spacing = 6 };
@@ -481,7 +490,7 @@ namespace HomeManager.Avalonia.Views
             errorPanel.Children.Add(errorTitulo);
 
             var resumenError = new TextBlock { FontSize = 13, Foreground = blanco, TextWrapping = TextWrapping.Wrap };
-            resumenError.Bind(TextBlock.TextProperty, new Binding("ResumenResultado"));
+            resumenError.Bind(TextBlock.TextProperty, new Binding("TextoResultado"));
             errorPanel.Children.Add(resumenError);
 
             var errorDetalle = new TextBlock
@@ -493,8 +502,8 @@ namespace HomeManager.Avalonia.Views
             };
             // Detail text appears only when Error holds text; a failed import with no message
             // shows only the summary.
-            errorDetalle.Bind(TextBlock.TextProperty, new Binding("Error"));
-            errorDetalle.Bind(Visual.IsVisibleProperty, new Binding("Error") { Converter = StringConverters.IsNotNullOrEmpty });
+            errorDetalle.Bind(TextBlock.TextProperty, new Binding("MensajeError"));
+            errorDetalle.Bind(Visual.IsVisibleProperty, new Binding("MensajeError") { Converter = StringConverters.IsNotNullOrEmpty });
             errorPanel.Children.Add(errorDetalle);
 
             var btnNuevoFichero = new Button

@@ -5,7 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using HomeManager.Avalonia.ViewModels;
-using HomeManager.Core.Services;
 
 namespace HomeManager.Avalonia.Views;
 
@@ -61,7 +60,7 @@ public partial class ImportadorC43View : UserControl
         rejilla.Children.Add(cuentaFichero);
         Grid.SetColumn(cuentaFichero, 0);
         Grid.SetRow(cuentaFichero, 2);
-        cuentaFichero.Bind(TextBlock.TextProperty, new Binding("CuentaFichero"));
+        cuentaFichero.Bind(TextBlock.TextProperty, new Binding("DescripcionFichero"));
 
         var flecha = new TextBlock
         {

@@ -6,7 +6,7 @@ namespace HomeManager.Avalonia.Views;
 public partial class PlaceholderView : UserControl
 {
     /// <summary>
-    /// Sets no DataContext; the inherited one must expose Titulo for the title.
+    /// Sets no DataContext; the inherited one must expose NombrePagina for the title.
     /// </summary>
     public PlaceholderView() { InitializeComponent(); }
 }
