@@ -168,6 +168,9 @@ public class PresupuestosMetasDeudasTests
 
         var cuotas = FraccionamientoService.ObtenerCuotas(idFrac);
         Assert.Equal(new[] { 200m, 200m, 200m }, cuotas.Select(c => c.Importe));
+        // Las cuotas se guardan numeradas y marcadas como cuotas de tarjeta
+        Assert.Equal(new int?[] { 1, 2, 3 }, cuotas.Select(c => c.NumeroCuotaTarjeta));
+        Assert.All(cuotas, c => Assert.True(c.EsCuotaTarjeta));
         Assert.Equal(DateTime.Today.AddMonths(3), cuotas[2].FechaPrevista);
         Assert.Equal(4, MovimientoService.ObtenerPorId(compra).Estado);
         Assert.DoesNotContain(FraccionamientoService.ObtenerMovimientosParaFraccionar(tarjeta), m => m.IdMovimiento == compra);

@@ -192,6 +192,7 @@ namespace HomeManager.Services
                         IntervaloDias, DiaSemana, DiaDelMes,
                         FechaFinRepeticion, RutaDocumento,
                         IdMeta, IdMovimientoPeriodico, IdFraccionamiento,
+                        EsCuotaTarjeta, TotalCuotasTarjeta, NumeroCuotaTarjeta,
                         FechaCreacion)
                     VALUES (
                         @idTenant, @idAmbito, @idCuenta, @idCategoria,
@@ -201,9 +202,14 @@ namespace HomeManager.Services
                         @intervaloDias, @diaSemana, @diaDelMes,
                         @fechaFinRepeticion, @rutaDocumento,
                         @idMeta, @idMovimientoPeriodico, @idFraccionamiento,
+                        @esCuotaTarjeta, @totalCuotasTarjeta, @numeroCuotaTarjeta,
                         @fechaCreacion);";
 
                 var parametros = BuildParametros(movimiento);
+                // Las cuotas de tarjeta (CreditoService, FraccionamientoService) se guardan marcadas
+                parametros["@esCuotaTarjeta"] = movimiento.EsCuotaTarjeta;
+                parametros["@totalCuotasTarjeta"] = (object?)movimiento.TotalCuotasTarjeta ?? DBNull.Value;
+                parametros["@numeroCuotaTarjeta"] = (object?)movimiento.NumeroCuotaTarjeta ?? DBNull.Value;
                 DataProviderFactory.Instancia.EjecutarComando(sql, parametros);
 
                 // The new id must be read right after the insert, before MetaService or LogService
