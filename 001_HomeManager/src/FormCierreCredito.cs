@@ -81,7 +81,8 @@ namespace HomeManager
 
             // ── Cabecera con navegación entre ciclos ──────────────────────
             EstiloPanelCabecera(pnlCabecera);
-            lblTitulo.Text = T("Cre_Titulo") + " — " + _cuenta.NombreCorto;
+            // La cuenta va en el título de la ventana: la cabecera deja sitio a la navegación
+            lblTitulo.Text = T("Cre_Titulo");
             EstiloLabelTitulo(lblTitulo);
 
             btnAnterior.Text     = T("Cre_NavAnterior");

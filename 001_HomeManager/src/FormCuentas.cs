@@ -463,12 +463,12 @@ namespace HomeManager
             int monIdx = cmbMoneda.Items.IndexOf(cuenta.Moneda);
             cmbMoneda.SelectedIndex = monIdx >= 0 ? monIdx : 0;
 
-            txtSaldoInicial.Text = cuenta.SaldoInicial.ToString("N2");
+            txtSaldoInicial.Text = cuenta.SaldoInicial.ToString("F2");
             dtpFechaSaldo.Value  = cuenta.FechaSaldoInicial;
 
             if (cuenta.EsTarjetaCredito)
             {
-                txtLimiteCredito.Text   = (cuenta.LimiteCredito ?? 0m).ToString("N2");
+                txtLimiteCredito.Text   = (cuenta.LimiteCredito ?? 0m).ToString("F2");
                 nudDiaCierre.Value      = cuenta.DiaCierreCredito ?? 1;
                 nudDiaPago.Value        = cuenta.DiaPagoCredito   ?? 1;
             }

@@ -326,7 +326,7 @@ public class FormGarantias : FormBase
         txtModelo.Text = g.Modelo ?? string.Empty;
         txtSerie.Text = g.NumeroSerie ?? string.Empty;
         cmbTipo.SelectedIndex = g.Tipo - 1;
-        txtPrecio.Text = g.PrecioCompra.HasValue ? g.PrecioCompra.Value.ToString("N2") : string.Empty;
+        txtPrecio.Text = g.PrecioCompra.HasValue ? g.PrecioCompra.Value.ToString("F2") : string.Empty;
         dtpFechaCompra.Value = g.FechaCompra;
         dtpFinGarantia.Value = g.FechaFinGarantia;
 
