@@ -9,19 +9,14 @@ namespace HomeManager.Tests;
 /// <summary>
 /// Las cifras del mes del Dashboard (DashboardViewModel) sobre movimientos conocidos. El view model
 /// carga en segundo plano y publica cada valor en el hilo de interfaz de Avalonia
-/// (Dispatcher.UIThread.Post); la prueba es ese hilo y ejecuta los trabajos publicados con RunJobs.
+/// (Dispatcher.UIThread.Post); la prueba corre en ese hilo (HiloInterfaz) y ejecuta lo publicado con RunJobs.
 /// </summary>
 public class DashboardViewModelTests
 {
     [Fact]
     public void Dashboard_muestra_las_cifras_del_mes_de_movimientos_conocidos()
     {
-        var contextoAnterior = SynchronizationContext.Current;
-        // Sin contexto, las continuaciones de CargarAsync siguen en el pool y esperar el comando
-        // aquí no se bloquea; el hilo de la prueba queda como hilo de interfaz.
-        SynchronizationContext.SetSynchronizationContext(null);
-        _ = Dispatcher.UIThread;
-        try
+        HiloInterfaz.Ejecutar(() =>
         {
             using var bd = new BaseDatosPrueba();
             int idCorriente = CrearCuenta(bd, "Corriente", 1000m);
@@ -89,12 +84,7 @@ public class DashboardViewModelTests
             Assert.Equal($"+{50m:N2} €", vm.BalanceMes);
             Assert.True(vm.BalancePositivo);
             Assert.Equal(0, vm.PendientesCantidad);
-        }
-        finally
-        {
-            Dispatcher.UIThread.RunJobs(null);
-            SynchronizationContext.SetSynchronizationContext(contextoAnterior);
-        }
+        });
     }
 
     private static void Crear(Movimiento movimiento)
