@@ -183,7 +183,7 @@ public class FormConfiguracion : FormBase
                 // A missing engine defaults to "SQLite". The path shows the SQLite file if one is
                 // set, otherwise the server.
                 lblMotorValor.Text = config.Motor ?? "SQLite";
-                lblRutaBDValor.Text = config.RutaSQLite ?? config.Servidor ?? string.Empty;
+                lblRutaBDValor.Text = (config.EsSQLite ? config.RutaSQLite : config.Servidor) ?? string.Empty;
             }
             else
             {
@@ -434,7 +434,7 @@ public class FormConfiguracion : FormBase
         if (config != null)
         {
             lblMotorValor.Text = config.Motor ?? "SQLite";
-            lblRutaBDValor.Text = config.RutaSQLite ?? config.Servidor ?? string.Empty;
+            lblRutaBDValor.Text = (config.EsSQLite ? config.RutaSQLite : config.Servidor) ?? string.Empty;
         }
     }
 
