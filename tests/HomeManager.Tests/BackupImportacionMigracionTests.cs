@@ -17,6 +17,30 @@ public class BackupImportacionMigracionTests
         return ruta;
     }
 
+    /// <summary>Las tablas de un periódico, un ciclo de tarjeta, un pago de deuda y un fraccionamiento.</summary>
+    static readonly string[] TablasAnadidas =
+        ["MovimientoPeriodico", "CierreCredito", "MovimientoDeuda", "CuotaDeuda", "FraccionamientoCredito"];
+
+    static void CrearFilasDeTablasAnadidas(BaseDatosPrueba bd)
+    {
+        int caja = CrearCuenta(bd, "Caja", 500m), tarjeta = CrearCuenta(bd, "Visa", 0m, (int)TipoCuenta.Credito);
+        int cat = CrearCategoria(bd, "Varios");
+        PeriodicosInformesTests.CrearPeriodico(bd, "Luz", caja, cat, 45m);
+        CreditoService.ObtenerOCrearCierreActual(CuentaService.ObtenerPorId(tarjeta)!);
+        int idDeuda = CrearDeuda(bd, 1200m, 12m, 12, 106.62m);
+        var pago = MovimientoService.Crear(Mov(bd, caja, TipoMovimiento.Gasto, 106.62m, DateTime.Today, cat));
+        Assert.True(DeudaService.RegistrarPago(idDeuda, 106.62m, pago.IdGenerado).Exitoso);
+        Assert.True(FraccionamientoService.Crear(new FraccionamientoCredito
+        {
+            IdTenant = bd.IdTenant, IdAmbito = bd.IdAmbito, IdCuenta = tarjeta, IdCategoria = cat, Descripcion = "Sofá",
+            ImporteTotal = 600m, NumCuotas = 3, ImporteCuota = 200m, FechaPrimeraCuota = DateTime.Today
+        }, bd.IdUsuario).Exitoso);
+    }
+
+    static int[] ContarFilasDeTablasAnadidas() => TablasAnadidas
+        .Select(t => Convert.ToInt32(DataProviderFactory.Instancia.EjecutarEscalar($"SELECT COUNT(*) FROM {t}", null)))
+        .ToArray();
+
     [Theory]
     [InlineData("SQLite")]
     [InlineData("MariaDB")]
@@ -29,10 +53,14 @@ public class BackupImportacionMigracionTests
         {
             string carpeta;
             int idCuenta;
+            int[] filas;
             using (var bd = new BaseDatosPrueba(motor))
             {
                 idCuenta = CrearCuenta(bd, "Corriente", 1000m);
                 MovimientoService.Crear(NuevoMovimiento(bd, idCuenta, TipoMovimiento.Gasto, 250.5m, DateTime.Today));
+                CrearFilasDeTablasAnadidas(bd);
+                filas = ContarFilasDeTablasAnadidas();
+                Assert.DoesNotContain(0, filas);
                 carpeta = BackupService.EjecutarBackupCompleto(destino, incluirFicheros: false);
             }
 
@@ -43,6 +71,7 @@ public class BackupImportacionMigracionTests
             Assert.False(InicializacionService.VerificarEstadoInicial().NecesitaCrearAdmin);
             Assert.NotNull(UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin));
             Assert.Equal(749.5m, CuentaService.CalcularSaldoActual(idCuenta));
+            Assert.Equal(filas, ContarFilasDeTablasAnadidas());
         }
         finally { System.Globalization.CultureInfo.CurrentCulture = cultura; Directory.Delete(destino, true); }
     }
@@ -127,6 +156,8 @@ public class BackupImportacionMigracionTests
         MovimientoService.Crear(Mov(bd, cuenta, TipoMovimiento.Gasto, 120.75m, DateTime.Today, cat));
         int idDeuda = CrearDeuda(bd, 500m);
         DeudaService.RegistrarPago(idDeuda, 200m);
+        CrearFilasDeTablasAnadidas(bd);
+        var filas = ContarFilasDeTablasAnadidas();
 
         // MigracionBDViewModel: migrar y guardar la nueva conexión como activa
         var destino = BaseDatosPrueba.ConfigMariaDB();
@@ -139,6 +170,7 @@ public class BackupImportacionMigracionTests
         Assert.Equal(879.25m, CuentaService.CalcularSaldoActual(cuenta));
         Assert.Equal("Comida", CategoriaService.ObtenerPorId(cat)?.Nombre);
         Assert.Equal(300m, DeudaService.ObtenerPorId(idDeuda)!.ImportePendiente);
+        Assert.Equal(filas, ContarFilasDeTablasAnadidas());
         // Los nuevos registros siguen la numeración migrada
         Assert.True(CrearCuenta(bd, "Nueva", 0m) > cuenta);
     }

@@ -9,7 +9,7 @@ namespace HomeManager.Tests;
 /// <summary>Movimientos periódicos, informes (FormInformes / InformesViewModel) y el resumen anual del panel.</summary>
 public class PeriodicosInformesTests
 {
-    static int CrearPeriodico(BaseDatosPrueba bd, string nombre, int cuenta, int cat, decimal importe, int? idDeuda = null)
+    internal static int CrearPeriodico(BaseDatosPrueba bd, string nombre, int cuenta, int cat, decimal importe, int? idDeuda = null)
     {
         var res = PeriodicoService.Crear(new MovimientoPeriodico
         {
@@ -108,6 +108,22 @@ public class PeriodicosInformesTests
         var lineas = File.ReadAllLines(ruta);
         Assert.Equal("\"Mes\";\"Ingresos\";\"Gastos\";\"Balance\"", lineas[0]);
         Assert.Equal(2, lineas.Length);
+    }
+
+    [Fact]
+    public void Informe_por_cuentas_conserva_los_decimales_aunque_la_primera_fila_sea_cero()
+    {
+        using var bd = new BaseDatosPrueba();
+        CrearCuenta(bd, "Ahorro", 0m);
+        int cuenta = CrearCuenta(bd, "Cuenta", 1000m);
+        var dia = new DateTime(2026, 12, 1);
+        foreach (var importe in new[] { 45.50m, 23.45m, 89.90m })
+            MovimientoService.Crear(Mov(bd, cuenta, TipoMovimiento.Gasto, importe, dia));
+
+        // En SQLite la primera fila trae COALESCE(SUM(...), 0) entero
+        var filas = InformesService.ObtenerPorCuenta(bd.IdAmbito, 2026, 12).Rows.Cast<DataRow>().ToList();
+        Assert.Equal("Ahorro", filas[0]["Cuenta"]);
+        Assert.Equal(158.85m, D(filas.Single(f => (string)f["Cuenta"] == "Cuenta"), "Gastos"));
     }
 
     [Fact]

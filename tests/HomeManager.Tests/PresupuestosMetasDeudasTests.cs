@@ -101,6 +101,33 @@ public class PresupuestosMetasDeudasTests
     }
 
     [Fact]
+    public void Guardar_una_meta_con_movimientos_vinculados_no_los_suma_otra_vez()
+    {
+        using var bd = new BaseDatosPrueba();
+        int cuenta = CrearCuenta(bd, "Corriente", 1000m);
+        int idMeta = MetaService.Crear(new Meta
+        {
+            IdTenant = bd.IdTenant, IdAmbito = bd.IdAmbito, IdUsuario = bd.IdUsuario, Nombre = "Vacaciones",
+            ImporteObjetivo = 1000m, FechaInicio = DateTime.Today
+        }).IdGenerado;
+        var m = Mov(bd, cuenta, TipoMovimiento.Gasto, 200m, DateTime.Today);
+        m.IdMeta = idMeta;
+        Assert.True(MovimientoService.Crear(m).Exitoso);
+        Assert.True(MetaService.AnadirAportacion(idMeta, 50m).Exitoso);
+
+        // FormMetas / EditarMetaViewModel: se guarda la meta tal como se cargó
+        Assert.True(MetaService.Editar(MetaService.ObtenerPorId(idMeta)).Exitoso);
+        Assert.True(MetaService.Editar(MetaService.ObtenerTodas(bd.IdAmbito).Single()).Exitoso);
+        Assert.Equal(250m, MetaService.ObtenerPorId(idMeta).ImporteActual);
+
+        // Un «Importe actual» cambiado en FormMetas es el total que se ve
+        var meta = MetaService.ObtenerPorId(idMeta);
+        meta.ImporteActual = 600m;
+        Assert.True(MetaService.Editar(meta).Exitoso);
+        Assert.Equal(600m, MetaService.ObtenerPorId(idMeta).ImporteActual);
+    }
+
+    [Fact]
     public void Deuda_con_pagos_se_liquida_y_al_borrar_el_ultimo_pago_se_reabre()
     {
         using var bd = new BaseDatosPrueba();

@@ -51,6 +51,32 @@ public class WinFormsJobsTests
     }
 
     [Fact]
+    public void Reinicializar_respetando_las_categorias_las_pasa_al_ambito_nuevo_y_vacia_los_enlaces()
+    {
+        using var bd = new BaseDatosPrueba();
+        int cuenta = CuentasMovimientosTests.CrearCuenta(bd, "Corriente", 1000m);
+        PresupuestosMetasDeudasTests.CrearCategoria(bd, "Comida");
+        PresupuestosMetasDeudasTests.CrearCategoria(bd, "Nómina", TipoCategoria.Ingreso);
+        int idDeuda = PresupuestosMetasDeudasTests.CrearDeuda(bd, 500m);
+        var pago = MovimientoService.Crear(CuentasMovimientosTests.NuevoMovimiento(bd, cuenta, TipoMovimiento.Gasto, 100m, DateTime.Today));
+        Assert.True(DeudaService.RegistrarPago(idDeuda, 100m, pago.IdGenerado).Exitoso);
+        var p = DataProviderFactory.Instancia;
+        int Contar(string sql) => Convert.ToInt32(p.EjecutarEscalar(sql, null));
+
+        // FormInicializacionBD: mantener el administrador y respetar las categorías actuales
+        var res = InicializacionBDService.Reinicializar(bd.IdTenant, bd.IdAmbito,
+            InicializacionBDService.OpcionAdmin.Mantener, InicializacionBDService.OpcionCategorias.Respetar);
+        Assert.True(res.Exitoso, res.Mensaje);
+
+        var usuario = UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin)!;
+        var ambito = Assert.Single(AmbitoService.ObtenerPorUsuario(usuario.IdUsuario));
+        Assert.Equal(2, InicializacionBDService.ContarCategorias(ambito.IdAmbito));
+        Assert.Equal(0, Contar("SELECT COUNT(*) FROM MovimientoDeuda"));
+        Assert.Equal(0, Contar("SELECT COUNT(*) FROM CuentaUsuario"));
+        Assert.Equal(0, Contar("SELECT COUNT(*) FROM UsuarioAmbito WHERE IdUsuario <> " + usuario.IdUsuario));
+    }
+
+    [Fact]
     public void Check_alerts_encuentra_la_alerta_de_hoy_del_usuario_de_la_sesion()
     {
         using var bd = new BaseDatosPrueba();

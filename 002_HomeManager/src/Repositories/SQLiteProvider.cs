@@ -60,18 +60,30 @@ namespace HomeManager.Repositories
 
             using var lector = comando.ExecuteReader();
 
-            // Crea las columnas con el tipo real
+            // Tipo real de cada columna (el de la primera fila en SQLite)
+            var tipos = new Type[lector.FieldCount];
             for (int i = 0; i < lector.FieldCount; i++)
-                tabla.Columns.Add(lector.GetName(i), lector.GetFieldType(i));
+                tipos[i] = lector.GetFieldType(i);
 
             // Lee fila por fila
+            var filas = new List<object[]>();
             while (lector.Read())
             {
-                var fila = tabla.NewRow();
+                var valores = new object[lector.FieldCount];
                 for (int i = 0; i < lector.FieldCount; i++)
-                    fila[i] = lector.IsDBNull(i) ? DBNull.Value : lector.GetValue(i);
-                tabla.Rows.Add(fila);
+                {
+                    valores[i] = lector.IsDBNull(i) ? DBNull.Value : lector.GetValue(i);
+                    // Una columna calculada puede traer 0 entero en una fila y decimales en otra
+                    if (tipos[i] == typeof(long) && valores[i] is double) tipos[i] = typeof(double);
+                }
+                filas.Add(valores);
             }
+
+            // Crea las columnas con el tipo real
+            for (int i = 0; i < lector.FieldCount; i++)
+                tabla.Columns.Add(lector.GetName(i), tipos[i]);
+            foreach (var valores in filas)
+                tabla.Rows.Add(valores);
 
             return tabla;
         }

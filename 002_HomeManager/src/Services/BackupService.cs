@@ -403,9 +403,11 @@ namespace HomeManager.Services
             string[] tablasOrdenadas =
             {
                 "Tenant", "Usuario", "Ambito", "UsuarioAmbito",
-                "Categoria", "Cuenta", "CuentaUsuario", "Movimiento",
+                "Categoria", "Cuenta", "CuentaUsuario", "CierreCredito", "Movimiento",
                 "TransferenciaInterna", "Presupuesto", "Meta", "Deuda",
-                "Garantia", "Alerta", "LogActividad", "Configuracion"
+                "Garantia", "Alerta", "LogActividad", "Configuracion",
+                "MovimientoPeriodico", "PlanPagoPeriodico", "MovimientoDeuda",
+                "FraccionamientoCredito", "CuotaDeuda", "Documento"
             };
 
             string nombreFichero = $"homemanager_{DateTime.Now:yyyyMMdd_HHmmss}.sql";

@@ -560,7 +560,8 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
             }
 
             // ── 2. Borrar todos los datos del tenant ──────────────
-            BorrarTodosLosDatos(idTenant);
+            BorrarTodosLosDatos(idTenant,
+                opcionCategorias == OpcionCategorias.Respetar ? idAmbitoParaCategorias : (int?)null);
 
             // ── 3. Reinsertar datos base ──────────────────────────
             ReconstruirTenant(idTenant);
@@ -620,6 +621,18 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
                     return ResultadoOperacion.Fallo(
                         "Error al cargar categorías: " +
                         resCat.Mensaje);
+            }
+            else
+            {
+                // Las categorías respetadas pasan al ámbito nuevo
+                Repositories.DataProviderFactory.Instancia.EjecutarComando(
+                    "UPDATE Categoria SET IdAmbito = @nuevo WHERE IdTenant = @t AND IdAmbito = @anterior;",
+                    new Dictionary<string, object>
+                    {
+                        ["@nuevo"] = idNuevoAmbito,
+                        ["@t"] = idTenant,
+                        ["@anterior"] = idAmbitoParaCategorias
+                    });
             }
 
             return ResultadoOperacion.Ok();
@@ -735,7 +748,7 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
         catch { }
     }
 
-    private static void BorrarTodosLosDatos(int idTenant)
+    private static void BorrarTodosLosDatos(int idTenant, int? idAmbitoCategorias)
     {
         DeshabilitarFK();
         try
@@ -752,8 +765,31 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
                 "Usuario", "Configuracion"
             };
 
+            var p = new Dictionary<string, object> { ["@t"] = idTenant };
             foreach (var tabla in tablas)
-                EjecutarBorrado(tabla, $"IdTenant = {idTenant}");
+            {
+                switch (tabla)
+                {
+                    // Tablas de enlace sin IdTenant: se borran por las filas del tenant que enlazan
+                    case "MovimientoDeuda":
+                        EjecutarBorrado(tabla, "IdMovimiento IN (SELECT IdMovimiento FROM Movimiento WHERE IdTenant = @t)", p);
+                        break;
+                    case "CuentaUsuario":
+                        EjecutarBorrado(tabla, "IdCuenta IN (SELECT IdCuenta FROM Cuenta WHERE IdTenant = @t)", p);
+                        break;
+                    case "UsuarioAmbito":
+                        EjecutarBorrado(tabla, "IdUsuario IN (SELECT IdUsuario FROM Usuario WHERE IdTenant = @t)", p);
+                        break;
+                    // Con «Respetar» se quedan las categorías del ámbito indicado
+                    case "Categoria" when idAmbitoCategorias != null:
+                        EjecutarBorrado(tabla, "IdTenant = @t AND IdAmbito <> @a",
+                            new Dictionary<string, object> { ["@t"] = idTenant, ["@a"] = idAmbitoCategorias.Value });
+                        break;
+                    default:
+                        EjecutarBorrado(tabla, $"IdTenant = {idTenant}");
+                        break;
+                }
+            }
         }
         finally
         {
@@ -762,7 +798,7 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
     }
 
     private static void EjecutarBorrado(
-        string tabla, string? condicion)
+        string tabla, string? condicion, Dictionary<string, object>? parametros = null)
     {
         try
         {
@@ -770,7 +806,7 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
                 ? $"DELETE FROM {tabla};"
                 : $"DELETE FROM {tabla} WHERE {condicion};";
             Repositories.DataProviderFactory.Instancia
-                .EjecutarComando(sql, null);
+                .EjecutarComando(sql, parametros);
         }
         catch (Exception ex)
         {

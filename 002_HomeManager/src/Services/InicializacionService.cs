@@ -638,7 +638,9 @@ namespace HomeManager.Services
                 { "@fechaCreacion", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") }
             };
 
-            DataProviderFactory.Instancia.EjecutarComando(sql, p);
+            // En SQL Server PLAN es palabra reservada: la columna va entre corchetes
+            bool esSqlServer = ConfiguracionHelper.LeerJson<ConexionConfig>(ConfiguracionHelper.RutaFicheroConexion)?.Motor == "SqlServer";
+            DataProviderFactory.Instancia.EjecutarComando(esSqlServer ? sql.Replace(" Plan,", " [Plan],") : sql, p);
             // The explicit cast requires UltimoIdInsertado to return a boxed int. A boxed long
             // would throw InvalidCastException here.
             return (int)DataProviderFactory.Instancia.UltimoIdInsertado();

@@ -197,6 +197,8 @@ namespace HomeManager.Services
         /// <summary>
         /// Changes only the editable fields. IdTenant, IdAmbito, FechaInicio, Estado and Activo are
         /// left untouched, although Validar still checks FechaObjetivo against meta.FechaInicio.
+        /// meta.ImporteActual is the total that ObtenerTodas/ObtenerPorId give (base plus linked
+        /// movements); the stored base is that total less the linked movements.
         /// </summary>
         public static ResultadoOperacion Editar(Meta meta)
         {
@@ -210,7 +212,12 @@ namespace HomeManager.Services
                     SET Nombre           = @nombre,
                         Descripcion      = @descripcion,
                         ImporteObjetivo  = @importeObjetivo,
-                        ImporteActual    = @importeActual,
+                        ImporteActual    = @importeActual - COALESCE((
+                            SELECT SUM(mv.Importe)
+                            FROM   Movimiento mv
+                            WHERE  mv.IdMeta  = @id
+                            AND    mv.Estado != 4
+                        ), 0),
                         FechaObjetivo    = @fechaObjetivo,
                         Color            = @color,
                         Icono            = @icono,

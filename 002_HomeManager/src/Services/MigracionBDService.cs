@@ -35,6 +35,7 @@ public static class MigracionBDService
         "MovimientoPeriodico",
         "PlanPagoPeriodico",
         "MovimientoDeuda",
+        "FraccionamientoCredito",
         "CuotaDeuda",
         "Documento"
     ];
@@ -119,7 +120,8 @@ public static class MigracionBDService
             .Select(c => c.ColumnName)
             .ToList();
 
-        var nombres   = string.Join(", ", columnas);
+        // En SQL Server los nombres van entre corchetes (Tenant.Plan es palabra reservada)
+        var nombres   = string.Join(", ", esSqlServer ? columnas.Select(c => $"[{c}]") : columnas);
         var parametros = string.Join(", ", columnas.Select(c => $"@{c}"));
 
         if (esSqlServer)
