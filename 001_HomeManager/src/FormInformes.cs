@@ -405,8 +405,8 @@ namespace HomeManager
             // An empty or null path from ExportarCsv is treated as a failed export.
             if (!string.IsNullOrEmpty(ruta))
             {
-                MostrarExito($"{T("Inf_ExportarExito")}", "Operación completada");
-                // Abrir el explorador en la carpeta; si no se puede (no hay Explorer), se avisa
+                MostrarExito($"{T("Inf_ExportarExito")}: {ruta}", "Operación completada");
+                // Abrir el explorador en la carpeta; si no se puede (no hay Explorer), se anota en el log
                 try
                 {
                     System.Diagnostics.Process.Start("explorer.exe",
@@ -414,7 +414,7 @@ namespace HomeManager
                 }
                 catch (Exception ex)
                 {
-                    MostrarError("No se pudo abrir la carpeta: " + ex.Message, T("App_Error"));
+                    Serilog.Log.Warning(ex, "No se pudo abrir la carpeta del informe {Ruta}", ruta);
                 }
             }
             else

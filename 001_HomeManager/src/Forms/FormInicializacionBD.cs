@@ -569,7 +569,9 @@ namespace HomeManager.Forms
                     // This handler is added once per successful run; the execute button sits on
                     // step 2, which is hidden by now, so a second run from this dialog is not
                     // reachable through the UI.
-                    btnCerrar3.Click += (s, ev) => Application.Restart();
+                    // Restart abre el nuevo proceso; bajo Mono su Exit no acaba el bucle de mensajes
+                    // de Program.Main, así que este proceso termina aquí.
+                    btnCerrar3.Click += (s, ev) => { Application.Restart(); Environment.Exit(0); };
                 }
                 else
                 {

@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Platform;
+using Avalonia.Styling;
 
 namespace HomeManager.Avalonia.Services;
 
@@ -74,6 +75,8 @@ public static class TemaService
         }
 
         AplicarRecursos(recursos);
+        // Los controles de Fluent y los textos sin color propio siguen la variante clara u oscura.
+        global::Avalonia.Application.Current!.RequestedThemeVariant = modoOscuro ? ThemeVariant.Dark : ThemeVariant.Light;
     }
 
     /// <summary>
