@@ -1,5 +1,6 @@
 using System.Data;
 using HomeManager.Models;
+using HomeManager.Repositories;
 using HomeManager.Services;
 using static HomeManager.Tests.CuentasMovimientosTests;
 using static HomeManager.Tests.PresupuestosMetasDeudasTests;
@@ -124,6 +125,11 @@ public class PeriodicosInformesTests
         var filas = InformesService.ObtenerPorCuenta(bd.IdAmbito, 2026, 12).Rows.Cast<DataRow>().ToList();
         Assert.Equal("Ahorro", filas[0]["Cuenta"]);
         Assert.Equal(158.85m, D(filas.Single(f => (string)f["Cuenta"] == "Cuenta"), "Gastos"));
+        // Ni cuando la primera fila de una columna calculada es NULL
+        var suma = DataProviderFactory.Instancia.EjecutarConsulta(
+            "SELECT (SELECT SUM(Importe) FROM Movimiento m WHERE m.IdCuenta = c.IdCuenta) AS Suma FROM Cuenta c ORDER BY c.Nombre;");
+        Assert.Equal(new decimal?[] { null, 158.85m },
+            suma.Rows.Cast<DataRow>().Select(f => f["Suma"] is DBNull ? (decimal?)null : Convert.ToDecimal(f["Suma"])));
     }
 
     [Fact]

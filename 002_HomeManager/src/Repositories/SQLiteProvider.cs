@@ -60,8 +60,11 @@ namespace HomeManager.Repositories
 
             using var lector = comando.ExecuteReader();
 
-            // Tipo real de cada columna (el de la primera fila en SQLite)
+            // Tipo real de cada columna: SQLite da a una columna calculada el tipo del valor de la
+            // fila en curso, así que manda el primer valor no nulo, y una columna entera pasa a
+            // Double si otra fila trae decimales (0 entero en una fila y 158.85 en otra)
             var tipos = new Type[lector.FieldCount];
+            var conValor = new bool[lector.FieldCount];
             for (int i = 0; i < lector.FieldCount; i++)
                 tipos[i] = lector.GetFieldType(i);
 
@@ -73,8 +76,9 @@ namespace HomeManager.Repositories
                 for (int i = 0; i < lector.FieldCount; i++)
                 {
                     valores[i] = lector.IsDBNull(i) ? DBNull.Value : lector.GetValue(i);
-                    // Una columna calculada puede traer 0 entero en una fila y decimales en otra
-                    if (tipos[i] == typeof(long) && valores[i] is double) tipos[i] = typeof(double);
+                    if (valores[i] is DBNull) continue;
+                    if (!conValor[i]) { tipos[i] = valores[i].GetType(); conValor[i] = true; }
+                    else if (tipos[i] == typeof(long) && valores[i] is double) tipos[i] = typeof(double);
                 }
                 filas.Add(valores);
             }
