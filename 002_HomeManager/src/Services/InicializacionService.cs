@@ -600,12 +600,13 @@ namespace HomeManager.Services
         {
             // This reuses an existing household instead of inserting another, so calling it again
             // returns the same Id. Example: with tenants 3 and 7, it returns 3.
+            // Engine names are compared exactly and case-sensitively. Only "SqlServer" gets
+            // TOP 1, and every other value uses LIMIT.
+            bool esSqlServer = ConfiguracionHelper.LeerJson<ConexionConfig>(ConfiguracionHelper.RutaFicheroConexion)?.Motor == "SqlServer";
             object? count = DataProviderFactory.Instancia.EjecutarEscalar("SELECT COUNT(*) FROM Tenant;", null);
             if (Convert.ToInt32(count) > 0)
             {
-                // Engine names are compared exactly and case-sensitively. Only "SqlServer" gets
-                // TOP 1, and every other value uses LIMIT.
-                string selSql = ConfiguracionHelper.LeerJson<ConexionConfig>(ConfiguracionHelper.RutaFicheroConexion)?.Motor == "SqlServer"
+                string selSql = esSqlServer
                     ? "SELECT TOP 1 IdTenant FROM Tenant ORDER BY IdTenant;"
                     : "SELECT IdTenant FROM Tenant ORDER BY IdTenant LIMIT 1;";
                 var dtTenant = DataProviderFactory.Instancia.EjecutarConsulta(selSql, null);
@@ -639,7 +640,6 @@ namespace HomeManager.Services
             };
 
             // En SQL Server PLAN es palabra reservada: la columna va entre corchetes
-            bool esSqlServer = ConfiguracionHelper.LeerJson<ConexionConfig>(ConfiguracionHelper.RutaFicheroConexion)?.Motor == "SqlServer";
             DataProviderFactory.Instancia.EjecutarComando(esSqlServer ? sql.Replace(" Plan,", " [Plan],") : sql, p);
             // The explicit cast requires UltimoIdInsertado to return a boxed int. A boxed long
             // would throw InvalidCastException here.
