@@ -1,3 +1,4 @@
+using HomeManager.Avalonia.ViewModels;
 using HomeManager.Models;
 using HomeManager.Services;
 using static HomeManager.Tests.CuentasMovimientosTests;
@@ -170,6 +171,42 @@ public class PresupuestosMetasDeudasTests
         Assert.Equal(94.62m, deuda.ImportePagado);
         Assert.Equal(1, deuda.CuotasPagadasSchedule);
         Assert.Equal(2, CuotaDeudaService.ObtenerProximaPendiente(idDeuda)!.NumeroCuota);
+    }
+
+    [Fact]
+    public void Deuda_nueva_crea_desde_el_asistente_su_pago_periodico_mensual()
+    {
+        HiloInterfaz.Ejecutar(() =>
+        {
+            using var bd = new BaseDatosPrueba();
+            int cuenta = CrearCuenta(bd, "Corriente", 0m);
+            int cat = CrearCategoria(bd, "Préstamos");
+            var main = new MainWindowViewModel
+            {
+                Usuario = new Usuario { IdUsuario = bd.IdUsuario, IdTenant = bd.IdTenant, Nombre = "Admin" },
+                Ambito = new Ambito { IdAmbito = bd.IdAmbito, IdTenant = bd.IdTenant, Nombre = "Familia" }
+            };
+            bool cerrado = false;
+            var inicio = new DateTime(2026, 1, 15);
+            var vm = new EditarDeudaViewModel(main, null, () => cerrado = true)
+            { Nombre = "Préstamo coche", ImporteTotal = "1200", NumeroCuotas = "12", FechaInicio = inicio };
+
+            // EditarDeudaView: Guardar → paso 1 (omitido) → paso 2 "Crear pago periódico"
+            vm.GuardarCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+            Assert.True(vm.MostrarWizardInicial, vm.MensajeError);
+            vm.OmitirMovimientoInicialCommand.Execute(null);
+            vm.WizardPerCuentaSeleccionada = vm.WizardCuentas.Single(c => c.Id == cuenta);
+            vm.WizardPerCategoriaSeleccionada = vm.WizardCategorias.Single(c => c.Id == cat);
+            vm.WizardPerImporte = "100,50";
+            vm.WizardPerDia = "5";
+            vm.ConfirmarMovimientoPeriodicoCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+
+            Assert.True(cerrado);
+            var p = Assert.Single(PeriodicoService.ObtenerTodos(bd.IdAmbito));
+            Assert.Equal((1, 100.50m, 5, cuenta, cat), (p.TipoPeriodicidad, p.ImporteBase, p.DiaDelMes, p.IdCuenta, p.IdCategoria));
+            Assert.Equal((inicio, inicio.AddMonths(12)), (p.FechaInicio, p.FechaFin));
+            Assert.Equal(DeudaService.ObtenerPendientes(bd.IdAmbito).Single().IdDeuda, p.IdDeuda);
+        });
     }
 
     [Fact]

@@ -480,7 +480,7 @@ public partial class EditarDeudaViewModel : ViewModelBase
                 IdCuenta            = idCuenta,
                 TipoMovimiento      = tipoMov,
                 ImporteBase         = importe,
-                TipoPeriodicidad    = 5,
+                TipoPeriodicidad    = 1, // Mensual
                 DiaDelMes           = diaMes,
                 FechaInicio         = FechaInicio ?? DateTime.Today,
                 FechaFin            = fin,
