@@ -44,31 +44,29 @@ public class BackupImportacionMigracionTests
     [Theory]
     [InlineData("SQLite")]
     [InlineData("MariaDB")]
-    public void Backup_completo_restaurado_en_una_base_nueva_devuelve_los_datos(string motor)
+    public void Backup_completo_restaurado_sobre_la_base_en_uso_devuelve_sus_datos(string motor)
     {
         string destino = CarpetaTemporal();
         var cultura = System.Globalization.CultureInfo.CurrentCulture;
         System.Globalization.CultureInfo.CurrentCulture = new("es-ES"); // fechas y decimales como en el equipo de un usuario
         try
         {
-            string carpeta;
-            int idCuenta;
-            int[] filas;
-            using (var bd = new BaseDatosPrueba(motor))
-            {
-                idCuenta = CrearCuenta(bd, "Corriente", 1000m);
-                MovimientoService.Crear(NuevoMovimiento(bd, idCuenta, TipoMovimiento.Gasto, 250.5m, DateTime.Today));
-                CrearFilasDeTablasAnadidas(bd);
-                filas = ContarFilasDeTablasAnadidas();
-                Assert.DoesNotContain(0, filas);
-                carpeta = BackupService.EjecutarBackupCompleto(destino, incluirFicheros: false);
-            }
+            using var bd = new BaseDatosPrueba(motor);
+            int idCuenta = CrearCuenta(bd, "Corriente", 1000m);
+            int idGasto = MovimientoService.Crear(NuevoMovimiento(bd, idCuenta, TipoMovimiento.Gasto, 250.5m, DateTime.Today)).IdGenerado;
+            CrearFilasDeTablasAnadidas(bd);
+            int[] filas = ContarFilasDeTablasAnadidas();
+            Assert.DoesNotContain(0, filas);
+            string carpeta = BackupService.EjecutarBackupCompleto(destino, incluirFicheros: false);
 
-            using var nueva = new BaseDatosPrueba(motor, crearAdmin: false);
-            Assert.True(InicializacionService.VerificarEstadoInicial().NecesitaCrearAdmin);
+            // Después de la copia: el gasto se anula, entra un ingreso nuevo y se borra el pago de la deuda
+            Assert.True(MovimientoService.Anular(idGasto).Exitoso);
+            MovimientoService.Crear(NuevoMovimiento(bd, idCuenta, TipoMovimiento.Ingreso, 99m, DateTime.Today));
+            DataProviderFactory.Instancia.EjecutarComando("DELETE FROM CuotaDeuda", null);
+
+            // FormBackup → Restaurar, sobre la misma base de datos
             BackupService.RestaurarBackupCompleto(carpeta, restaurarFicheros: false);
 
-            Assert.False(InicializacionService.VerificarEstadoInicial().NecesitaCrearAdmin);
             Assert.NotNull(UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin));
             Assert.Equal(749.5m, CuentaService.CalcularSaldoActual(idCuenta));
             Assert.Equal(filas, ContarFilasDeTablasAnadidas());
@@ -77,25 +75,50 @@ public class BackupImportacionMigracionTests
     }
 
     [Fact]
-    public void Backup_personal_json_restaurado_devuelve_cuentas_movimientos_y_traspasos()
+    public void Restaurar_un_backup_completo_que_falla_en_MariaDB_no_cambia_nada_y_reactiva_las_claves_ajenas()
+    {
+        string carpeta = CarpetaTemporal();
+        try
+        {
+            using var bd = new BaseDatosPrueba("MariaDB");
+            int idCuenta = CrearCuenta(bd, "Corriente", 1000m);
+            File.WriteAllText(Path.Combine(carpeta, "homemanager.sql"),
+                "SET FOREIGN_KEY_CHECKS = 0;\nINSERT INTO Cuenta (IdCuenta) VALUES ('no es un número');\nSET FOREIGN_KEY_CHECKS = 1;");
+
+            Assert.ThrowsAny<Exception>(() => BackupService.RestaurarBackupCompleto(carpeta, restaurarFicheros: false));
+
+            Assert.Equal(1000m, CuentaService.CalcularSaldoActual(idCuenta));
+            Assert.Equal(1, Convert.ToInt32(DataProviderFactory.Instancia.EjecutarEscalar("SELECT @@FOREIGN_KEY_CHECKS", null)));
+        }
+        finally { Directory.Delete(carpeta, true); }
+    }
+
+    [Theory]
+    [InlineData("SQLite", FormatoBackup.Json)]
+    [InlineData("MariaDB", FormatoBackup.Json)]
+    [InlineData("SQLite", FormatoBackup.Sql)]
+    [InlineData("MariaDB", FormatoBackup.Sql)]
+    public void Backup_personal_restaurado_sobre_la_base_en_uso_devuelve_cuentas_movimientos_y_traspasos(string motor, FormatoBackup formato)
     {
         string destino = CarpetaTemporal();
         try
         {
-            string carpeta;
-            int a, b, idSalida;
-            using (var bd = new BaseDatosPrueba())
-            {
-                a = CrearCuenta(bd, "A", 1000m);
-                b = CrearCuenta(bd, "B", 0m);
-                Assert.True(MovimientoService.CrearTransferencia(NuevoMovimiento(bd, a, TipoMovimiento.Gasto, 200m, DateTime.Today),
-                    NuevoMovimiento(bd, b, TipoMovimiento.Ingreso, 200m, DateTime.Today)).Exitoso);
-                idSalida = MovimientoService.ObtenerPorCuenta(a, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1)).Single().IdMovimiento;
-                var usuario = UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin)!;
-                carpeta = BackupService.EjecutarBackupPersonal(usuario, [bd.IdAmbito], destino, FormatoBackup.Json, false);
-            }
+            using var bd = new BaseDatosPrueba(motor);
+            int a = CrearCuenta(bd, "A", 1000m), b = CrearCuenta(bd, "B", 0m);
+            Assert.True(MovimientoService.CrearTransferencia(NuevoMovimiento(bd, a, TipoMovimiento.Gasto, 200m, DateTime.Today),
+                NuevoMovimiento(bd, b, TipoMovimiento.Ingreso, 200m, DateTime.Today)).Exitoso);
+            int idSalida = MovimientoService.ObtenerPorCuenta(a, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1)).Single().IdMovimiento;
+            // Cuentas, movimientos y deudas con filas hijas (cierre de tarjeta, pago de deuda y sus cuotas)
+            CrearFilasDeTablasAnadidas(bd);
+            var usuario = UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin)!;
+            string carpeta = BackupService.EjecutarBackupPersonal(usuario, [bd.IdAmbito], destino, formato, false);
 
-            using var nueva = new BaseDatosPrueba();
+            // Después de la copia: la salida del traspaso se anula y la entrada cambia de importe
+            Assert.True(MovimientoService.Anular(idSalida).Exitoso);
+            var entrada = MovimientoService.ObtenerPorId(MovimientoService.ObtenerMovimientoVinculado(idSalida)!.Value);
+            entrada.Importe = 150m;
+            Assert.True(MovimientoService.Editar(entrada).Exitoso);
+
             BackupService.RestaurarBackupPersonal(carpeta, restaurarFicheros: false);
 
             Assert.Equal(800m, CuentaService.CalcularSaldoActual(a));

@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace HomeManager.Services
 {
@@ -29,6 +30,17 @@ namespace HomeManager.Services
             "Deuda",
             "Garantia",
             "Alerta"
+        };
+
+        // Backup completo: orden respetando FKs
+        private static readonly string[] TablasCompleto =
+        {
+            "Tenant", "Usuario", "Ambito", "UsuarioAmbito",
+            "Categoria", "Cuenta", "CuentaUsuario", "CierreCredito", "Movimiento",
+            "TransferenciaInterna", "Presupuesto", "Meta", "Deuda",
+            "Garantia", "Alerta", "LogActividad", "Configuracion",
+            "MovimientoPeriodico", "PlanPagoPeriodico", "MovimientoDeuda",
+            "FraccionamientoCredito", "CuotaDeuda", "Documento"
         };
 
         // Ficheros del usuario
@@ -324,6 +336,10 @@ namespace HomeManager.Services
                 EscribirLog($"[BackupService.RestaurarBackupPersonal] " +
                             $"Formato detectado: {formato}");
 
+                // REPLACE borra y vuelve a insertar la fila que ya existe: en MariaDB sus filas
+                // hijas (CierreCredito, MovimientoDeuda, CuotaDeuda) lo impedirían
+                ActivarClavesAjenas(false);
+
                 switch (formato)
                 {
                     case FormatoBackup.Json:
@@ -367,6 +383,10 @@ namespace HomeManager.Services
                 EscribirLog($"[BackupService.RestaurarBackupPersonal] ERROR: {ex.Message}");
                 throw;
             }
+            finally
+            {
+                ActivarClavesAjenas(true);
+            }
         }
 
         // ════════════════════════════════════════════════════════════════════
@@ -399,17 +419,6 @@ namespace HomeManager.Services
             string carpetaBackup,
             IProgress<string> progreso)
         {
-            // Orden respetando FKs
-            string[] tablasOrdenadas =
-            {
-                "Tenant", "Usuario", "Ambito", "UsuarioAmbito",
-                "Categoria", "Cuenta", "CuentaUsuario", "CierreCredito", "Movimiento",
-                "TransferenciaInterna", "Presupuesto", "Meta", "Deuda",
-                "Garantia", "Alerta", "LogActividad", "Configuracion",
-                "MovimientoPeriodico", "PlanPagoPeriodico", "MovimientoDeuda",
-                "FraccionamientoCredito", "CuotaDeuda", "Documento"
-            };
-
             string nombreFichero = $"homemanager_{DateTime.Now:yyyyMMdd_HHmmss}.sql";
             string rutaFichero = Path.Combine(carpetaBackup, nombreFichero);
 
@@ -421,7 +430,7 @@ namespace HomeManager.Services
             sb.AppendLine("SET FOREIGN_KEY_CHECKS = 0;");
             sb.AppendLine();
 
-            foreach (string tabla in tablasOrdenadas)
+            foreach (string tabla in TablasCompleto)
             {
                 if (progreso != null)
                     progreso.Report($"Exportando tabla {tabla}...");
@@ -619,7 +628,26 @@ namespace HomeManager.Services
             if (progreso != null)
                 progreso.Report("Ejecutando script SQL...");
 
-            DataProviderFactory.Instancia.EjecutarScript(script);
+            // La copia sustituye a los datos: se vacían las tablas (las hijas antes que sus padres) y
+            // se ejecuta el script en una sola transacción; si algo falla, nada cambia
+            DataProviderFactory.Instancia.IniciarTransaccion();
+            try
+            {
+                foreach (string tabla in Enumerable.Reverse(TablasCompleto))
+                    DataProviderFactory.Instancia.EjecutarComando($"DELETE FROM {tabla};");
+                DataProviderFactory.Instancia.EjecutarScript(script);
+                DataProviderFactory.Instancia.ConfirmarTransaccion();
+            }
+            catch
+            {
+                DataProviderFactory.Instancia.RevertirTransaccion();
+                throw;
+            }
+            finally
+            {
+                // El script las desactiva al empezar
+                ActivarClavesAjenas(true);
+            }
 
             EscribirLog($"[BackupService.RestaurarRelacionalCompleto] " +
                         $"Restaurado desde {rutaBackup}");
@@ -687,9 +715,14 @@ namespace HomeManager.Services
 
                                     string param = $"@{kvp.Key}";
                                     placeholders.Add(param);
-                                    parametros[param] = kvp.Value.ValueKind == JsonValueKind.Null
-                                        ? (object)DBNull.Value
-                                        : kvp.Value.ToString();
+                                    parametros[param] = kvp.Value.ValueKind switch
+                                    {
+                                        JsonValueKind.Null  => DBNull.Value,
+                                        // MariaDB lee TINYINT(1) como bool: true/false en el JSON
+                                        JsonValueKind.True  => 1,
+                                        JsonValueKind.False => 0,
+                                        _                   => (object)kvp.Value.ToString()
+                                    };
                                 }
 
                                 string cmd =
@@ -727,13 +760,19 @@ namespace HomeManager.Services
                 throw new FileNotFoundException(
                     "No se encontraron archivos .sql de ámbito en el backup.");
 
+            // Como en JSON, cada fila reemplaza a la que ya tiene su clave (SQL Server: INSERT tal cual)
+            var proveedor = DataProviderFactory.Instancia;
+            string insertCmd = proveedor is SQLiteProvider ? "INSERT OR REPLACE INTO"
+                : proveedor is MariaDBProvider ? "REPLACE INTO" : "INSERT INTO";
+
             foreach (string fichero in ficherosSql)
             {
                 string nombre = Path.GetFileNameWithoutExtension(fichero);
                 if (progreso != null)
                     progreso.Report($"Restaurando {nombre}...");
 
-                string script = File.ReadAllText(fichero, Encoding.UTF8);
+                string script = Regex.Replace(File.ReadAllText(fichero, Encoding.UTF8),
+                    "^INSERT INTO", insertCmd, RegexOptions.Multiline);
                 DataProviderFactory.Instancia.EjecutarScript(script);
 
                 EscribirLog($"[BackupService.RestaurarDesdeSql] " +
@@ -812,6 +851,16 @@ namespace HomeManager.Services
             }
 
             return DataProviderFactory.Instancia.EjecutarConsulta(sql, param);
+        }
+
+        /// <summary>
+        /// MariaDB/MySQL: activa o desactiva las claves ajenas en la conexión del programa.
+        /// </summary>
+        private static void ActivarClavesAjenas(bool activas)
+        {
+            if (DataProviderFactory.Instancia is MariaDBProvider)
+                DataProviderFactory.Instancia.EjecutarComando(
+                    $"SET FOREIGN_KEY_CHECKS = {(activas ? 1 : 0)};");
         }
 
         private static void CopiarFicheros(
