@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace HomeManager.Avalonia.ViewModels;
@@ -8,4 +10,11 @@ namespace HomeManager.Avalonia.ViewModels;
 /// </summary>
 public abstract class ViewModelBase : ObservableObject
 {
+    /// <summary>
+    /// Whole amount grouped in thousands with the current culture's dot, such as "1.000" in
+    /// es-ES: the invariant parse would read it as 1, so it is left to the current culture.
+    /// </summary>
+    protected static bool EsAgrupacionActual(string texto)
+        => CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator == "."
+           && Regex.IsMatch(texto.Trim(), @"^[1-9]\d{0,2}(\.\d{3})+$");
 }
