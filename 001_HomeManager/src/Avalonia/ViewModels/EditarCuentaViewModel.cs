@@ -248,12 +248,18 @@ public partial class EditarCuentaViewModel : ViewModelBase
 
         // Amounts are tried first with every comma turned into a dot under the invariant culture,
         // so "1234,56" and "1234.56" both parse. A grouped value like "1.234,56" becomes
-        // "1.234.56", fails, and falls back to the current culture. If both fail, saldo stays 0
-        // and the save goes ahead with a zero opening balance instead of reporting an error.
-        if (!decimal.TryParse(SaldoInicial.Replace(',', '.'),
+        // "1.234.56", fails, and falls back to the current culture; so does a value grouped only
+        // with the current culture's dot separator, like "1.234". If both fail on a text that is
+        // not empty, the save stops with an error.
+        if (EsAgrupacionActual(SaldoInicial) || !decimal.TryParse(SaldoInicial.Replace(',', '.'),
                 NumberStyles.Number, CultureInfo.InvariantCulture, out var saldo))
         {
-            decimal.TryParse(SaldoInicial, NumberStyles.Number, CultureInfo.CurrentCulture, out saldo);
+            if (!decimal.TryParse(SaldoInicial, NumberStyles.Number, CultureInfo.CurrentCulture, out saldo)
+                && !string.IsNullOrWhiteSpace(SaldoInicial))
+            {
+                MensajeError = HomeManager.Helpers.IdiomaHelper.T("Err_ImporteInvalido");
+                return;
+            }
         }
 
         decimal? limite = null;
@@ -261,7 +267,7 @@ public partial class EditarCuentaViewModel : ViewModelBase
         // than blocking the save; an empty field also means no limit.
         if (!string.IsNullOrWhiteSpace(LimiteCredito))
         {
-            if (decimal.TryParse(LimiteCredito.Replace(',', '.'),
+            if (!EsAgrupacionActual(LimiteCredito) && decimal.TryParse(LimiteCredito.Replace(',', '.'),
                     NumberStyles.Number, CultureInfo.InvariantCulture, out var lim))
                 limite = lim;
             else if (decimal.TryParse(LimiteCredito, NumberStyles.Number, CultureInfo.CurrentCulture, out var lim2))
@@ -279,7 +285,7 @@ public partial class EditarCuentaViewModel : ViewModelBase
         decimal? precioRef = null;
         if (!string.IsNullOrWhiteSpace(PrecioReferencia))
         {
-            if (decimal.TryParse(PrecioReferencia.Replace(',', '.'),
+            if (!EsAgrupacionActual(PrecioReferencia) && decimal.TryParse(PrecioReferencia.Replace(',', '.'),
                     NumberStyles.Number, CultureInfo.InvariantCulture, out var pr))
                 precioRef = pr;
             else if (decimal.TryParse(PrecioReferencia, NumberStyles.Number, CultureInfo.CurrentCulture, out var pr2))
@@ -289,7 +295,7 @@ public partial class EditarCuentaViewModel : ViewModelBase
         decimal? limiteFrac = null;
         if (!string.IsNullOrWhiteSpace(LimiteFraccionamiento))
         {
-            if (decimal.TryParse(LimiteFraccionamiento.Replace(',', '.'),
+            if (!EsAgrupacionActual(LimiteFraccionamiento) && decimal.TryParse(LimiteFraccionamiento.Replace(',', '.'),
                     NumberStyles.Number, CultureInfo.InvariantCulture, out var lf))
                 limiteFrac = lf;
             else if (decimal.TryParse(LimiteFraccionamiento, NumberStyles.Number, CultureInfo.CurrentCulture, out var lf2))
