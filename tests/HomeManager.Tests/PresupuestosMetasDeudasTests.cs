@@ -1,3 +1,4 @@
+using System.Globalization;
 using HomeManager.Avalonia.ViewModels;
 using HomeManager.Models;
 using HomeManager.Services;
@@ -188,11 +189,15 @@ public class PresupuestosMetasDeudasTests
             };
             bool cerrado = false;
             var inicio = new DateTime(2026, 1, 15);
+            // En es-ES «1.200» son mil doscientos, no 1,2
             var vm = new EditarDeudaViewModel(main, null, () => cerrado = true)
-            { Nombre = "Préstamo coche", ImporteTotal = "1200", NumeroCuotas = "12", FechaInicio = inicio };
+            { Nombre = "Préstamo coche", ImporteTotal = "1.200", NumeroCuotas = "12", FechaInicio = inicio };
 
             // EditarDeudaView: Guardar → paso 1 (omitido) → paso 2 "Crear pago periódico"
-            vm.GuardarCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+            var cultura = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("es-ES");
+            try { vm.GuardarCommand.ExecuteAsync(null).GetAwaiter().GetResult(); }
+            finally { CultureInfo.CurrentCulture = cultura; }
             Assert.True(vm.MostrarWizardInicial, vm.MensajeError);
             vm.OmitirMovimientoInicialCommand.Execute(null);
             vm.WizardPerCuentaSeleccionada = vm.WizardCuentas.Single(c => c.Id == cuenta);
@@ -205,7 +210,8 @@ public class PresupuestosMetasDeudasTests
             var p = Assert.Single(PeriodicoService.ObtenerTodos(bd.IdAmbito));
             Assert.Equal((1, 100.50m, 5, cuenta, cat), (p.TipoPeriodicidad, p.ImporteBase, p.DiaDelMes, p.IdCuenta, p.IdCategoria));
             Assert.Equal((inicio, inicio.AddMonths(12)), (p.FechaInicio, p.FechaFin));
-            Assert.Equal(DeudaService.ObtenerPendientes(bd.IdAmbito).Single().IdDeuda, p.IdDeuda);
+            var deuda = DeudaService.ObtenerPendientes(bd.IdAmbito).Single();
+            Assert.Equal((deuda.IdDeuda, 1200m), (p.IdDeuda, deuda.ImporteTotal));
         });
     }
 
