@@ -111,10 +111,16 @@ public partial class EditarGarantiaViewModel : ViewModelBase
             MensajeError = IdiomaHelper.T("Gar_ErrorNombre"); return;
         }
 
-        // Commas become dots and the text is parsed with the invariant culture, so "12,50" and
-        // "12.50" both read as 12.50. This matches the F2 text that RellenarDesde writes in a
-        // comma-decimal culture. A text that fails to parse, or is empty, gives 0.
-        var precio = decimal.TryParse(PrecioCompra.Replace(',', '.'),
+        // A text holding the current culture's decimal separator, or a whole amount grouped with
+        // the culture's dots like "1.000", is parsed in that culture, so
+        // thousands separators such as "1.234,56" are read correctly and the F2 text that
+        // RellenarDesde writes reads back. Otherwise commas become dots and the text is parsed
+        // with the invariant culture, so "12,50" and "12.50" both read as 12.50. A text that
+        // fails to parse, or is empty, gives 0.
+        var cultura = System.Globalization.CultureInfo.CurrentCulture;
+        var precio = (PrecioCompra.Contains(cultura.NumberFormat.NumberDecimalSeparator) || EsAgrupacionActual(PrecioCompra))
+            && decimal.TryParse(PrecioCompra, System.Globalization.NumberStyles.Number, cultura, out var pc) ? pc
+            : decimal.TryParse(PrecioCompra.Replace(',', '.'),
             System.Globalization.NumberStyles.Number,
             System.Globalization.CultureInfo.InvariantCulture, out var p) ? p : 0m;
 
