@@ -142,8 +142,9 @@ namespace HomeManager.Avalonia.ViewModels
             }
             // The comma is turned into a dot before the invariant parse, so "12,50" reads as
             // 12.50. Input with thousands separators such as "1.200,50" becomes "1.200.50", fails,
-            // and falls back to the current culture.
-            if (!decimal.TryParse(ImporteObjetivo.Replace(',', '.'),
+            // and falls back to the current culture, as does a whole amount grouped with the
+            // culture's dots, like "1.000".
+            if (EsAgrupacionActual(ImporteObjetivo) || !decimal.TryParse(ImporteObjetivo.Replace(',', '.'),
                     System.Globalization.NumberStyles.Number,
                     System.Globalization.CultureInfo.InvariantCulture, out var importe)
                 || importe <= 0)
@@ -308,16 +309,21 @@ namespace HomeManager.Avalonia.ViewModels
             }
 
             // Parsear importe
-            if (!decimal.TryParse(WizardImporte.Replace(',', '.'),
+            if (EsAgrupacionActual(WizardImporte) || !decimal.TryParse(WizardImporte.Replace(',', '.'),
                     System.Globalization.NumberStyles.Number,
                     System.Globalization.CultureInfo.InvariantCulture, out var importe)
                 || importe <= 0)
             {
-                // Unlike Guardar, a failed or non-positive parse here is not rejected: importe may
-                // stay at zero or negative and is still used for the periodic transfer.
-                decimal.TryParse(WizardImporte,
-                    System.Globalization.NumberStyles.Number,
-                    System.Globalization.CultureInfo.CurrentCulture, out importe);
+                // As in Guardar, a second attempt uses the user's culture; a failed or
+                // non-positive result is rejected.
+                if (!decimal.TryParse(WizardImporte,
+                        System.Globalization.NumberStyles.Number,
+                        System.Globalization.CultureInfo.CurrentCulture, out importe)
+                    || importe <= 0)
+                {
+                    MensajeError = IdiomaHelper.T("Meta_ErrorImporte");
+                    return;
+                }
             }
 
             // Parsear día
