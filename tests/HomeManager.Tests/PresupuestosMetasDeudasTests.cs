@@ -182,11 +182,7 @@ public class PresupuestosMetasDeudasTests
             using var bd = new BaseDatosPrueba();
             int cuenta = CrearCuenta(bd, "Corriente", 0m);
             int cat = CrearCategoria(bd, "Préstamos");
-            var main = new MainWindowViewModel
-            {
-                Usuario = new Usuario { IdUsuario = bd.IdUsuario, IdTenant = bd.IdTenant, Nombre = "Admin" },
-                Ambito = new Ambito { IdAmbito = bd.IdAmbito, IdTenant = bd.IdTenant, Nombre = "Familia" }
-            };
+            var main = SesionAvalonia(bd);
             bool cerrado = false;
             var inicio = new DateTime(2026, 1, 15);
             // En es-ES «1.200» son mil doscientos, no 1,2
@@ -212,6 +208,38 @@ public class PresupuestosMetasDeudasTests
             Assert.Equal((inicio, inicio.AddMonths(12)), (p.FechaInicio, p.FechaFin));
             var deuda = DeudaService.ObtenerPendientes(bd.IdAmbito).Single();
             Assert.Equal((deuda.IdDeuda, 1200m), (p.IdDeuda, deuda.ImporteTotal));
+        });
+    }
+
+    /// <summary>La ventana principal de Avalonia tras entrar como el administrador de la base de prueba.</summary>
+    private static MainWindowViewModel SesionAvalonia(BaseDatosPrueba bd) => new()
+    {
+        Usuario = new Usuario { IdUsuario = bd.IdUsuario, IdTenant = bd.IdTenant, Nombre = "Admin" },
+        Ambito = new Ambito { IdAmbito = bd.IdAmbito, IdTenant = bd.IdTenant, Nombre = "Familia" }
+    };
+
+    [Fact]
+    public void Quitar_la_deuda_al_editar_un_movimiento_revierte_su_pago()
+    {
+        HiloInterfaz.Ejecutar(() =>
+        {
+            using var bd = new BaseDatosPrueba();
+            int cuenta = CrearCuenta(bd, "Corriente", 2000m);
+            int idDeuda = CrearDeuda(bd, 1000m);
+            int cat = CrearCategoria(bd, "Préstamos");
+            int idMov = MovimientoService.Crear(Mov(bd, cuenta, TipoMovimiento.Gasto, 400m, DateTime.Today, cat)).IdGenerado;
+            Assert.True(DeudaService.RegistrarPago(idDeuda, 400m, idMov).Exitoso);
+
+            // EditarMovimientoView: la deuda vinculada sale elegida; se pasa a «sin deuda» y se guarda
+            bool cerrado = false;
+            var vm = new EditarMovimientoViewModel(SesionAvalonia(bd), MovimientoService.ObtenerPorId(idMov), () => cerrado = true);
+            Assert.Equal(idDeuda, vm.DeudaSeleccionada?.Id);
+            vm.DeudaSeleccionada = vm.Deudas[0];
+            vm.GuardarCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+
+            Assert.True(cerrado, vm.MensajeError);
+            Assert.Equal(0m, DeudaService.ObtenerPorId(idDeuda)!.ImportePagado);
+            Assert.Null(MovimientoDeudaService.ObtenerPorMovimiento(idMov));
         });
     }
 

@@ -248,8 +248,9 @@ public partial class EditarMovimientoViewModel : ViewModelBase
 
         // The first parse turns commas into dots and reads the text as invariant, so "12,50"
         // becomes 12.50. If that parse fails or gives zero or less, the text is parsed again with
-        // the current culture. Only an amount above zero is accepted.
-        if (!decimal.TryParse(Importe.Replace(',', '.'),
+        // the current culture, as is at once a whole amount grouped with the culture's dots, like
+        // "1.000". Only an amount above zero is accepted.
+        if (EsAgrupacionActual(Importe) || !decimal.TryParse(Importe.Replace(',', '.'),
                 System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture,
                 out var importeDecimal) || importeDecimal <= 0)
@@ -299,7 +300,7 @@ public partial class EditarMovimientoViewModel : ViewModelBase
                         CuentaService.CalcularSaldoActual(cuentaObjeto.IdCuentaVinculada.Value));
                     // This repeats the same two-step parse as above, so the check uses the same
                     // amount that will be saved.
-                    if (!decimal.TryParse(Importe.Replace(',', '.'),
+                    if (EsAgrupacionActual(Importe) || !decimal.TryParse(Importe.Replace(',', '.'),
                             System.Globalization.NumberStyles.Number,
                             System.Globalization.CultureInfo.InvariantCulture,
                             out var importeCheck))
@@ -380,25 +381,40 @@ public partial class EditarMovimientoViewModel : ViewModelBase
 
             // Vincular deuda si procede (solo para gastos con deuda seleccionada).
             // Si el movimiento ya tenía un vínculo previo, revertir el importe antes de registrar
-            // el nuevo para no duplicar el pago.
-            if (idDeudaFinal.HasValue)
+            // el nuevo para no duplicar el pago, o aunque ya no haya deuda seleccionada.
+            if (idDeudaFinal.HasValue || _movimientoOriginal != null)
             {
                 // A new entry uses the id returned by Crear; an edited one keeps its own id.
                 var idMovimiento = _movimientoOriginal?.IdMovimiento ?? resultado.IdGenerado;
-                await Task.Run(() =>
+                // Without a debt chosen, only a link to a listed debt is undone: a settled debt is
+                // not in Deudas, so the form showed no debt for it.
+                var idsDeudas = Deudas.Select(d => d.Id).ToList();
+                var errorPago = await Task.Run(() =>
                 {
                     // Any earlier payment for this movement is reverted before a new one is
                     // recorded, so editing the amount does not count the payment twice.
-                    if (_movimientoOriginal != null)
+                    if (_movimientoOriginal != null && (idDeudaFinal.HasValue
+                            || idsDeudas.Contains(MovimientoDeudaService.ObtenerPorMovimiento(idMovimiento)?.IdDeuda ?? -1)))
                         MovimientoDeudaService.RevertirPagoSiVinculado(idMovimiento);
 
+                    if (!idDeudaFinal.HasValue) return null;
+
                     var pago = DeudaService.RegistrarPago(idDeudaFinal.Value, importeDecimal, idMovimiento);
+                    if (!pago.Exitoso) return pago.Mensaje;
                     if (pago.Exitoso && pago.Mensaje.Contains("liquidada", StringComparison.OrdinalIgnoreCase))
                     {
                         var nombreDeuda = Deudas.FirstOrDefault(d => d.Id == idDeudaFinal.Value)?.Texto ?? string.Empty;
                         MensajeError = string.Empty;
                     }
+                    return null;
                 });
+                // An edited entry stays open with the message, since saving it again edits the
+                // same movement; a new one closes, as a second save would create it twice.
+                if (errorPago != null && _movimientoOriginal != null)
+                {
+                    MensajeError = errorPago;
+                    return;
+                }
             }
 
             // The form closes only after the entry is saved and any debt payment has run.
