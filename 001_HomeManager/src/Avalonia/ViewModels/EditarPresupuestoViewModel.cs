@@ -122,11 +122,12 @@ public partial class EditarPresupuestoViewModel : ViewModelBase
             return;
         }
 
-        // The text is first read with commas turned into dots under the invariant culture, so
+        // Unless it is a whole amount grouped in thousands with the current culture's dot
+        // separator, the text is first read with commas turned into dots under the invariant culture, so
         // "12,50" and "12.50" both give 12.50; a value that fails or is zero or negative is
         // retried as typed under the current culture, and only if both fail is the amount
         // rejected.
-        if (!decimal.TryParse(
+        if (EsAgrupacionActual(Importe) || !decimal.TryParse(
                 Importe.Replace(',', '.'),
                 NumberStyles.Number,
                 CultureInfo.InvariantCulture,
