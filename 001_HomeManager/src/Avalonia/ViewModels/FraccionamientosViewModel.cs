@@ -47,6 +47,8 @@ public partial class FraccionamientosViewModel : ViewModelBase
 
     public ObservableCollection<Movimiento> Cuotas { get; } = [];
 
+    private int _versionCuotas;
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HayCuotaSeleccionada))]
     private Movimiento? _cuotaSeleccionada;
@@ -114,12 +116,14 @@ public partial class FraccionamientosViewModel : ViewModelBase
 
     private async Task CargarCuotasAsync()
     {
+        int version = ++_versionCuotas;
         Cuotas.Clear();
         CuotaSeleccionada = null;
         if (Seleccionado is null) return;
         // The id is copied before the await because Seleccionado can change while the query runs.
         int idFrac = Seleccionado.IdFraccionamiento;
         var lista = await Task.Run(() => FraccionamientoService.ObtenerCuotas(idFrac));
+        if (version != _versionCuotas) return;
         foreach (var c in lista) Cuotas.Add(c);
     }
 
