@@ -42,6 +42,7 @@ namespace HomeManager.Avalonia.ViewModels
         //  DATOS
         // ----------------------------------------------------------------
         private DataTable? _tablaResumen, _tablaCategorias, _tablaCuentas, _tablaPresupuestos, _tablaDeudas;
+        private int _generacion;
 
         // Colecciones observables para cada pestaña
         public ObservableCollection<ResumenRow>     FilasResumen     { get; } = new();
@@ -114,6 +115,7 @@ namespace HomeManager.Avalonia.ViewModels
             MensajeError = string.Empty;
             MensajeExito = string.Empty;
             Cargando     = true;
+            int generacion = ++_generacion;
 
             // Filters are read before the background work starts. A month of 0 is the "all months"
             // entry and asks for the whole year.
@@ -137,6 +139,7 @@ namespace HomeManager.Avalonia.ViewModels
                             // awaited.
                             global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                             {
+                                if (generacion != _generacion) return;
                                 _tablaResumen = res;
                                 FilasResumen.Clear();
                                 if (res != null)
@@ -158,6 +161,7 @@ namespace HomeManager.Avalonia.ViewModels
                             var cat = InformesService.ObtenerPorCategoria(idAmbito, anio, mes);
                             global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                             {
+                                if (generacion != _generacion) return;
                                 _tablaCategorias = cat;
                                 FilasCategorias.Clear();
                                 if (cat != null)
@@ -174,6 +178,7 @@ namespace HomeManager.Avalonia.ViewModels
                             var cue = InformesService.ObtenerPorCuenta(idAmbito, anio, mes);
                             global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                             {
+                                if (generacion != _generacion) return;
                                 _tablaCuentas = cue;
                                 FilasCuentas.Clear();
                                 if (cue != null)
@@ -191,6 +196,7 @@ namespace HomeManager.Avalonia.ViewModels
                             var pre = InformesService.ObtenerPresupuestos(idAmbito, anio, mes);
                             global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                             {
+                                if (generacion != _generacion) return;
                                 _tablaPresupuestos = pre;
                                 FilasPresupuestos.Clear();
                                 if (pre != null)
@@ -209,6 +215,7 @@ namespace HomeManager.Avalonia.ViewModels
                             var deu = InformesService.ObtenerDeudasYGarantias(idAmbito);
                             global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                             {
+                                if (generacion != _generacion) return;
                                 _tablaDeudas = deu;
                                 FilasDeudas.Clear();
                                 if (deu != null)
