@@ -151,10 +151,14 @@ namespace HomeManager.Avalonia.ViewModels
                         () => _main.OnLoginExitoso(resultado, ambitoInicial));
                 });
             }
+            catch (Exception ex)
+            {
+                MensajeError = "Error: " + ex.Message;
+            }
             finally
             {
-                // This runs even when a migration throws. There is no catch, so the exception
-                // still propagates, but the button is re-enabled through OnCargandoChanged.
+                // This runs even when a migration throws. The catch above shows the error,
+                // and the button is re-enabled through OnCargandoChanged.
                 Cargando = false;
             }
         }
