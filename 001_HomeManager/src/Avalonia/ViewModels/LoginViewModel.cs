@@ -33,6 +33,7 @@ public partial class LoginViewModel : ViewModelBase
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PuedeLoginDemo), nameof(PuedeLoginNormal))]
+    [NotifyCanExecuteChangedFor(nameof(LoginDemoCommand))]
     private bool _conexionConfigurada;
 
     [ObservableProperty]
