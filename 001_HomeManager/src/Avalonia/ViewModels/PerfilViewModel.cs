@@ -167,11 +167,16 @@ public partial class PerfilViewModel : ViewModelBase
         var u = _main.Usuario;
         if (u is null) return;
 
-        var error = await Task.Run(() =>
+        string? error;
+        try
         {
-            var res = UsuarioService.CambiarPassword(u.IdUsuario, PasswordActual, PasswordNueva);
-            return res.Exitoso ? null : res.Mensaje;
-        });
+            error = await Task.Run(() =>
+            {
+                var res = UsuarioService.CambiarPassword(u.IdUsuario, PasswordActual, PasswordNueva);
+                return res.Exitoso ? null : res.Mensaje;
+            });
+        }
+        catch (Exception ex) { MensajeErrorPass = ex.Message; return; }
 
         if (error is not null) { MensajeErrorPass = error; return; }
 
