@@ -128,6 +128,7 @@ namespace HomeManager.Avalonia.ViewModels
                 int usuario = _main.Usuario.IdUsuario;
                 await Task.Run(() => PeriodicoService.GenerarPendientes(ambito, tenant, usuario));
             }
+            catch (Exception ex) { MensajeError = ex.Message; }
             finally { Cargando = false; }
         }
     }
