@@ -44,8 +44,9 @@ namespace HomeManager.Avalonia.ViewModels
 
             // Commas become dots, so "12,50" parses as 12.50 with the invariant culture.
             // "1.234,56" fails here and falls through to the current-culture parse.
+            // A whole amount grouped with the culture's dots, such as "1.234", goes straight there.
             var normalizado = Importe.Replace(',', '.');
-            if (!decimal.TryParse(normalizado,
+            if (EsAgrupacionActual(Importe) || !decimal.TryParse(normalizado,
                     System.Globalization.NumberStyles.Number,
                     System.Globalization.CultureInfo.InvariantCulture,
                     out var importe) || importe <= 0)
