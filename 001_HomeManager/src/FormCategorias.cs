@@ -150,8 +150,8 @@ namespace HomeManager
                 );
             };
 
-            pnlSinSeleccion.Controls.Add(lblSinSeleccion);
             pnlSinSeleccion.Controls.Add(btnCargarPreestablecidas);
+            pnlSinSeleccion.Controls.Add(lblSinSeleccion);
 
             pnlDetalle.Dock = DockStyle.Fill;
             pnlDetalle.BackColor = ColorBlanco;
@@ -562,6 +562,11 @@ namespace HomeManager
             MostrarExito(T("Cat_ExitoGuardado"), T("App_Nombre"));
             // Reloading keeps the selection when an existing category was edited. A newly created
             // one is not selected afterwards.
+            if (_categoriaSeleccionada == null)
+            {
+                _padreParaNueva = null;
+                MostrarDetalle(false);
+            }
             CargarCategorias();
         }
 
