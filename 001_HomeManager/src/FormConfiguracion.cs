@@ -641,14 +641,14 @@ public class FormConfiguracion : FormBase
 
         lblAvisoIdioma.AutoSize = false;
         lblAvisoIdioma.Size = new System.Drawing.Size(580, 18);
-        lblAvisoIdioma.Location = new System.Drawing.Point(15, 48);
+        lblAvisoIdioma.Location = new System.Drawing.Point(15, 36);
         lblAvisoIdioma.Font = FuentePequena;
         lblAvisoIdioma.ForeColor = ColorNaranjaAviso;
         lblAvisoIdioma.Text = "⚠ Se aplicará al reiniciar la aplicación";
         lblAvisoIdioma.Visible = false;
         pnlApariencia.Controls.Add(lblAvisoIdioma);
 
-        AgregarFila(pnlApariencia, lblFuenteLabel, cmbFuente, 48, 220);
+        AgregarFila(pnlApariencia, lblFuenteLabel, cmbFuente, 60, 220);
         cmbFuente.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
         cmbFuente.Width = 160;
 
