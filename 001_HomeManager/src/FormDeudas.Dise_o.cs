@@ -449,7 +449,8 @@ namespace HomeManager
                 lblCalculadoraInfo
             });
 
-            yForm += 240;
+            pnlCalculadora.Height = calcY + lblCalculadoraInfo.Height + 8;
+            yForm += pnlCalculadora.Height + 10;
 
             // Importe pagado
             lblPagadoLabel.Text = "Importe pagado (€):";
@@ -594,6 +595,8 @@ namespace HomeManager
             });
 
             int yBotones = yForm + 120;
+            // Room for the action row and, below it, the Guardar row docked at the bottom (52).
+            pnlFormulario.Height = yBotones + 30 + 52;
 
             // Acciones
             btnRegistrarPago.Text = "Registrar pago";
