@@ -1212,6 +1212,17 @@ public class FormMovimientos : FormBase
             return;
         }
 
+        // Si estábamos editando y se eligió "sin deuda", revertimos el pago anterior
+        if (_movimientoSeleccionado != null)
+        {
+            var vinculoPrevio = MovimientoDeudaService.ObtenerPorMovimiento(_movimientoSeleccionado.IdMovimiento);
+            if (vinculoPrevio.HasValue && _deudasPendientes.Any(d => d.IdDeuda == vinculoPrevio.Value.IdDeuda))
+            {
+                MovimientoDeudaService.RevertirPagoSiVinculado(_movimientoSeleccionado.IdMovimiento);
+                CargarDeudasEnCombo();
+            }
+        }
+
         // ── Actualizar progreso meta si se vinculó ───────────────────────────
         if (mov.IdMeta.HasValue)
         {
@@ -1296,15 +1307,15 @@ public class FormMovimientos : FormBase
 
         if (!PedirConfirmacion(mensajeConfirmacion, T("App_Aviso"))) return;
 
-        // Revertir el pago de deuda si este movimiento estaba vinculado a una
-        MovimientoDeudaService.RevertirPagoSiVinculado(_movimientoSeleccionado.IdMovimiento);
-
         var resultado = MovimientoService.Anular(_movimientoSeleccionado.IdMovimiento);
         if (!resultado.Exitoso)
         {
             MostrarError(resultado.Mensaje, T("App_Error"));
             return;
         }
+
+        // Revertir el pago de deuda si este movimiento estaba vinculado a una
+        MovimientoDeudaService.RevertirPagoSiVinculado(_movimientoSeleccionado.IdMovimiento);
 
         if (idVinculado.HasValue)
         {
