@@ -525,11 +525,12 @@ namespace HomeManager
         {
             lblSeccion.Text = ObtenerNombreCategoria(p.IdCategoria);
 
+            cmbCategoria.SelectedIndex = -1;
             for (int i = 0; i < cmbCategoria.Items.Count; i++)
             {
                 // If the budget's category is not in the filtered combo, the loop never matches.
-                // The previous selection then stays in place, and since the combo is disabled it
-                // would be saved with that other category.
+                // The combo then stays without a selection, and saving keeps the budget's own
+                // category.
                 if (cmbCategoria.Items[i] is ComboCategItem ci && ci.Categoria.IdCategoria == p.IdCategoria)
                 {
                     cmbCategoria.SelectedIndex = i;
@@ -645,7 +646,7 @@ namespace HomeManager
         private void btnGuardar_Click(object sender, EventArgs e)
         {
             var catItem = cmbCategoria.SelectedItem as ComboCategItem;
-            if (catItem == null) { MostrarAviso(T("Err_CampoObligatorio"), T("App_Aviso")); cmbCategoria.Focus(); return; }
+            if (catItem == null && _presupuestoSeleccionado == null) { MostrarAviso(T("Err_CampoObligatorio"), T("App_Aviso")); cmbCategoria.Focus(); return; }
             // TryParse uses the current culture, which is why the default text is "0,00". In a
             // culture with a dot as the decimal separator that text would not read as zero. Zero
             // and negative amounts are rejected, so a saved budget always has Importe > 0.
@@ -664,7 +665,7 @@ namespace HomeManager
             presupuesto.IdTenant = _usuario.IdTenant;
             presupuesto.IdAmbito = _ambito.IdAmbito;
             presupuesto.IdUsuario = _usuario.IdUsuario;
-            presupuesto.IdCategoria = catItem.Categoria.IdCategoria;
+            presupuesto.IdCategoria = catItem?.Categoria.IdCategoria ?? presupuesto.IdCategoria;
             presupuesto.Importe = importe;
             presupuesto.Periodo = periodo;
             presupuesto.Mes = mes;
