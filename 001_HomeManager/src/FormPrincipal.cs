@@ -270,10 +270,11 @@ namespace HomeManager
                 return;
             }
 
-            // Setting the index here does not redraw the dashboard by itself. Callers that need a
-            // fresh view rely on the Shown handler, or on a later selection change.
+            // Setting the index here does not redraw the dashboard by itself, so it is redrawn
+            // explicitly. Before the handle exists that call is skipped and Shown draws it.
             cmbAmbito.SelectedIndex = 0;
             _ambitoActual = _ambitos[0];
+            MostrarDashboard();
         }
 
         private void MostrarDashboard()
@@ -716,7 +717,7 @@ namespace HomeManager
 
         /// <summary>
         /// Scopes are reloaded after the dialog because scopes may have been added or removed. This
-        /// resets the selection to the first scope and does not redraw the dashboard.
+        /// resets the selection to the first scope and redraws the dashboard for it.
         /// </summary>
         private void AbrirAmbitos()
         {
