@@ -344,6 +344,9 @@ public partial class FormUsuarios : FormBase
     {
         // No current password exists for a user who is not yet created.
         lblPasswordActualLabel.Visible = false;
+        txtPasswordActual.Text = string.Empty;
+        txtPassword.Text = string.Empty;
+        txtPasswordConf.Text = string.Empty;
         txtPasswordActual.Visible = false;
 
         lblPasswordLabel.Visible = true;
