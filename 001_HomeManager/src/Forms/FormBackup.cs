@@ -665,11 +665,13 @@ public class FormBackup : FormBase
                 Application.DoEvents();
             });
 
-            // The folder text and checkbox state are read inside the lambda, which runs on a pool
-            // thread. They have to stay unchanged until the lambda starts. The buttons are
-            // disabled by MostrarProgreso, but the checkbox itself stays enabled.
+            // The folder text and checkbox state are read here on the UI thread, before the
+            // lambda runs on a pool thread. The buttons are disabled by MostrarProgreso, but the
+            // checkbox itself stays enabled.
+            var carpeta = txtCarpetaCompleto.Text;
+            var incluirFicheros = chkIncluirFicherosC.Checked;
             var ruta = await Task.Run(() =>
-                BackupService.EjecutarBackupCompleto(txtCarpetaCompleto.Text, chkIncluirFicherosC.Checked, progreso));
+                BackupService.EjecutarBackupCompleto(carpeta, incluirFicheros, progreso));
 
             // The service returns no new timestamp. The label only shows a new date if _config
             // already holds it, and _config is loaded once in CargarConfig and never reloaded
@@ -726,8 +728,10 @@ public class FormBackup : FormBase
 
             // The service receives the user as well as the ámbito ids, so the personal export
             // depends on who is running it.
+            var carpeta = txtCarpetaPersonal.Text;
+            var incluirFicheros = chkIncluirFicherosP.Checked;
             var ruta = await Task.Run(() =>
-                BackupService.EjecutarBackupPersonal(_usuario, idsAmbitos, txtCarpetaPersonal.Text, formato, chkIncluirFicherosP.Checked, progreso));
+                BackupService.EjecutarBackupPersonal(_usuario, idsAmbitos, carpeta, formato, incluirFicheros, progreso));
 
             ActualizarUltimaCopia();
             MostrarExito(T("Bak_BackupOk") + "\n" + T("Bak_Guardado") + ":\n" + ruta);
@@ -773,8 +777,10 @@ public class FormBackup : FormBase
                 Application.DoEvents();
             });
 
+            var carpeta = txtBackupCompleto.Text;
+            var restaurarFicheros = chkRestFicherosC.Checked;
             await Task.Run(() =>
-                BackupService.RestaurarBackupCompleto(txtBackupCompleto.Text, chkRestFicherosC.Checked, progreso));
+                BackupService.RestaurarBackupCompleto(carpeta, restaurarFicheros, progreso));
 
             // The confirmation box is cleared only after a successful restore, so a second restore
             // means typing the word again. If the restore fails, the text stays in the box.
@@ -811,8 +817,10 @@ public class FormBackup : FormBase
                 Application.DoEvents();
             });
 
+            var carpeta = txtBackupPersonal.Text;
+            var restaurarFicheros = chkRestFicherosP.Checked;
             await Task.Run(() =>
-                BackupService.RestaurarBackupPersonal(txtBackupPersonal.Text, chkRestFicherosP.Checked, progreso));
+                BackupService.RestaurarBackupPersonal(carpeta, restaurarFicheros, progreso));
 
             MostrarExito(T("Bak_RestaurarOk"));
         }
