@@ -17,6 +17,8 @@ namespace HomeManager.Forms
 
         private IContainer? components;
 
+        private readonly Font _fuenteIconoTarjeta = new Font("Segoe UI Emoji", 18f);
+
         // ── Cabecera ───────────────────────────────────────────────────────
         private Panel  pnlCabecera    = null!;
         private Label  lblTitulo      = null!;
@@ -116,6 +118,8 @@ namespace HomeManager.Forms
         {
             // Rebuilds the whole list from the service. Cards hold their own Meta copies, so every
             // change is followed by a call here.
+            for (int i = pnlLista.Controls.Count - 1; i >= 0; i--)
+                pnlLista.Controls[i].Dispose();
             pnlLista.Controls.Clear();
             var metas = MetaService.ObtenerTodas(_ambito.IdAmbito);
 
@@ -182,7 +186,7 @@ namespace HomeManager.Forms
                 Top       = 10,
                 Width     = 36,
                 Height    = 36,
-                Font      = new Font("Segoe UI Emoji", 18f),
+                Font      = _fuenteIconoTarjeta,
                 TextAlign = ContentAlignment.MiddleCenter,
             };
             card.Controls.Add(lblIcono);
@@ -667,6 +671,8 @@ namespace HomeManager.Forms
             if (disposing && components != null)
                 components.Dispose();
             base.Dispose(disposing);
+            if (disposing)
+                _fuenteIconoTarjeta.Dispose();
         }
 
         // ── Diseño ─────────────────────────────────────────────────────────
