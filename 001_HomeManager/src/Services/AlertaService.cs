@@ -250,8 +250,8 @@ namespace HomeManager.Services
         {
             try
             {
-                // The row is kept with Activa set to 0, so every query and duplicate check above
-                // leaves it out.
+                // The row is kept with Activa set to 0, so every query above and the monthly
+                // duplicate check leave it out.
                 const string sql =
                     @"UPDATE Alerta
                             SET Activa = 0
@@ -361,9 +361,9 @@ namespace HomeManager.Services
                 // Solo genera aviso si queda dentro del rango configurado
                 if (diasRestantes > diasAviso) continue;
 
-                // No duplica si ya existe este mes
-                if (YaExisteEsteMes(idUsuario, "Deuda",
-                                    deuda.IdDeuda, hoy)) continue;
+                // No duplica si ya existe el aviso de esta cuota
+                if (YaExisteConAviso(idUsuario, "Deuda",
+                                     deuda.IdDeuda, fechaPago.AddDays(-diasAviso))) continue;
 
                 var alerta = new Alerta
                 {
@@ -544,7 +544,7 @@ namespace HomeManager.Services
         // ─────────────────────────────────────────────────────────
 
         /// <summary>
-        /// Comprueba si ya existe una alerta activa y no leída
+        /// Comprueba si ya existe una alerta, leída o desactivada incluida,
         /// para una entidad concreta. Evita alertas duplicadas.
         /// </summary>
         private static bool YaExiste(
@@ -554,9 +554,7 @@ namespace HomeManager.Services
                 @"SELECT COUNT(*) FROM Alerta
                         WHERE IdUsuario      = @idUsuario
                         AND   TipoReferencia = @tipoRef
-                        AND   IdReferenciaFK = @idRef
-                        AND   Activa         = 1
-                        AND   Leida          = 0;";
+                        AND   IdReferenciaFK = @idRef;";
 
             var parametros = new Dictionary<string, object?>
             {
@@ -611,6 +609,34 @@ namespace HomeManager.Services
                 .EjecutarEscalar(sql, parametros);
 
             return Convert.ToInt32(resultado) > 0;
+        }
+
+        /// <summary>
+        /// Comprueba si ya existe una alerta activa para una
+        /// referencia con la fecha de aviso indicada.
+        /// </summary>
+        private static bool YaExisteConAviso(
+            int idUsuario, string tipoReferencia,
+            int idReferencia, DateTime fechaAviso)
+        {
+            const string sql =
+                @"SELECT COUNT(*) FROM Alerta
+                        WHERE IdUsuario      = @idUsuario
+                        AND   TipoReferencia = @tipoRef
+                        AND   IdReferenciaFK = @idRef
+                        AND   Activa         = 1
+                        AND   date(FechaAviso) = @fechaAviso;";
+
+            var parametros = new Dictionary<string, object?>
+            {
+                { "@idUsuario", idUsuario },
+                { "@tipoRef", tipoReferencia },
+                { "@idRef", idReferencia },
+                { "@fechaAviso", fechaAviso.ToString("yyyy-MM-dd") }
+            };
+
+            return Convert.ToInt32(DataProviderFactory.Instancia
+                .EjecutarEscalar(sql, parametros)) > 0;
         }
 
         /// <summary>
