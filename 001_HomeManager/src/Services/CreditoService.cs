@@ -37,11 +37,11 @@ public static class CreditoService
             // an invalid day. For closing day 30 on 10 Feb 2025, the start becomes 31 Jan and the
             // close becomes 28 Feb.
             int diasMesAnt     = DateTime.DaysInMonth(mesAnt.Year, mesAnt.Month);
-            // If the closing day is the last day of the previous month or later, the cap moves the
-            // start onto that last day rather than into the next month.
-            int diaInicioAnt   = Math.Min(diaCierre + 1, diasMesAnt);
+            // If the closing day is the last day of the previous month or later, the start is the
+            // day after that month's capped close, which is the first day of the current month.
+            int diaInicioAnt   = Math.Min(diaCierre, diasMesAnt);
 
-            var inicio = new DateTime(mesAnt.Year, mesAnt.Month, diaInicioAnt);
+            var inicio = new DateTime(mesAnt.Year, mesAnt.Month, diaInicioAnt).AddDays(1);
 
             int diasMes        = DateTime.DaysInMonth(hoy.Year, hoy.Month);
             int diaFinActual   = Math.Min(diaCierre, diasMes);
@@ -122,7 +122,8 @@ public static class CreditoService
 
     /// <summary>
     /// Calcula el total gastado en una cuenta de crédito dentro de un período.
-    /// Solo cuenta movimientos de tipo PAGO (1) con FechaPrevista dentro del ciclo.
+    /// Solo cuenta movimientos de tipo PAGO (1) con FechaPrevista dentro del ciclo,
+    /// más los pospuestos de ciclos anteriores.
     /// </summary>
     public static decimal CalcularGastadoCiclo(
         int idCuenta, DateTime fechaInicio, DateTime fechaCierre)
@@ -136,8 +137,9 @@ public static class CreditoService
             WHERE IdCuenta      = @idCuenta
               AND Tipo          = 1
               AND Estado        != 4
-              AND FechaPrevista >= @inicio
-              AND FechaPrevista <= @cierre;";
+              AND ((FechaPrevista >= @inicio
+              AND FechaPrevista <= @cierre)
+               OR (PospuestoSiguienteCiclo = 1 AND FechaPrevista < @inicio));";
 
         var parametros = new Dictionary<string, object?>
         {
@@ -223,11 +225,14 @@ public static class CreditoService
             decimal total = CalcularGastadoCiclo(
                 cuentaCredito.IdCuenta, cierre.FechaInicio, cierre.FechaCierre);
 
-            // A cycle with no spending is not updated and stays open. The next call to
-            // ObtenerOCrearCierreActual will return it again.
+            // A cycle with no spending is closed with no generated movement, so the next call to
+            // ObtenerOCrearCierreActual creates the current cycle.
             if (total <= 0)
+            {
+                ActualizarEstadoCierre(idCierre, 1, null, total);
                 return ResultadoOperacion.Ok(
                     "El ciclo no tiene gastos. No se genera cargo.");
+            }
 
             // When the charge is deferred, no movement is created. The cycle is still closed, and
             // its total is stored with no generated movement id.
@@ -275,6 +280,7 @@ public static class CreditoService
 
             // Storing the movement id ties the cycle to the charge it produced.
             ActualizarEstadoCierre(idCierre, 1, resultado.IdGenerado, total);
+            LimpiarMovimientosPospuestos(cuentaCredito.IdCuenta, cierre.FechaInicio);
 
             return ResultadoOperacion.Ok(
                 $"Ciclo cerrado. Cargo de {total:N2} {cuentaCredito.Moneda} generado.",
@@ -459,8 +465,8 @@ public static class CreditoService
     }
 
     /// <summary>
-    /// This uses the same filter as CalcularGastadoCiclo, so exactly the movements that were added
-    /// up are marked.
+    /// This marks the movements of the cycle's date range. Movements deferred from earlier cycles
+    /// keep their mark, so every movement that was added up stays marked.
     /// </summary>
     private static void MarcarMovimientosPospuestos(
         int idCuenta, DateTime fechaInicio, DateTime fechaCierre)
@@ -478,6 +484,23 @@ public static class CreditoService
             ["@idCuenta"] = idCuenta,
             ["@inicio"]   = fechaInicio.ToString("yyyy-MM-dd"),
             ["@cierre"]   = fechaCierre.ToString("yyyy-MM-dd")
+        };
+
+        DataProviderFactory.Instancia.EjecutarComando(sql, parametros);
+    }
+
+    private static void LimpiarMovimientosPospuestos(int idCuenta, DateTime fechaInicio)
+    {
+        const string sql = @"UPDATE Movimiento
+                        SET PospuestoSiguienteCiclo = 0
+                        WHERE IdCuenta      = @idCuenta
+                          AND PospuestoSiguienteCiclo = 1
+                          AND FechaPrevista < @inicio;";
+
+        var parametros = new Dictionary<string, object?>
+        {
+            ["@idCuenta"] = idCuenta,
+            ["@inicio"]   = fechaInicio.ToString("yyyy-MM-dd")
         };
 
         DataProviderFactory.Instancia.EjecutarComando(sql, parametros);
