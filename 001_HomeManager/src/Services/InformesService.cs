@@ -309,6 +309,12 @@ namespace HomeManager.Services
                         : "AND CAST(strftime('%m', m.FechaPrevista) AS INTEGER) = @mes")
                     : string.Empty;
 
+                string condMesPresupuesto = esRelacional
+                    ? "AND (p.Periodo IN (2, 3) OR MONTH(m.FechaPrevista) = p.Mes)"
+                    : "AND (p.Periodo IN (2, 3) OR CAST(strftime('%m', m.FechaPrevista) AS INTEGER) = p.Mes)";
+
+                string condMesFiltro = mes > 0 ? "AND (p.Periodo IN (2, 3) OR p.Mes = @mes)" : string.Empty;
+
                 // Ejecutado counts spending only: rows with Tipo 1 in state 2 or 3. The mes filter
                 // sits in the LEFT JOIN's ON clause, not in WHERE, so a budget with no matching
                 // movements still appears with Ejecutado 0 and Desviacion equal to the full
@@ -337,9 +343,11 @@ namespace HomeManager.Services
                         AND m.IdAmbito    = p.IdAmbito
                         {condAnio}
                         {condMes}
+                        {condMesPresupuesto}
                     WHERE p.IdAmbito = @idAmbito
                       AND p.Activo   = 1
                       AND p.Anio     = @anio
+                      {condMesFiltro}
                     GROUP BY p.IdPresupuesto, c.Nombre,
                              p.Importe, p.Mes, p.Anio
                     ORDER BY c.Nombre";
