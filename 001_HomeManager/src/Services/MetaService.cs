@@ -244,15 +244,20 @@ namespace HomeManager.Services
                 var validacion = Validar(meta);
                 if (!validacion.Exitoso) return validacion;
 
-                // ImporteActual is overwritten with the value on the Meta object; if that object
-                // came from a read with usarAcumulado, it holds the stored amount plus linked
-                // transactions, and saving it back stores that total.
+                // ImporteActual on the Meta object holds the stored amount plus linked
+                // transactions (as returned by the reads), so the linked sum is subtracted
+                // and only the direct amount is stored.
                 const string comando = @"
                     UPDATE Meta
                     SET Nombre           = @nombre,
                         Descripcion      = @descripcion,
                         ImporteObjetivo  = @importeObjetivo,
-                        ImporteActual    = @importeActual,
+                        ImporteActual    = @importeActual - COALESCE((
+                            SELECT SUM(mv.Importe)
+                            FROM   Movimiento mv
+                            WHERE  mv.IdMeta  = @id
+                            AND    mv.Estado != 4
+                        ), 0),
                         FechaObjetivo    = @fechaObjetivo,
                         Color            = @color,
                         Icono            = @icono,
