@@ -98,8 +98,13 @@ public static class PresupuestoService
                         WHERE IdAmbito = @idAmbito
                           AND IdCategoria = @idCategoria
                           AND Periodo = @periodo
-                          AND Anio = @anio AND Mes = @mes
+                          AND Anio = @anio
+                          AND (Periodo = 3
+                               OR (Periodo = 2 AND Mes BETWEEN @mesInicio AND @mesFin)
+                               OR (Periodo <> 2 AND Periodo <> 3 AND Mes = @mes))
                           AND Activo = 1;";
+
+        int mesInicioTrimestre = ((mes - 1) / 3) * 3 + 1;
 
         var parametros = new Dictionary<string, object>
         {
@@ -107,7 +112,9 @@ public static class PresupuestoService
             { "@idCategoria", idCategoria },
             { "@periodo",     periodo     },
             { "@anio",        anio        },
-            { "@mes",         mes         }
+            { "@mes",         mes         },
+            { "@mesInicio",   mesInicioTrimestre     },
+            { "@mesFin",      mesInicioTrimestre + 2 }
         };
 
         object? r = DataProviderFactory.Instancia.EjecutarEscalar(sql, parametros);
@@ -205,9 +212,9 @@ public static class PresupuestoService
         // Para el trimestral añadimos los meses del trimestre
         if (presupuesto.Periodo == Presupuesto.PeriodoTrimestral)
         {
-            // The quarter starts at the budget's stored Mes, not at the month that was requested.
-            // A stored Mes of 4 therefore sums months 4 to 6.
-            int mesInicio = presupuesto.Mes;
+            // The quarter is the one containing the budget's stored Mes, not the month that was
+            // requested. A stored Mes of 4, 5 or 6 therefore sums months 4 to 6.
+            int mesInicio = ((presupuesto.Mes - 1) / 3) * 3 + 1;
             // The quarterly filter does not use @mes, but the parameter stays in the dictionary
             // with a neutral value.
             parametros["@mes"] = usaFuncionesFecha ? (object)0 : "00";
