@@ -177,13 +177,15 @@ public static class ConfiguracionHelper
     /// </summary>
     public static string GenerarNombreFichero(int idRegistro, string descripcion, string extension)
     {
-        // Only spaces and the separators / \ : are replaced; other characters pass through, and
+        // Spaces, the separators / \ : and any character invalid in file names are replaced, and
         // ToLower uses the current culture.
         var descLimpia = descripcion.ToLower()
             .Replace(" ", "_")
             .Replace("/", "_")
             .Replace("\\", "_")
             .Replace(":", "_");
+        foreach (var c in Path.GetInvalidFileNameChars())
+            descLimpia = descLimpia.Replace(c, '_');
 
         // Limitar longitud
         if (descLimpia.Length > 30)
