@@ -329,5 +329,13 @@ public class PresupuestosMetasDeudasTests
         Assert.Equal((3, 1, 1), GarantiaService.ResumenEstado(bd.IdAmbito));
         Assert.Equal(lavadora, Assert.Single(GarantiaService.ObtenerProximasAVencer(bd.IdAmbito)).IdGarantia);
         Assert.Equal(3, GarantiaService.ObtenerVigentes(bd.IdAmbito).Count);
+
+        // Su alerta se genera una vez y, borrada en Alertas, no vuelve al generar otra vez
+        AlertaService.GenerarDesdeGarantias(bd.IdTenant, bd.IdUsuario, bd.IdAmbito);
+        var alerta = Assert.Single(AlertaService.ObtenerTodas(bd.IdUsuario));
+        Assert.Equal(lavadora, alerta.IdReferenciaFK);
+        Assert.True(AlertaService.Desactivar(alerta.IdAlerta).Exitoso);
+        AlertaService.GenerarDesdeGarantias(bd.IdTenant, bd.IdUsuario, bd.IdAmbito);
+        Assert.Empty(AlertaService.ObtenerTodas(bd.IdUsuario));
     }
 }

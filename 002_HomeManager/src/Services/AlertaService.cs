@@ -224,8 +224,8 @@ namespace HomeManager.Services
         {
             try
             {
-                // Logical delete: the row stays, but queries filtering Activa = 1 and both
-                // duplicate checks stop seeing it.
+                // Logical delete: the row stays, but queries filtering Activa = 1 and the
+                // monthly and notice-date duplicate checks stop seeing it.
                 string query =
                     @"UPDATE Alerta
                             SET Activa = 0
@@ -351,12 +351,12 @@ namespace HomeManager.Services
                     // diasRestantes <= diasAviso, the resulting FechaAviso is today or earlier and
                     // the alert appears at once in ObtenerParaHoy.
                     if (diasRestantes <= diasAviso &&
-                        !YaExisteEsteMes(
+                        !YaExisteConAviso(
                             idUsuario, "Deuda",
-                            deuda.IdDeuda, hoy))
+                            deuda.IdDeuda, fechaPago.AddDays(-diasAviso)))
                     {
                         // The Repeticion value 4 is set only on instalment alerts. The duplicate
-                        // check above limits them to one per month.
+                        // check above limits them to one per instalment.
                         InsertarAlerta(new Alerta
                         {
                             IdTenant         = idTenant,
@@ -1041,12 +1041,17 @@ namespace HomeManager.Services
                     // The closing date is clamped and rolled forward exactly as in
                     // GenerarDesdeTarjetasCredito.
                     if (fechaCierre < hoy) fechaCierre = fechaCierre.AddMonths(1);
+                    // A payment from an earlier closing still pending comes first.
+                    while (new DateTime(fechaCierre.Year, fechaCierre.Month,
+                               Math.Min(cuenta.DiaPagoCredito.Value,
+                                   DateTime.DaysInMonth(fechaCierre.Year, fechaCierre.Month))) >= hoy)
+                        fechaCierre = fechaCierre.AddMonths(-1);
 
                     // El cobro ocurre el mes siguiente al cierre
                     var siguiente = fechaCierre.AddMonths(1);
                     int diasMes2 = DateTime.DaysInMonth(siguiente.Year, siguiente.Month);
                     // The payment falls in the month after the closing. Example: closing day 25,
-                    // payment day 10, today 03/03 gives closing 25/03 and payment 10/04, 38 days
+                    // payment day 10, today 03/03 gives closing 25/02 and payment 10/03, 7 days
                     // away, so no alert with a 5-day window.
                     var fechaPago = new DateTime(siguiente.Year, siguiente.Month,
                         Math.Min(cuenta.DiaPagoCredito.Value, diasMes2));
@@ -1081,7 +1086,7 @@ namespace HomeManager.Services
         // === MÉTODOS PRIVADOS ===
 
         /// <summary>
-        /// Comprueba si ya existe una alerta activa para una
+        /// Comprueba si ya existe una alerta, desactivada incluida, para una
         /// referencia específica.
         /// </summary>
         private static bool YaExiste(
@@ -1089,16 +1094,15 @@ namespace HomeManager.Services
             string tipoReferencia,
             int idReferencia)
         {
-            // One-shot duplicate check with no date window. While an active alert for this
-            // reference type and id exists, none is ever generated again. It is used for events
+            // One-shot duplicate check with no date window. Once an alert for this reference type
+            // and id exists, even a deleted one, none is ever generated again. It is used for events
             // that happen once (warranty end, credit maturity, promotion end), unlike
             // YaExisteEsteMes for monthly ones.
             string query =
                 @"SELECT COUNT(*) FROM Alerta
                         WHERE IdUsuario      = @idUsuario
                         AND   TipoReferencia = @tipoRef
-                        AND   IdReferenciaFK = @idRef
-                        AND   Activa         = 1;";
+                        AND   IdReferenciaFK = @idRef;";
 
             Dictionary<string, object> parametros = new()
             {
@@ -1153,6 +1157,36 @@ namespace HomeManager.Services
                 { "@idRef",      idReferencia  },
                 { "@inicioMes",  inicioMes     },
                 { "@finMes",     finMes        }
+            };
+
+            return Convert.ToInt32(DataProviderFactory.Instancia
+                .EjecutarEscalar(query, parametros)) > 0;
+        }
+
+        /// <summary>
+        /// Comprueba si ya existe una alerta activa para una
+        /// referencia con la fecha de aviso indicada.
+        /// </summary>
+        private static bool YaExisteConAviso(
+            int idUsuario,
+            string tipoReferencia,
+            int idReferencia,
+            DateTime fechaAviso)
+        {
+            string query =
+                @"SELECT COUNT(*) FROM Alerta
+                        WHERE IdUsuario      = @idUsuario
+                        AND   TipoReferencia = @tipoRef
+                        AND   IdReferenciaFK = @idRef
+                        AND   Activa         = 1
+                        AND   date(FechaAviso) = @fechaAviso;";
+
+            Dictionary<string, object> parametros = new()
+            {
+                { "@idUsuario",  idUsuario      },
+                { "@tipoRef",    tipoReferencia },
+                { "@idRef",      idReferencia   },
+                { "@fechaAviso", fechaAviso.ToString("yyyy-MM-dd") }
             };
 
             return Convert.ToInt32(DataProviderFactory.Instancia
