@@ -208,11 +208,13 @@ public static class CuotaDeudaService
             // stored debt.
             if (deuda.TipoInteres <= 0) return ResultadoOperacion.Fallo("Esta deuda no tiene intereses; no necesita tabla de amortización.");
 
+            List<CuotaDeuda> cuotasNuevas = CalcularCuotas(deuda);
+
             // 1. Eliminar tabla antigua
             EliminarPorDeuda(idDeuda);
 
             // 2. Regenerar tabla usando el mismo algoritmo que se usa al crear
-            foreach (var cuota in CalcularCuotas(deuda))
+            foreach (var cuota in cuotasNuevas)
                 Insertar(cuota);
 
             // 3. Marcar las primeras X cuotas como pagadas
