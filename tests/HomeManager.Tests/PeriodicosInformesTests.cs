@@ -97,8 +97,23 @@ public class PeriodicosInformesTests
         Assert.Equal(2200m, D(porCuenta["A corriente"], "SaldoActual"));
         Assert.Equal(500m, D(porCuenta["B ahorro"], "SaldoActual"));
 
-        var pre = Assert.Single(InformesService.ObtenerPresupuestos(bd.IdAmbito, hoy.Year, hoy.Month).Rows.Cast<DataRow>());
-        Assert.Equal((400m, 300m, 100m), (D(pre, "Presupuestado"), D(pre, "Ejecutado"), D(pre, "Desviacion")));
+        // Cada presupuesto mensual se compara con el gasto de su mes; el anual (Mes 0, como lo guarda
+        // FormPresupuestos) con el del periodo pedido
+        int mesOtro = hoy.Month == 1 ? 2 : hoy.Month - 1;
+        foreach (var (periodo, mes) in new[] { (1, mesOtro), (3, 0) })
+            Assert.True(PresupuestoService.Crear(new Presupuesto
+            {
+                IdTenant = bd.IdTenant, IdAmbito = bd.IdAmbito, IdUsuario = bd.IdUsuario, IdCategoria = comida,
+                Importe = 400m, Periodo = periodo, Mes = mes, Anio = hoy.Year
+            }).Exitoso);
+        var pre = InformesService.ObtenerPresupuestos(bd.IdAmbito, hoy.Year, hoy.Month).Rows.Cast<DataRow>()
+            .ToDictionary(f => Convert.ToInt32(f["Mes"]));
+        Assert.Equal(new[] { 0, hoy.Month }, pre.Keys.Order());
+        Assert.Equal((400m, 300m, 100m), (D(pre[hoy.Month], "Presupuestado"), D(pre[hoy.Month], "Ejecutado"), D(pre[hoy.Month], "Desviacion")));
+        Assert.Equal(300m, D(pre[0], "Ejecutado"));
+        var preAnio = InformesService.ObtenerPresupuestos(bd.IdAmbito, hoy.Year, 0).Rows.Cast<DataRow>()
+            .ToDictionary(f => Convert.ToInt32(f["Mes"]), f => D(f, "Ejecutado"));
+        Assert.Equal((300m, 0m, 300m), (preAnio[hoy.Month], preAnio[mesOtro], preAnio[0]));
 
         var deuda = Assert.Single(InformesService.ObtenerDeudasYGarantias(bd.IdAmbito).Rows.Cast<DataRow>());
         Assert.Equal(1000m, D(deuda, "Pendiente"));

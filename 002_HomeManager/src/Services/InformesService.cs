@@ -332,6 +332,15 @@ namespace HomeManager.Services
                         : "AND CAST(strftime('%m', m.FechaPrevista) AS INTEGER) = @mes")
                     : string.Empty;
 
+                string expMesMov = esRelacional
+                    ? "MONTH(m.FechaPrevista)"
+                    : "CAST(strftime('%m', m.FechaPrevista) AS INTEGER)";
+
+                // Solo los presupuestos mensuales se limitan a su propio mes
+                string filtroMesPresupuesto = mes > 0
+                    ? "AND (p.Periodo IN (2, 3) OR p.Mes = @mes)"
+                    : string.Empty;
+
                 string sql =
                 $@"
                     SELECT
@@ -353,11 +362,13 @@ namespace HomeManager.Services
                     LEFT JOIN Movimiento m
                         ON  m.IdCategoria = p.IdCategoria
                         AND m.IdAmbito    = p.IdAmbito
+                        AND (p.Periodo IN (2, 3) OR {expMesMov} = p.Mes)
                         {filtroAnio}
                         {filtroMes}
                     WHERE p.IdAmbito = @idAmbito
                       AND p.Activo   = 1
                       AND p.Anio     = @anio
+                      {filtroMesPresupuesto}
                     GROUP BY p.IdPresupuesto, c.Nombre,
                              p.Importe, p.Mes, p.Anio
                     ORDER BY c.Nombre";
