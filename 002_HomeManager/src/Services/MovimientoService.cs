@@ -791,6 +791,7 @@ namespace HomeManager.Services
                 PospuestoSiguienteCiclo = fila.Table.Columns.Contains("PospuestoSiguienteCiclo")
                                         && Convert.ToBoolean(fila["PospuestoSiguienteCiclo"]),
                 EsCuotaTarjeta = fila.Table.Columns.Contains("EsCuotaTarjeta")
+                                        && fila["EsCuotaTarjeta"] != DBNull.Value
                                         && Convert.ToBoolean(fila["EsCuotaTarjeta"]),
                 TotalCuotasTarjeta = !fila.Table.Columns.Contains("TotalCuotasTarjeta") || fila["TotalCuotasTarjeta"] == DBNull.Value
                                         ? (int?)null : Convert.ToInt32(fila["TotalCuotasTarjeta"]),
