@@ -72,8 +72,13 @@ namespace HomeManager.Services
                         WHERE IdAmbito = @idAmbito
                           AND IdCategoria = @idCategoria
                           AND Periodo = @periodo
-                          AND Anio = @anio AND Mes = @mes
+                          AND Anio = @anio
+                          AND (Periodo = 3
+                               OR (Periodo = 2 AND Mes BETWEEN @mesInicio AND @mesFin)
+                               OR (Periodo <> 2 AND Periodo <> 3 AND Mes = @mes))
                           AND Activo = 1;";
+
+            int mesInicioTrimestre = ((mes - 1) / 3) * 3 + 1;
 
             var p = new Dictionary<string, object>
             {
@@ -81,7 +86,9 @@ namespace HomeManager.Services
                 { "@idCategoria", idCategoria },
                 { "@periodo",     periodo     },
                 { "@anio",        anio        },
-                { "@mes",         mes         }
+                { "@mes",         mes         },
+                { "@mesInicio",   mesInicioTrimestre     },
+                { "@mesFin",      mesInicioTrimestre + 2 }
             };
 
             object? resultado = DataProviderFactory.Instancia.EjecutarEscalar(sql, p);
@@ -140,7 +147,7 @@ namespace HomeManager.Services
             // Para trimestral añadimos el rango (en entero)
             if (presupuesto.Periodo == 2)
             {
-                int mesInicio = presupuesto.Mes;
+                int mesInicio = ((presupuesto.Mes - 1) / 3) * 3 + 1;
                 if (sqlServer || mariadb)
                 {
                     p["@mes"] = 0;
