@@ -62,21 +62,28 @@ public class RecuperacionYActualizacionTests
     public async Task El_codigo_del_correo_restablece_la_contrasena()
     {
         using var bd = new BaseDatosPrueba();
-        var (puerto, correo) = ServidorSmtp();
-        GuardarSmtp(puerto);
-
-        Assert.Null(RecuperacionService.GenerarYEnviarToken(BaseDatosPrueba.EmailAdmin));
-        // El cuerpo (UTF-8) va en base64 tras la línea en blanco que cierra las cabeceras
-        string[] partes = (await correo.WaitAsync(TimeSpan.FromSeconds(20))).Split("\n\n", 2);
-        Assert.Contains("To: " + BaseDatosPrueba.EmailAdmin, partes[0]);
-        Assert.Contains("Content-Transfer-Encoding: base64", partes[0]);
-        string cuerpo = Encoding.UTF8.GetString(Convert.FromBase64String(partes[1].Replace("\n", "")));
-        string token = Regex.Match(cuerpo, @"\b\d{6}\b").Value;
+        async Task<string> PedirCodigo()
+        {
+            var (puerto, correo) = ServidorSmtp();
+            GuardarSmtp(puerto);
+            Assert.Null(RecuperacionService.GenerarYEnviarToken(BaseDatosPrueba.EmailAdmin));
+            // El cuerpo (UTF-8) va en base64 tras la línea en blanco que cierra las cabeceras
+            string[] partes = (await correo.WaitAsync(TimeSpan.FromSeconds(20))).Split("\n\n", 2);
+            Assert.Contains("To: " + BaseDatosPrueba.EmailAdmin, partes[0]);
+            Assert.Contains("Content-Transfer-Encoding: base64", partes[0]);
+            string cuerpo = Encoding.UTF8.GetString(Convert.FromBase64String(partes[1].Replace("\n", "")));
+            return Regex.Match(cuerpo, @"\b\d{6}\b").Value;
+        }
+        string token = await PedirCodigo();
         Assert.Equal(6, token.Length);
 
+        // Un código equivocado anula el enviado: hay que pedir otro
         string otro = ((int.Parse(token) + 1) % 1_000_000).ToString("D6");
-        Assert.Equal("El código introducido no es correcto.",
+        Assert.Equal("El código introducido no es correcto. Solicita uno nuevo.",
             RecuperacionService.RestablecerPassword(BaseDatosPrueba.EmailAdmin, otro, "NuevaClave99!"));
+        Assert.Equal("No hay ningún código de recuperación activo. Solicita uno nuevo.",
+            RecuperacionService.RestablecerPassword(BaseDatosPrueba.EmailAdmin, token, "NuevaClave99!"));
+        token = await PedirCodigo();
         Assert.Null(RecuperacionService.RestablecerPassword(BaseDatosPrueba.EmailAdmin, token, "NuevaClave99!"));
         Assert.NotNull(UsuarioService.Login(BaseDatosPrueba.EmailAdmin, "NuevaClave99!"));
         Assert.Null(UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin));

@@ -89,7 +89,10 @@ namespace HomeManager.Services
             }
 
             if (data.Token != tokenIntroducido.Trim())
-                return "El código introducido no es correcto.";
+            {
+                LimpiarToken();
+                return "El código introducido no es correcto. Solicita uno nuevo.";
+            }
 
             return null; // válido
         }
