@@ -180,8 +180,9 @@ public partial class EditarPeriodicoViewModel : ViewModelBase
         // gives 12.50; if that fails or gives zero or less, the raw text is read in the current
         // culture. Invariant with NumberStyles.Number accepts dots as thousands separators, so
         // "1.234,56" becomes "1.234.56" and fails the first pass, then succeeds in a culture where
-        // "." groups thousands. Only an amount greater than zero passes.
-        if (!decimal.TryParse(ImporteBase.Replace(',', '.'),
+        // "." groups thousands; a whole amount grouped that way, like "1.000", goes straight to
+        // the current culture. Only an amount greater than zero passes.
+        if (EsAgrupacionActual(ImporteBase) || !decimal.TryParse(ImporteBase.Replace(',', '.'),
                NumberStyles.Number, CultureInfo.InvariantCulture, out decimal importe) || importe <= 0)
             if (!decimal.TryParse(ImporteBase,
                    NumberStyles.Number, CultureInfo.CurrentCulture, out importe) || importe <= 0)
