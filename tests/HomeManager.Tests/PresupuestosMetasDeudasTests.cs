@@ -153,6 +153,8 @@ public class PresupuestosMetasDeudasTests
 
         // Borrar el movimiento del último pago (FormMovimientos) devuelve la deuda a pendiente
         Assert.True(MovimientoDeudaService.RevertirPagoSiVinculado(ultimo.IdGenerado));
+        // Revertido una vez, el movimiento ya no está vinculado (editarlo otra vez no descuenta)
+        Assert.False(MovimientoDeudaService.RevertirPagoSiVinculado(ultimo.IdGenerado));
         deuda = DeudaService.ObtenerPorId(idDeuda)!;
         Assert.Equal(400m, deuda.ImportePagado);
         Assert.False(deuda.EstaLiquidada);

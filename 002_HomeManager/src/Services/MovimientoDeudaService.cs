@@ -83,7 +83,7 @@ public static class MovimientoDeudaService
 
     /// <summary>
     /// Si el movimiento estaba vinculado a una deuda, descuenta el importe aplicado
-    /// de ImportePagado y restaura la cuota a "Pendiente". Devuelve true si había vínculo.
+    /// de ImportePagado, restaura la cuota a "Pendiente" y borra el vínculo. Devuelve true si había vínculo.
     /// </summary>
     public static bool RevertirPagoSiVinculado(int idMovimiento)
     {
@@ -99,6 +99,10 @@ public static class MovimientoDeudaService
             var nuevoPagado = Math.Max(0m, deuda.ImportePagado - vinculo.Value.CapitalAplicado);
             DeudaService.ActualizarImportePagado(vinculo.Value.IdDeuda, nuevoPagado);
             CuotaDeudaService.MarcarPendientePorMovimientoDeuda(vinculo.Value.IdMovimientoDeuda);
+            // El vínculo revertido se borra, para que un segundo intento no descuente otra vez.
+            DataProviderFactory.Instancia.EjecutarComando(
+                "DELETE FROM MovimientoDeuda WHERE IdMovimientoDeuda = @id;",
+                new Dictionary<string, object?> { ["@id"] = vinculo.Value.IdMovimientoDeuda });
 
             Log.Information("[MovimientoDeuda] Pago revertido: Deuda {IdDeuda} — {Antes}€ → {Despues}€",
                 vinculo.Value.IdDeuda, deuda.ImportePagado, nuevoPagado);
