@@ -37,7 +37,7 @@ public partial class AnadirAportacionViewModel : ViewModelBase
         // The comma is swapped for a point and parsed invariant first, so "12,50" gives 12.50;
         // with NumberStyles.Number a text like "1.234,56" fails here and falls to the current
         // culture below, as does a whole amount grouped with the culture's dots, like "1.000".
-        if (EsAgrupacionActual(Importe) || !decimal.TryParse(
+        if (EsEnteroAgrupadoConPunto(Importe) || !decimal.TryParse(
                 Importe.Replace(',', '.'),
                 System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture,

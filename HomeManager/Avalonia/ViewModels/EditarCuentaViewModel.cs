@@ -251,7 +251,7 @@ public partial class EditarCuentaViewModel : ViewModelBase
         // "1.234.56", fails, and falls back to the current culture; so does a value grouped only
         // with the current culture's dot separator, like "1.234". If both fail on a text that is
         // not empty, the save stops with an error.
-        if (EsAgrupacionActual(SaldoInicial) || !decimal.TryParse(SaldoInicial.Replace(',', '.'),
+        if (EsEnteroAgrupadoConPunto(SaldoInicial) || !decimal.TryParse(SaldoInicial.Replace(',', '.'),
                 NumberStyles.Number, CultureInfo.InvariantCulture, out var saldo))
         {
             if (!decimal.TryParse(SaldoInicial, NumberStyles.Number, CultureInfo.CurrentCulture, out saldo)
@@ -267,7 +267,7 @@ public partial class EditarCuentaViewModel : ViewModelBase
         // than blocking the save; an empty field also means no limit.
         if (!string.IsNullOrWhiteSpace(LimiteCredito))
         {
-            if (!EsAgrupacionActual(LimiteCredito) && decimal.TryParse(LimiteCredito.Replace(',', '.'),
+            if (!EsEnteroAgrupadoConPunto(LimiteCredito) && decimal.TryParse(LimiteCredito.Replace(',', '.'),
                     NumberStyles.Number, CultureInfo.InvariantCulture, out var lim))
                 limite = lim;
             else if (decimal.TryParse(LimiteCredito, NumberStyles.Number, CultureInfo.CurrentCulture, out var lim2))
@@ -285,7 +285,7 @@ public partial class EditarCuentaViewModel : ViewModelBase
         decimal? precioRef = null;
         if (!string.IsNullOrWhiteSpace(PrecioReferencia))
         {
-            if (!EsAgrupacionActual(PrecioReferencia) && decimal.TryParse(PrecioReferencia.Replace(',', '.'),
+            if (!EsEnteroAgrupadoConPunto(PrecioReferencia) && decimal.TryParse(PrecioReferencia.Replace(',', '.'),
                     NumberStyles.Number, CultureInfo.InvariantCulture, out var pr))
                 precioRef = pr;
             else if (decimal.TryParse(PrecioReferencia, NumberStyles.Number, CultureInfo.CurrentCulture, out var pr2))
@@ -295,7 +295,7 @@ public partial class EditarCuentaViewModel : ViewModelBase
         decimal? limiteFrac = null;
         if (!string.IsNullOrWhiteSpace(LimiteFraccionamiento))
         {
-            if (!EsAgrupacionActual(LimiteFraccionamiento) && decimal.TryParse(LimiteFraccionamiento.Replace(',', '.'),
+            if (!EsEnteroAgrupadoConPunto(LimiteFraccionamiento) && decimal.TryParse(LimiteFraccionamiento.Replace(',', '.'),
                     NumberStyles.Number, CultureInfo.InvariantCulture, out var lf))
                 limiteFrac = lf;
             else if (decimal.TryParse(LimiteFraccionamiento, NumberStyles.Number, CultureInfo.CurrentCulture, out var lf2))

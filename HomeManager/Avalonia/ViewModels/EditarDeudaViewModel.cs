@@ -162,7 +162,7 @@ public partial class EditarDeudaViewModel : ViewModelBase
         // strings with grouping such as the N2 text produced by RellenarDesde, and for a whole
         // amount grouped with the culture's dots, like "1.000".
         string imStr = ImporteTotal.Replace(',', '.');
-        if (EsAgrupacionActual(ImporteTotal) || !decimal.TryParse(imStr, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal importe) || importe <= 0)
+        if (EsEnteroAgrupadoConPunto(ImporteTotal) || !decimal.TryParse(imStr, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal importe) || importe <= 0)
         {
             if (!decimal.TryParse(ImporteTotal, NumberStyles.Number, CultureInfo.CurrentCulture, out importe) || importe <= 0)
             {
@@ -175,7 +175,7 @@ public partial class EditarDeudaViewModel : ViewModelBase
         // object initialisers below store as null (or 0 for the rate).
         decimal.TryParse(TipoInteres.Replace(',', '.'), NumberStyles.Number,
             CultureInfo.InvariantCulture, out decimal interes);
-        if (EsAgrupacionActual(ImporteCuota) || !decimal.TryParse(ImporteCuota.Replace(',', '.'), NumberStyles.Number,
+        if (EsEnteroAgrupadoConPunto(ImporteCuota) || !decimal.TryParse(ImporteCuota.Replace(',', '.'), NumberStyles.Number,
             CultureInfo.InvariantCulture, out decimal cuota))
             decimal.TryParse(ImporteCuota, NumberStyles.Number,
                 CultureInfo.CurrentCulture, out cuota);
@@ -360,7 +360,7 @@ public partial class EditarDeudaViewModel : ViewModelBase
         if (idCuenta > 0 && idCategoria > 0)
         {
             string imStr = WizardInitImporte.Replace(',', '.');
-            if (EsAgrupacionActual(WizardInitImporte) || !decimal.TryParse(imStr, NumberStyles.Number,
+            if (EsEnteroAgrupadoConPunto(WizardInitImporte) || !decimal.TryParse(imStr, NumberStyles.Number,
                     CultureInfo.InvariantCulture, out decimal importe) || importe <= 0)
                 decimal.TryParse(WizardInitImporte, NumberStyles.Number,
                     CultureInfo.CurrentCulture, out importe);
@@ -418,7 +418,7 @@ public partial class EditarDeudaViewModel : ViewModelBase
     private void CalcularTin()
     {
         string imStr = WizardPerImporte.Replace(',', '.');
-        if (EsAgrupacionActual(WizardPerImporte) || !decimal.TryParse(imStr, NumberStyles.Number,
+        if (EsEnteroAgrupadoConPunto(WizardPerImporte) || !decimal.TryParse(imStr, NumberStyles.Number,
             CultureInfo.InvariantCulture, out decimal cuota) || cuota <= 0)
         {
             if (!decimal.TryParse(WizardPerImporte, NumberStyles.Number,
@@ -452,7 +452,7 @@ public partial class EditarDeudaViewModel : ViewModelBase
         if (idCuenta > 0 && idCategoria > 0)
         {
             string imStr = WizardPerImporte.Replace(',', '.');
-            if (EsAgrupacionActual(WizardPerImporte) || !decimal.TryParse(imStr, NumberStyles.Number,
+            if (EsEnteroAgrupadoConPunto(WizardPerImporte) || !decimal.TryParse(imStr, NumberStyles.Number,
                 CultureInfo.InvariantCulture, out decimal importe) || importe <= 0)
                 decimal.TryParse(WizardPerImporte, NumberStyles.Number,
                     CultureInfo.CurrentCulture, out importe);

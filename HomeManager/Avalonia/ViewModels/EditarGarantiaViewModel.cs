@@ -118,7 +118,7 @@ public partial class EditarGarantiaViewModel : ViewModelBase
         // with the invariant culture, so "12,50" and "12.50" both read as 12.50. A text that
         // fails to parse, or is empty, gives 0.
         var cultura = System.Globalization.CultureInfo.CurrentCulture;
-        var precio = (PrecioCompra.Contains(cultura.NumberFormat.NumberDecimalSeparator) || EsAgrupacionActual(PrecioCompra))
+        var precio = (PrecioCompra.Contains(cultura.NumberFormat.NumberDecimalSeparator) || EsEnteroAgrupadoConPunto(PrecioCompra))
             && decimal.TryParse(PrecioCompra, System.Globalization.NumberStyles.Number, cultura, out var pc) ? pc
             : decimal.TryParse(PrecioCompra.Replace(',', '.'),
             System.Globalization.NumberStyles.Number,

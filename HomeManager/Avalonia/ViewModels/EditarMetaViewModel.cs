@@ -144,7 +144,7 @@ namespace HomeManager.Avalonia.ViewModels
             // 12.50. Input with thousands separators such as "1.200,50" becomes "1.200.50", fails,
             // and falls back to the current culture, as does a whole amount grouped with the
             // culture's dots, like "1.000".
-            if (EsAgrupacionActual(ImporteObjetivo) || !decimal.TryParse(ImporteObjetivo.Replace(',', '.'),
+            if (EsEnteroAgrupadoConPunto(ImporteObjetivo) || !decimal.TryParse(ImporteObjetivo.Replace(',', '.'),
                     System.Globalization.NumberStyles.Number,
                     System.Globalization.CultureInfo.InvariantCulture, out var importe)
                 || importe <= 0)
@@ -309,7 +309,7 @@ namespace HomeManager.Avalonia.ViewModels
             }
 
             // Parsear importe
-            if (EsAgrupacionActual(WizardImporte) || !decimal.TryParse(WizardImporte.Replace(',', '.'),
+            if (EsEnteroAgrupadoConPunto(WizardImporte) || !decimal.TryParse(WizardImporte.Replace(',', '.'),
                     System.Globalization.NumberStyles.Number,
                     System.Globalization.CultureInfo.InvariantCulture, out var importe)
                 || importe <= 0)

@@ -250,7 +250,7 @@ public partial class EditarMovimientoViewModel : ViewModelBase
         // becomes 12.50. If that parse fails or gives zero or less, the text is parsed again with
         // the current culture, as is at once a whole amount grouped with the culture's dots, like
         // "1.000". Only an amount above zero is accepted.
-        if (EsAgrupacionActual(Importe) || !decimal.TryParse(Importe.Replace(',', '.'),
+        if (EsEnteroAgrupadoConPunto(Importe) || !decimal.TryParse(Importe.Replace(',', '.'),
                 System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture,
                 out var importeDecimal) || importeDecimal <= 0)
@@ -300,7 +300,7 @@ public partial class EditarMovimientoViewModel : ViewModelBase
                         CuentaService.CalcularSaldoActual(cuentaObjeto.IdCuentaVinculada.Value));
                     // This repeats the same two-step parse as above, so the check uses the same
                     // amount that will be saved.
-                    if (EsAgrupacionActual(Importe) || !decimal.TryParse(Importe.Replace(',', '.'),
+                    if (EsEnteroAgrupadoConPunto(Importe) || !decimal.TryParse(Importe.Replace(',', '.'),
                             System.Globalization.NumberStyles.Number,
                             System.Globalization.CultureInfo.InvariantCulture,
                             out var importeCheck))

@@ -182,7 +182,7 @@ public partial class EditarPeriodicoViewModel : ViewModelBase
         // "1.234,56" becomes "1.234.56" and fails the first pass, then succeeds in a culture where
         // "." groups thousands; a whole amount grouped that way, like "1.000", goes straight to
         // the current culture. Only an amount greater than zero passes.
-        if (EsAgrupacionActual(ImporteBase) || !decimal.TryParse(ImporteBase.Replace(',', '.'),
+        if (EsEnteroAgrupadoConPunto(ImporteBase) || !decimal.TryParse(ImporteBase.Replace(',', '.'),
                NumberStyles.Number, CultureInfo.InvariantCulture, out decimal importe) || importe <= 0)
             if (!decimal.TryParse(ImporteBase,
                    NumberStyles.Number, CultureInfo.CurrentCulture, out importe) || importe <= 0)

@@ -127,7 +127,7 @@ public partial class EditarPresupuestoViewModel : ViewModelBase
         // "12,50" and "12.50" both give 12.50; a value that fails or is zero or negative is
         // retried as typed under the current culture, and only if both fail is the amount
         // rejected.
-        if (EsAgrupacionActual(Importe) || !decimal.TryParse(
+        if (EsEnteroAgrupadoConPunto(Importe) || !decimal.TryParse(
                 Importe.Replace(',', '.'),
                 NumberStyles.Number,
                 CultureInfo.InvariantCulture,

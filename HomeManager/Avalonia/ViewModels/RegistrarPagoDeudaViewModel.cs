@@ -46,7 +46,7 @@ namespace HomeManager.Avalonia.ViewModels
             // "1.234,56" fails here and falls through to the current-culture parse.
             // A whole amount grouped with the culture's dots, such as "1.234", goes straight there.
             var normalizado = Importe.Replace(',', '.');
-            if (EsAgrupacionActual(Importe) || !decimal.TryParse(normalizado,
+            if (EsEnteroAgrupadoConPunto(Importe) || !decimal.TryParse(normalizado,
                     System.Globalization.NumberStyles.Number,
                     System.Globalization.CultureInfo.InvariantCulture,
                     out var importe) || importe <= 0)

@@ -85,7 +85,7 @@ public partial class TraspasoViewModel : ViewModelBase
         // Commas become dots before the invariant parse, so "12,50" reads as 12.50; a whole
         // amount grouped with the culture's dots, like "1.000", goes to the current culture. Zero
         // or negative amounts are rejected by both parses.
-        if (EsAgrupacionActual(Importe) || !decimal.TryParse(Importe.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var importe) || importe <= 0)
+        if (EsEnteroAgrupadoConPunto(Importe) || !decimal.TryParse(Importe.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var importe) || importe <= 0)
         {
             // Fallback en cultura local
             if (!decimal.TryParse(Importe, NumberStyles.Number, CultureInfo.CurrentCulture, out importe) || importe <= 0)

@@ -14,7 +14,7 @@ public abstract class ViewModelBase : ObservableObject
     /// Whole amount grouped in thousands with the current culture's dot, such as "1.000" in
     /// es-ES: the invariant parse would read it as 1, so it is left to the current culture.
     /// </summary>
-    protected static bool EsAgrupacionActual(string texto)
+    protected static bool EsEnteroAgrupadoConPunto(string texto)
         => CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator == "."
            && Regex.IsMatch(texto.Trim(), @"^[1-9]\d{0,2}(\.\d{3})+$");
 }
