@@ -3,7 +3,7 @@ using HomeManager.Helpers;
 namespace HomeManager.Models;
 
 /// <summary>
-/// Representa un objetivo de ahorro o logro local (Tabla 17). 
+/// Representa un objetivo de ahorro o logro local. 
 /// Controla el importe actual versus el objetivo y estima los días necesarios para cumplirse.
 /// </summary>
 public class Meta

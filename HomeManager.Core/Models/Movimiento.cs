@@ -4,7 +4,7 @@ namespace HomeManager.Models;
 
 /// <summary>
 /// Representa un movimiento financiero (ingreso o gasto).
-/// Mapea exactamente a la tabla Movimiento (Tabla 10).
+/// Mapea exactamente a la tabla Movimiento.
 /// </summary>
 public class Movimiento
 {
@@ -42,7 +42,7 @@ public class Movimiento
     public int? IdCierre { get; set; }
     public bool PospuestoSiguienteCiclo { get; set; }
 
-    // Propiedades de Tarjeta de Crédito (Tabla 16)
+    // Propiedades de Tarjeta de Crédito
     public bool EsCuotaTarjeta { get; set; }
     public int? TotalCuotasTarjeta { get; set; }
     public int? NumeroCuotaTarjeta { get; set; }

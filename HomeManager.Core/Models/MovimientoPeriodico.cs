@@ -3,7 +3,7 @@ using HomeManager.Helpers;
 namespace HomeManager.Models;
 
 /// <summary>
-/// Representa un movimiento recurrente (Tabla 8).
+/// Representa un movimiento recurrente.
 /// Controla la generación automática de transacciones futuras.
 /// </summary>
 public class MovimientoPeriodico

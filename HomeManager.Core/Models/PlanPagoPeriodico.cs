@@ -1,7 +1,7 @@
 namespace HomeManager.Models;
 
 /// <summary>
-/// Representa un pago individual dentro de un plan de pagos personalizado (Tabla 9).
+/// Representa un pago individual dentro de un plan de pagos personalizado.
 /// </summary>
 public class PlanPagoPeriodico
 {

@@ -3,7 +3,7 @@ using HomeManager.Helpers;
 namespace HomeManager.Models;
 
 /// <summary>
-/// Representa un presupuesto divisible por categoría y periodo (Tabla 26).
+/// Representa un presupuesto divisible por categoría y periodo.
 /// Se calcula en vivo en base a los movimientos vigentes.
 /// </summary>
 public class Presupuesto

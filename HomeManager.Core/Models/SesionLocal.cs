@@ -1,7 +1,7 @@
 namespace HomeManager.Models;
 
 /// <summary>
-/// Representa la sesión recordada en el equipo local (persistida en SQLite - Tabla 30).
+/// Representa la sesión recordada en el equipo local (guardada en un fichero JSON, ConfiguracionHelper.RutaSesionLocal).
 /// </summary>
 public class SesionLocal
 {

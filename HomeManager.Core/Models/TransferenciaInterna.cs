@@ -1,7 +1,7 @@
 namespace HomeManager.Models;
 
 /// <summary>
-/// Representa el vínculo lógico entre el movimiento origen y destino (Tabla 22).
+/// Representa el vínculo lógico entre el movimiento origen y destino.
 /// Facilita el borrado inteligente de ambos lados de una transferencia.
 /// </summary>
 public class TransferenciaInterna

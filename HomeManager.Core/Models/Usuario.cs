@@ -1,7 +1,7 @@
 namespace HomeManager.Models;
 
 /// <summary>
-/// Representa un miembro en la tabla Usuario (Tabla 3).
+/// Representa un miembro en la tabla Usuario.
 /// </summary>
 public class Usuario
 {

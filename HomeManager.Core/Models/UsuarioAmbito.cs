@@ -1,7 +1,7 @@
 namespace HomeManager.Models;
 
 /// <summary>
-/// Tabla de relación entre usuario y ámbito (Tabla 4).
+/// Tabla de relación entre usuario y ámbito.
 /// </summary>
 public class UsuarioAmbito
 {
