@@ -42,13 +42,13 @@ public class FormConfiguracion : FormBase
     private System.Windows.Forms.Panel pnlAlertas;
     private System.Windows.Forms.Label lblDiasGarantiaLabel;
     private System.Windows.Forms.NumericUpDown nudDiasGarantia;
-    private System.Windows.Forms.Label lblDiasSufijo1;
+    private System.Windows.Forms.Label lblDiasSufijoGarantia;
     private System.Windows.Forms.Label lblDiasDeudaLabel;
     private System.Windows.Forms.NumericUpDown nudDiasDeuda;
-    private System.Windows.Forms.Label lblDiasSufijo2;
+    private System.Windows.Forms.Label lblDiasSufijoDeuda;
     private System.Windows.Forms.Label lblDiasTarjetaLabel;
     private System.Windows.Forms.NumericUpDown nudDiasTarjeta;
-    private System.Windows.Forms.Label lblDiasSufijo3;
+    private System.Windows.Forms.Label lblDiasSufijoTarjeta;
     private System.Windows.Forms.Label lblPctPresupuestoLabel;
     private System.Windows.Forms.NumericUpDown nudPctPresupuesto;
     private System.Windows.Forms.Label lblPctSufijo;
@@ -518,13 +518,13 @@ public class FormConfiguracion : FormBase
         pnlAlertas = new System.Windows.Forms.Panel();
         lblDiasGarantiaLabel = new System.Windows.Forms.Label();
         nudDiasGarantia = new System.Windows.Forms.NumericUpDown();
-        lblDiasSufijo1 = new System.Windows.Forms.Label();
+        lblDiasSufijoGarantia = new System.Windows.Forms.Label();
         lblDiasDeudaLabel = new System.Windows.Forms.Label();
         nudDiasDeuda = new System.Windows.Forms.NumericUpDown();
-        lblDiasSufijo2 = new System.Windows.Forms.Label();
+        lblDiasSufijoDeuda = new System.Windows.Forms.Label();
         lblDiasTarjetaLabel = new System.Windows.Forms.Label();
         nudDiasTarjeta = new System.Windows.Forms.NumericUpDown();
-        lblDiasSufijo3 = new System.Windows.Forms.Label();
+        lblDiasSufijoTarjeta = new System.Windows.Forms.Label();
         lblPctPresupuestoLabel = new System.Windows.Forms.Label();
         nudPctPresupuesto = new System.Windows.Forms.NumericUpDown();
         lblPctSufijo = new System.Windows.Forms.Label();
@@ -694,13 +694,13 @@ public class FormConfiguracion : FormBase
         pnlAlertas.BackColor = ColorBlanco;
         EstilarPanelSeccion(pnlAlertas);
 
-        AgregarFilaNud(pnlAlertas, lblDiasGarantiaLabel, nudDiasGarantia, lblDiasSufijo1, "días", 10, 220);
+        AgregarFilaNud(pnlAlertas, lblDiasGarantiaLabel, nudDiasGarantia, lblDiasSufijoGarantia, "días", 10, 220);
         nudDiasGarantia.Minimum = 1; nudDiasGarantia.Maximum = 365;
 
-        AgregarFilaNud(pnlAlertas, lblDiasDeudaLabel, nudDiasDeuda, lblDiasSufijo2, "días", 48, 220);
+        AgregarFilaNud(pnlAlertas, lblDiasDeudaLabel, nudDiasDeuda, lblDiasSufijoDeuda, "días", 48, 220);
         nudDiasDeuda.Minimum = 1; nudDiasDeuda.Maximum = 90;
 
-        AgregarFilaNud(pnlAlertas, lblDiasTarjetaLabel, nudDiasTarjeta, lblDiasSufijo3, "días", 86, 220);
+        AgregarFilaNud(pnlAlertas, lblDiasTarjetaLabel, nudDiasTarjeta, lblDiasSufijoTarjeta, "días", 86, 220);
         nudDiasTarjeta.Minimum = 1; nudDiasTarjeta.Maximum = 30;
 
         AgregarFilaNud(pnlAlertas, lblPctPresupuestoLabel, nudPctPresupuesto, lblPctSufijo, "%", 124, 220);

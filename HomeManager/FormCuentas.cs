@@ -627,7 +627,7 @@ namespace HomeManager
         {
             // The flags map Tipo values to field groups. 1–2 are bank accounts, 3–4 are cards, 5–6
             // are cash and crypto, and 7 shows only the common fields.
-            bool esTarjOMetalico = tipo == 5 || tipo == 6; // Efectivo, Cripto
+            bool esEfectivoOCripto = tipo == 5 || tipo == 6; // Efectivo, Cripto
             bool esBancaria      = tipo == 1 || tipo == 2; // Corriente, Ahorro
             bool esTarjeta       = tipo == 3 || tipo == 4; // Débito, Crédito
             bool esCredito       = tipo == 4;
@@ -636,8 +636,8 @@ namespace HomeManager
             bool mostrarSaldo    = !(tipo == 3); // Débito no tiene saldo inicial visible
             bool mostrarVinculada = tipo == 3 || tipo == 4;
 
-            lblEntidad.Visible = !esTarjOMetalico;
-            txtEntidad.Visible = !esTarjOMetalico;
+            lblEntidad.Visible = !esEfectivoOCripto;
+            txtEntidad.Visible = !esEfectivoOCripto;
 
             lblIBAN.Visible           = esBancaria;
             txtIBAN.Visible           = esBancaria;
@@ -665,7 +665,7 @@ namespace HomeManager
             lblTipo.Location     = new Point(L, y); y += 22;
             cmbTipo.Location     = new Point(L, y); y += gap;
 
-            if (!esTarjOMetalico)
+            if (!esEfectivoOCripto)
             {
                 lblEntidad.Location = new Point(L, y); y += 22;
                 txtEntidad.Location = new Point(L, y); y += gap;

@@ -67,7 +67,7 @@ namespace HomeManager
             rbSoloYo.Font = new Font(FuenteBase, FontStyle.Bold);
             rbSoloYo.ForeColor = ColorVerdeOscuro;
             rbSoloYo.Checked = true;
-            rbSoloYo.CheckedChanged += rbTodos_CheckedChanged;
+            rbSoloYo.CheckedChanged += rbAlcance_CheckedChanged;
 
             lblSoloYoDesc.Text = string.Empty;
             lblSoloYoDesc.Location = new Point(44, 95);
@@ -81,7 +81,7 @@ namespace HomeManager
             rbTodos.Size = new Size(420, 22);
             rbTodos.Font = new Font(FuenteBase, FontStyle.Bold);
             rbTodos.ForeColor = ColorVerdeOscuro;
-            rbTodos.CheckedChanged += rbTodos_CheckedChanged;
+            rbTodos.CheckedChanged += rbAlcance_CheckedChanged;
 
             lblTodosDesc.Text = string.Empty;
             lblTodosDesc.Location = new Point(44, 173);

@@ -37,7 +37,7 @@ namespace HomeManager
         /// Both radio buttons share this handler, so the warning follows rbTodos whichever one
         /// changed.
         /// </summary>
-        private void rbTodos_CheckedChanged(object? sender, System.EventArgs e)
+        private void rbAlcance_CheckedChanged(object? sender, System.EventArgs e)
         {
             lblAviso.Visible = rbTodos.Checked;
         }

@@ -387,12 +387,12 @@ public static class FraccionamientoService
         // The row limit syntax depends on the engine: TOP for SQL Server and LIMIT for any other
         // configured engine. A missing config falls back to LIMIT.
         bool esSqlServer = config?.Motor == "SqlServer";
-        var limit = esSqlServer ? "SELECT TOP 200" : "SELECT";
-        var suffix = esSqlServer ? "" : "\r\n                    LIMIT 200";
+        var inicioSelect = esSqlServer ? "SELECT TOP 200" : "SELECT";
+        var sufijo = esSqlServer ? "" : "\r\n                    LIMIT 200";
 
         // IdFraccionamiento may be stored as either NULL or 0 for movements that are not linked to
         // a plan, so both are accepted.
-        string sql = $"{limit} * FROM Movimiento\r\n                    WHERE IdCuenta = @idCuenta\r\n                      AND Tipo = 1 AND Estado != 4\r\n                      AND (IdFraccionamiento IS NULL OR IdFraccionamiento = 0)\r\n                    ORDER BY FechaPrevista DESC{suffix};";
+        string sql = $"{inicioSelect} * FROM Movimiento\r\n                    WHERE IdCuenta = @idCuenta\r\n                      AND Tipo = 1 AND Estado != 4\r\n                      AND (IdFraccionamiento IS NULL OR IdFraccionamiento = 0)\r\n                    ORDER BY FechaPrevista DESC{sufijo};";
         var tabla = DataProviderFactory.Instancia.EjecutarConsulta(sql,
             new() { ["@idCuenta"] = idCuenta });
         return tabla.Rows.Cast<DataRow>()

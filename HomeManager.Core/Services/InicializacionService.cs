@@ -439,8 +439,8 @@ namespace HomeManager.Services
         private static void AgregarColumnaSiNoExiste(IDataProvider motor, string tabla, string columna, string definicion)
         {
             // This overload also rereads the connection file on every call to get the engine name.
-            var cfg2 = ConfiguracionHelper.LeerJson<ConexionConfig>(ConfiguracionHelper.RutaFicheroConexion);
-            AgregarColumnaSiNoExiste(motor, cfg2?.Motor ?? "SQLite", tabla, columna, definicion);
+            var config = ConfiguracionHelper.LeerJson<ConexionConfig>(ConfiguracionHelper.RutaFicheroConexion);
+            AgregarColumnaSiNoExiste(motor, config?.Motor ?? "SQLite", tabla, columna, definicion);
         }
 
         /// <summary>

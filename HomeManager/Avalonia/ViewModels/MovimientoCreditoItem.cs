@@ -12,14 +12,14 @@ public class MovimientoCreditoItem
     public string Descripcion { get; }
     public string Importe { get; }
     public string Estado { get; }
-    public bool EsDEvolucion { get; }
+    public bool EsDevolucion { get; }
 
     public MovimientoCreditoItem(Movimiento m, string moneda)
     {
         IdMovimiento = m.IdMovimiento;
         Fecha = m.FechaPrevista.ToString("dd/MM/yyyy");
         // Tipo 2 marks a refund; every other value is shown as a normal movement.
-        EsDEvolucion = m.Tipo == 2; // Devolucion
+        EsDevolucion = m.Tipo == 2; // Devolucion
 
         // Igual que en GastoItem: las cuotas de TC se diferencian detrás de
         // su descripción ("Compra (2/12)").
@@ -28,13 +28,13 @@ public class MovimientoCreditoItem
         if (m.EsCuotaTarjeta && m.NumeroCuotaTarjeta.HasValue && m.TotalCuotasTarjeta.HasValue)
             desc += $" ({m.NumeroCuotaTarjeta}/{m.TotalCuotasTarjeta})";
 
-        if (EsDEvolucion)
+        if (EsDevolucion)
             desc = "↩ " + desc;
         Descripcion = desc;
 
         // Refunds get a leading minus, e.g. 1234.5 with "EUR" shows "-1,234.50 EUR" under a
         // culture that uses a comma as thousands separator; N2 follows the current culture.
-        Importe = EsDEvolucion ? $"-{m.Importe:N2} {moneda}" : $"{m.Importe:N2} {moneda}";
+        Importe = EsDevolucion ? $"-{m.Importe:N2} {moneda}" : $"{m.Importe:N2} {moneda}";
         Estado = m.EstadoDescripcion;
     }
 }
