@@ -401,9 +401,8 @@ public partial class EditarMovimientoViewModel : ViewModelBase
 
                     var pago = DeudaService.RegistrarPago(idDeudaFinal.Value, importeDecimal, idMovimiento);
                     if (!pago.Exitoso) return pago.Mensaje;
-                    if (pago.Exitoso && pago.Mensaje.Contains("liquidada", StringComparison.OrdinalIgnoreCase))
+                    if (pago.Mensaje.Contains("liquidada", StringComparison.OrdinalIgnoreCase))
                     {
-                        var nombreDeuda = Deudas.FirstOrDefault(d => d.Id == idDeudaFinal.Value)?.Texto ?? string.Empty;
                         MensajeError = string.Empty;
                     }
                     return null;
