@@ -94,14 +94,14 @@ public static class CreditoService
 
         // No open cycle exists, so one is built from today's dates. FechaPago stays null when the
         // account has no payment day.
-        var (inicio1, cierre) = CalcularFechasCicloActual(
+        var (inicioCiclo, cierre) = CalcularFechasCicloActual(
             DateTime.Today, cuenta.DiaCierreCredito!.Value);
 
         var nuevo = new CierreCredito
         {
             IdTenant    = cuenta.IdTenant,
             IdCuenta    = cuenta.IdCuenta,
-            FechaInicio = inicio1,
+            FechaInicio = inicioCiclo,
             FechaCierre = cierre,
             FechaPago   = cuenta.DiaPagoCredito.HasValue
                 ? CalcularFechaPago(cierre, cuenta.DiaPagoCredito.Value)
@@ -494,7 +494,7 @@ public static class CreditoService
             _                  => sqlInsert
         };
 
-        var pp = new Dictionary<string, object?>
+        var parametrosNueva = new Dictionary<string, object?>
         {
             { "@idTenant", idTenant      },
             { "@idAmbito", idAmbito      },
@@ -502,9 +502,9 @@ public static class CreditoService
             { "@fecha",    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") }
         };
 
-        var tp = DataProviderFactory.Instancia.EjecutarConsulta(sqlIns, pp);
+        var tablaNueva = DataProviderFactory.Instancia.EjecutarConsulta(sqlIns, parametrosNueva);
         // The new id is read from the first column of the first row the batch returns.
-        return Convert.ToInt32(tp.Rows[0][0]);
+        return Convert.ToInt32(tablaNueva.Rows[0][0]);
     }
 
     public static List<CierreCredito> ObtenerTodosLosCierres(int idCuenta)
