@@ -298,20 +298,12 @@ public partial class EditarMovimientoViewModel : ViewModelBase
                 {
                     var saldoVinculada = await Task.Run(() =>
                         CuentaService.CalcularSaldoActual(cuentaObjeto.IdCuentaVinculada.Value));
-                    // This repeats the same two-step parse as above, so the check uses the same
-                    // amount that will be saved.
-                    if (EsEnteroAgrupadoConPunto(Importe) || !decimal.TryParse(Importe.Replace(',', '.'),
-                            System.Globalization.NumberStyles.Number,
-                            System.Globalization.CultureInfo.InvariantCulture,
-                            out var importeCheck))
-                        decimal.TryParse(Importe, System.Globalization.NumberStyles.Number,
-                            System.Globalization.CultureInfo.CurrentCulture, out importeCheck);
-
-                    if (saldoVinculada - importeCheck < 0)
+                    // The check uses the amount parsed above, the same that will be saved.
+                    if (saldoVinculada - importeDecimal < 0)
                     {
                         var nombreVinculada = await Task.Run(() =>
                             CuentaService.ObtenerPorId(cuentaObjeto.IdCuentaVinculada.Value)?.Nombre ?? "cuenta vinculada");
-                        AvisoSaldoNegativo = $"El saldo de «{nombreVinculada}» quedaría en {saldoVinculada - importeCheck:N2} €. ¿Deseas continuar igualmente?";
+                        AvisoSaldoNegativo = $"El saldo de «{nombreVinculada}» quedaría en {saldoVinculada - importeDecimal:N2} €. ¿Deseas continuar igualmente?";
                         // Returning leaves Guardando false, so the user can confirm through
                         // ConfirmarSaldoNegativo, which calls Guardar again with the flag set.
                         return;
