@@ -181,7 +181,8 @@ public static class InicializacionBDService
                      config?.Motor == "MySQL")
             {
                 sqlCheck = @"SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS
-                          WHERE TABLE_NAME = 'Cuenta'
+                          WHERE TABLE_SCHEMA = DATABASE()
+                            AND TABLE_NAME = 'Cuenta'
                             AND COLUMN_NAME = 'IdCuentaVinculada';";
             }
             else
@@ -369,7 +370,8 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
                      config?.Motor == "MySQL")
             {
                 sqlCheck = @"SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES
-                          WHERE TABLE_NAME = 'MovimientoPeriodico';";
+                          WHERE TABLE_SCHEMA = DATABASE()
+                            AND TABLE_NAME = 'MovimientoPeriodico';";
             }
             else
             {
@@ -559,6 +561,17 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
                     passHashAdmin = adminActual.PasswordHash;
             }
 
+            // Sin administrador que mantener hacen falta los datos del nuevo, antes de borrar nada
+            if (passHashAdmin == null &&
+                (string.IsNullOrWhiteSpace(nuevoAdminNombre) ||
+                 string.IsNullOrWhiteSpace(nuevoAdminEmail) ||
+                 string.IsNullOrWhiteSpace(nuevoAdminPassword)))
+            {
+                return ResultadoOperacion.Fallo(
+                    "Debes indicar nombre, email y " +
+                    "contraseña para el nuevo administrador.");
+            }
+
             // ── 2. Borrar todos los datos del tenant ──────────────
             BorrarTodosLosDatos(idTenant,
                 opcionCategorias == OpcionCategorias.Respetar ? idAmbitoParaCategorias : (int?)null);
@@ -577,15 +590,6 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
             }
             else
             {
-                if (string.IsNullOrWhiteSpace(nuevoAdminNombre) ||
-                    string.IsNullOrWhiteSpace(nuevoAdminEmail) ||
-                    string.IsNullOrWhiteSpace(nuevoAdminPassword))
-                {
-                    return ResultadoOperacion.Fallo(
-                        "Debes indicar nombre, email y " +
-                        "contraseña para el nuevo administrador.");
-                }
-
                 var nuevo = new Usuario
                 {
                     IdTenant      = idTenant,
@@ -753,7 +757,9 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
         DeshabilitarFK();
         try
         {
-            EjecutarBorrado("TransferenciaInterna", null);
+            var p = new Dictionary<string, object> { ["@t"] = idTenant };
+            EjecutarBorrado("TransferenciaInterna",
+                "IdMovimientoOrigen IN (SELECT IdMovimiento FROM Movimiento WHERE IdTenant = @t)", p);
 
             string[] tablas =
             {
@@ -765,7 +771,6 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
                 "Usuario", "Configuracion"
             };
 
-            var p = new Dictionary<string, object> { ["@t"] = idTenant };
             foreach (var tabla in tablas)
             {
                 switch (tabla)

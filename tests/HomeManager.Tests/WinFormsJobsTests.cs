@@ -62,6 +62,19 @@ public class WinFormsJobsTests
         Assert.True(DeudaService.RegistrarPago(idDeuda, 100m, pago.IdGenerado).Exitoso);
         var p = DataProviderFactory.Instancia;
         int Contar(string sql) => Convert.ToInt32(p.EjecutarEscalar(sql, null));
+        // Un traspaso de otro hogar de la misma base
+        int otra = CuentasMovimientosTests.CrearCuenta(bd, "Otra", 0m);
+        Assert.True(MovimientoService.CrearTransferencia(
+            CuentasMovimientosTests.NuevoMovimiento(bd, cuenta, TipoMovimiento.Gasto, 50m, DateTime.Today),
+            CuentasMovimientosTests.NuevoMovimiento(bd, otra, TipoMovimiento.Ingreso, 50m, DateTime.Today)).Exitoso);
+        p.EjecutarComando("UPDATE Movimiento SET IdTenant = @t WHERE IdMovimiento IN (SELECT IdMovimientoOrigen FROM TransferenciaInterna);",
+            new Dictionary<string, object> { ["@t"] = bd.IdTenant + 1 });
+
+        // Recrear el administrador sin sus datos falla antes de borrar nada
+        Assert.False(InicializacionBDService.Reinicializar(bd.IdTenant, bd.IdAmbito,
+            InicializacionBDService.OpcionAdmin.Recrear, InicializacionBDService.OpcionCategorias.Respetar).Exitoso);
+        Assert.NotNull(UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin));
+        Assert.NotNull(CuentaService.ObtenerPorId(cuenta));
 
         // FormInicializacionBD: mantener el administrador y respetar las categorías actuales
         var res = InicializacionBDService.Reinicializar(bd.IdTenant, bd.IdAmbito,
@@ -74,6 +87,7 @@ public class WinFormsJobsTests
         Assert.Equal(0, Contar("SELECT COUNT(*) FROM MovimientoDeuda"));
         Assert.Equal(0, Contar("SELECT COUNT(*) FROM CuentaUsuario"));
         Assert.Equal(0, Contar("SELECT COUNT(*) FROM UsuarioAmbito WHERE IdUsuario <> " + usuario.IdUsuario));
+        Assert.Equal(1, Contar("SELECT COUNT(*) FROM TransferenciaInterna"));
     }
 
     [Fact]
