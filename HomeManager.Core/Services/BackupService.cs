@@ -231,7 +231,7 @@ namespace HomeManager.Services
 
                     string carpetaFicheros =
                         Path.Combine(carpetaBackup, "Ficheros");
-                    CopiarFicherosUsuario(usuario.IdUsuario, carpetaFicheros);
+                    CopiarFicherosUsuario(idsAmbitos, carpetaFicheros);
                 }
 
                 // Guardar última carpeta y retención
@@ -880,18 +880,34 @@ namespace HomeManager.Services
             }
         }
 
-        private static void CopiarFicherosUsuario(int idUsuario, string carpetaDestino)
+        /// <summary>
+        /// Las carpetas de documentos son de todos los usuarios: solo se copian los ficheros de los
+        /// documentos de los ámbitos del backup, con su ruta relativa.
+        /// </summary>
+        private static void CopiarFicherosUsuario(List<int> idsAmbitos, string carpetaDestino)
         {
             Directory.CreateDirectory(carpetaDestino);
 
-            foreach (string subcarpeta in CarpetasFicherosPersonales)
-            {
-                string rutaOrigen = Path.Combine(
-                    ConfiguracionHelper.RutaBase, subcarpeta);
-                string rutaDestino = Path.Combine(carpetaDestino, subcarpeta);
+            const string sql = @"SELECT RutaFichero FROM Documento
+                        WHERE IdMovimiento IN (SELECT IdMovimiento FROM Movimiento WHERE IdAmbito = @idAmbito)
+                           OR IdDeuda      IN (SELECT IdDeuda FROM Deuda WHERE IdAmbito = @idAmbito)
+                           OR IdGarantia   IN (SELECT IdGarantia FROM Garantia WHERE IdAmbito = @idAmbito)
+                           OR IdPeriodico  IN (SELECT IdPeriodico FROM MovimientoPeriodico WHERE IdAmbito = @idAmbito)";
 
-                if (Directory.Exists(rutaOrigen))
-                    CopiarDirectorioRecursivo(rutaOrigen, rutaDestino);
+            foreach (int idAmbito in idsAmbitos)
+            {
+                var documentos = DataProviderFactory.Instancia.EjecutarConsulta(
+                    sql, new Dictionary<string, object> { { "@idAmbito", idAmbito } });
+                foreach (DataRow fila in documentos.Rows)
+                {
+                    string ruta = fila["RutaFichero"].ToString();
+                    string rutaOrigen = ConfiguracionHelper.ARutaAbsoluta(ruta);
+                    if (Path.IsPathRooted(ruta) || !File.Exists(rutaOrigen)) continue;
+
+                    string rutaDestino = Path.Combine(carpetaDestino, ruta);
+                    Directory.CreateDirectory(Path.GetDirectoryName(rutaDestino));
+                    File.Copy(rutaOrigen, rutaDestino, overwrite: true);
+                }
             }
         }
 
@@ -965,9 +981,10 @@ namespace HomeManager.Services
             {
                 if (!Directory.Exists(carpetaDestino)) return;
 
+                // De la más antigua a la más reciente (el nombre de un backup personal empieza por el usuario)
                 var carpetas = Directory.GetDirectories(
                     carpetaDestino, prefijo + "*")
-                    .OrderBy(d => d)
+                    .OrderBy(d => Directory.GetCreationTime(d))
                     .ToArray();
 
                 if (config.DiasMaximos > 0)

@@ -128,6 +128,43 @@ public class BackupImportacionMigracionTests
         finally { Directory.Delete(destino, true); }
     }
 
+    [Fact]
+    public void Backup_personal_copia_solo_los_documentos_de_sus_ambitos_y_la_retencion_borra_la_copia_mas_antigua()
+    {
+        string destino = CarpetaTemporal();
+        try
+        {
+            using var bd = new BaseDatosPrueba();
+            int otroAmbito = AmbitoService.Crear(new Ambito
+            { IdTenant = bd.IdTenant, Nombre = "Trabajo", Tipo = 1, IdCreadoPor = bd.IdUsuario, IdPropietario = bd.IdUsuario }).IdGenerado;
+            var garantia = GarantiaService.Crear(new Garantia
+            {
+                IdTenant = bd.IdTenant, IdAmbito = otroAmbito, IdUsuario = bd.IdUsuario, Nombre = "Portátil", Tipo = 1,
+                FechaCompra = DateTime.Today, FechaFinGarantia = DateTime.Today.AddYears(2), Activo = true
+            });
+            int idMov = MovimientoService.Crear(Mov(bd, CrearCuenta(bd, "Corriente", 0m), TipoMovimiento.Gasto, 10m, DateTime.Today)).IdGenerado;
+            string factura = Path.Combine(destino, "factura.pdf");
+            File.WriteAllText(factura, "factura");
+            var propio = DocumentoService.Adjuntar(factura, null, idMov, null, null, null, bd.IdTenant);
+            var ajeno = DocumentoService.Adjuntar(factura, null, null, null, garantia.IdGenerado, null, bd.IdTenant);
+            var config = BackupService.CargarConfig();
+            config.MaxCopias = 1;
+            BackupService.GuardarConfig(config);
+
+            // FormBackup: la copia personal de «Zoe» con ficheros, y después la del administrador
+            var admin = UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin)!;
+            var zoe = new Usuario { IdUsuario = admin.IdUsuario, Nombre = "Zoe" };
+            string copiaZoe = BackupService.EjecutarBackupPersonal(zoe, [bd.IdAmbito], destino, FormatoBackup.Json, true);
+            Assert.True(File.Exists(Path.Combine(copiaZoe, "Ficheros", propio.RutaFichero)));
+            Assert.False(File.Exists(Path.Combine(copiaZoe, "Ficheros", ajeno.RutaFichero)));
+
+            string copiaAdmin = BackupService.EjecutarBackupPersonal(admin, [bd.IdAmbito], destino, FormatoBackup.Json, false);
+            Assert.True(Directory.Exists(copiaAdmin));
+            Assert.False(Directory.Exists(copiaZoe));
+        }
+        finally { Directory.Delete(destino, true); }
+    }
+
     /// <summary>Fichero C43 con la disposición que lee ImportadorC43Service.Parsear.</summary>
     static string[] FicheroC43() =>
     [
