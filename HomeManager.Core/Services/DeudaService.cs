@@ -369,6 +369,20 @@ namespace HomeManager.Services
                             importe,
                             importeCapital);
 
+                    // Sin el vínculo el pago no queda registrado: la deuda vuelve a como estaba
+                    if (!resultado.Exitoso)
+                    {
+                        DataProviderFactory.Instancia.EjecutarComando(sql, new Dictionary<string, object>
+                        {
+                            { "@importePagado",    deuda.ImportePagado },
+                            { "@estado",           deuda.Estado },
+                            { "@fechaLiquidacion", (object?)deuda.FechaLiquidacion?.ToString("yyyy-MM-dd")
+                                                    ?? DBNull.Value },
+                            { "@id",               idDeuda }
+                        });
+                        return resultado;
+                    }
+
                     // Marcar cuota en schedule como pagada
                     if (proximaCuota != null && cuotaCubierta
                                              && resultado.Exitoso)

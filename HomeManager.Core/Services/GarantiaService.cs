@@ -150,7 +150,9 @@ public static class GarantiaService
                                 THEN 1 ELSE 0 END) AS Vigentes,
                             SUM(CASE
                                 WHEN (FechaFinGarantia  >= @hoy
-                                  AND FechaFinGarantia  <= @limite)
+                                  AND FechaFinGarantia  <= @limite
+                                  AND (FechaFinGarantiaExtendida IS NULL
+                                       OR FechaFinGarantiaExtendida < @hoy))
                                   OR (FechaFinGarantiaExtendida >= @hoy
                                   AND FechaFinGarantiaExtendida <= @limite)
                                 THEN 1 ELSE 0 END) AS Proximas,

@@ -162,6 +162,18 @@ public class PresupuestosMetasDeudasTests
     }
 
     [Fact]
+    public void Pago_de_deuda_cuyo_movimiento_no_se_puede_vincular_falla_y_deja_la_deuda_como_estaba()
+    {
+        using var bd = new BaseDatosPrueba("MariaDB");
+        int idDeuda = CrearDeuda(bd, 1200m, 12m, 12, 106.62m);
+
+        // Un movimiento que no existe: MariaDB rechaza el vínculo por su clave ajena
+        Assert.False(DeudaService.RegistrarPago(idDeuda, 106.62m, 999999).Exitoso);
+        Assert.Equal(0m, DeudaService.ObtenerPorId(idDeuda)!.ImportePagado);
+        Assert.Equal(1, CuotaDeudaService.ObtenerProximaPendiente(idDeuda)!.NumeroCuota);
+    }
+
+    [Fact]
     public void Deuda_con_interes_paga_la_cuota_y_solo_el_capital_reduce_lo_pendiente()
     {
         using var bd = new BaseDatosPrueba();
@@ -327,10 +339,11 @@ public class PresupuestosMetasDeudasTests
         int lavadora = Crear("Lavadora", hoy.AddDays(10));
         Crear("Tostadora", hoy.AddDays(-30));
         Crear("Televisor", hoy.AddDays(-30), hoy.AddDays(200));
+        Crear("Portátil", hoy.AddDays(5), hoy.AddDays(300)); // la extendida la lleva más allá del aviso
 
-        Assert.Equal((3, 1, 1), GarantiaService.ResumenEstado(bd.IdAmbito));
+        Assert.Equal((4, 1, 1), GarantiaService.ResumenEstado(bd.IdAmbito));
         Assert.Equal(lavadora, Assert.Single(GarantiaService.ObtenerProximasAVencer(bd.IdAmbito)).IdGarantia);
-        Assert.Equal(3, GarantiaService.ObtenerVigentes(bd.IdAmbito).Count);
+        Assert.Equal(4, GarantiaService.ObtenerVigentes(bd.IdAmbito).Count);
 
         // Su alerta se genera una vez y, borrada en Alertas, no vuelve al generar otra vez
         AlertaService.GenerarDesdeGarantias(bd.IdTenant, bd.IdUsuario, bd.IdAmbito);
