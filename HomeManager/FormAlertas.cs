@@ -465,6 +465,7 @@ namespace HomeManager
             // The message is stored as null when it is blank or only whitespace.
             var alerta = new Alerta
             {
+                IdAlerta = _modoNuevo ? 0 : _alertaSeleccionada?.IdAlerta ?? 0,
                 IdTenant = _ambito?.IdTenant ?? _usuario.IdUsuario,
                 IdUsuario = _usuario.IdUsuario,
                 IdAmbito = _ambito?.IdAmbito,
@@ -478,7 +479,10 @@ namespace HomeManager
                 FechaCreacion = DateTime.Now
             };
 
-            var resultado = AlertaService.Crear(alerta);
+            // La alerta manual seleccionada se actualiza; en modo nuevo se crea
+            var resultado = alerta.IdAlerta == 0
+                ? AlertaService.Crear(alerta)
+                : AlertaService.Editar(alerta);
             if (!resultado.Exitoso)
             {
                 FormBase.MostrarError(resultado.Mensaje, FormBase.T("App_Error"));

@@ -156,6 +156,48 @@ namespace HomeManager.Services
         }
 
         /// <summary>
+        /// Actualiza los campos editables de una alerta manual.
+        /// </summary>
+        public static ResultadoOperacion Editar(Alerta alerta)
+        {
+            try
+            {
+                var validacion = Validar(alerta);
+                if (!validacion.Exitoso) return validacion;
+
+                string query =
+                    @"UPDATE Alerta
+                            SET Tipo       = @tipo,
+                                Titulo     = @titulo,
+                                Mensaje    = @mensaje,
+                                FechaAviso = @fechaAviso,
+                                Repeticion = @repeticion
+                            WHERE IdAlerta = @id;";
+
+                Dictionary<string, object> parametros = new()
+                {
+                    { "@tipo",       alerta.Tipo },
+                    { "@titulo",     alerta.Titulo },
+                    { "@mensaje",    alerta.Mensaje ?? (object)DBNull.Value },
+                    { "@fechaAviso", alerta.FechaAviso.ToString("yyyy-MM-dd HH:mm:ss") },
+                    { "@repeticion", alerta.Repeticion },
+                    { "@id",         alerta.IdAlerta }
+                };
+
+                DataProviderFactory.Instancia
+                    .EjecutarComando(query, parametros);
+
+                return ResultadoOperacion.Ok(
+                    "Alerta actualizada correctamente.", alerta.IdAlerta);
+            }
+            catch (Exception ex)
+            {
+                return ResultadoOperacion.Fallo(
+                    "Error al actualizar la alerta: " + ex.Message, ex);
+            }
+        }
+
+        /// <summary>
         /// Marca una alerta como leída.
         /// </summary>
         public static ResultadoOperacion MarcarLeida(int idAlerta)

@@ -100,8 +100,13 @@ public class WinFormsJobsTests
             Titulo = titulo, Mensaje = "Mensaje de " + titulo, FechaAviso = fecha, Repeticion = 0,
             Leida = false, Activa = true, FechaCreacion = DateTime.Now
         };
+        // FormAlertas: guardar la alerta manual seleccionada la cambia, no crea otra
+        var manana = NuevaAlerta("Mañana", DateTime.Today.AddDays(3));
+        manana.IdAlerta = AlertaService.Crear(manana).IdGenerado;
+        manana.FechaAviso = DateTime.Today.AddDays(1);
+        Assert.True(AlertaService.Editar(manana).Exitoso);
+        Assert.Equal(DateTime.Today.AddDays(1), Assert.Single(AlertaService.ObtenerTodas(bd.IdUsuario)).FechaAviso);
         Assert.True(AlertaService.Crear(NuevaAlerta("Hoy", DateTime.Today.AddHours(9))).Exitoso);
-        Assert.True(AlertaService.Crear(NuevaAlerta("Mañana", DateTime.Today.AddDays(1))).Exitoso);
         int idLeida = AlertaService.Crear(NuevaAlerta("Leída", DateTime.Today)).IdGenerado;
         Assert.True(AlertaService.MarcarLeida(idLeida).Exitoso);
 
