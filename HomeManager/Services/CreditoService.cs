@@ -266,7 +266,11 @@ public static class CreditoService
                 Descripcion   = $"Cargo tarjeta crédito — {cuentaCredito.Nombre} " +
                                 $"({cierre.FechaInicio:MM/yy}-{cierre.FechaCierre:MM/yy})",
                 Estado        = 2, // Confirmado
-                FechaPrevista = cierre.FechaPago ?? cierre.FechaCierre,
+                // Sin cuenta vinculada el cargo va a la propia tarjeta: con la fecha de cierre
+                // queda en el ciclo cerrado y no cuenta como gasto del siguiente
+                FechaPrevista = cuentaCredito.IdCuentaVinculada.HasValue
+                                ? cierre.FechaPago ?? cierre.FechaCierre
+                                : cierre.FechaCierre,
                 Periodicidad  = 0,
                 EsPlantilla   = false,
                 FechaCreacion = DateTime.Now
