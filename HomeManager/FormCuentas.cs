@@ -463,7 +463,7 @@ namespace HomeManager
             int monIdx = cmbMoneda.Items.IndexOf(cuenta.Moneda);
             cmbMoneda.SelectedIndex = monIdx >= 0 ? monIdx : 0;
 
-            txtSaldoInicial.Text = cuenta.SaldoInicial.ToString("F2");
+            txtSaldoInicial.Text = cuenta.SaldoInicial.ToString("F" + cuenta.NumeroDecimales);
             dtpFechaSaldo.Value  = cuenta.FechaSaldoInicial;
 
             if (cuenta.EsTarjetaCredito)
@@ -765,10 +765,10 @@ namespace HomeManager
 
             decimal saldoInicial = 0m;
             // Index 2 is Tipo 3 (debit): its balance field is hidden, so it is not parsed and
-            // stays 0. Dots are turned into commas before parsing with the current culture, so
-            // "12.5" is read as 12,5 in a comma-decimal culture.
+            // stays 0. Dots are turned into the current culture's decimal separator before
+            // parsing, so "12.5" is read as 12,5 in a comma-decimal culture and as 12.5 in en-US.
             if (cmbTipo.SelectedIndex != 2 &&
-                !decimal.TryParse(txtSaldoInicial.Text.Replace('.', ','),
+                !decimal.TryParse(txtSaldoInicial.Text.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator),
                 System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.CurrentCulture,
                 out saldoInicial))
@@ -783,7 +783,7 @@ namespace HomeManager
             // negative value is rejected.
             if (cmbTipo.SelectedIndex == 3) // TarjetaCredito
             {
-                if (!decimal.TryParse(txtLimiteCredito.Text.Replace('.', ','),
+                if (!decimal.TryParse(txtLimiteCredito.Text.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator),
                     System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.CurrentCulture,
                     out decimal lim) || lim <= 0)
@@ -837,8 +837,10 @@ namespace HomeManager
             }
 
             MostrarExito(T("Cue_ExitoGuardado"), T("App_Nombre"));
-            // Reloading restores the selection by id, and that refills the form with the saved
-            // values and the recomputed balance.
+            // A new account becomes the selection, so a second save edits it instead of creating
+            // it again. Reloading restores the selection by id, and that refills the form with the
+            // saved values and the recomputed balance.
+            if (_cuentaSeleccionada == null) { c.IdCuenta = res.IdGenerado; _cuentaSeleccionada = c; }
             CargarCuentas();
         }
 

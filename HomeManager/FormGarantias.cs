@@ -494,6 +494,18 @@ public class FormGarantias : FormBase
             return false;
         }
 
+        // Un precio escrito que no se lee no se guarda como 0
+        if (txtPrecio.Text.Trim().Length > 0 &&
+            !decimal.TryParse(txtPrecio.Text.Replace(",", "."),
+                System.Globalization.NumberStyles.Any,
+                System.Globalization.CultureInfo.InvariantCulture, out _))
+        {
+            MostrarError(T("Err_ImporteInvalido") + ": " + T("Gar_PrecioCompra"), T("App_Error"));
+            tabControl.SelectedIndex = 0;
+            txtPrecio.Focus();
+            return false;
+        }
+
         if (dtpFinGarantia.Value <= dtpFechaCompra.Value)
         {
             MostrarError("La fecha de fin de garantía debe ser posterior a la fecha de compra.", T("App_Error"));
