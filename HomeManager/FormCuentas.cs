@@ -463,7 +463,7 @@ namespace HomeManager
             int monIdx = cmbMoneda.Items.IndexOf(cuenta.Moneda);
             cmbMoneda.SelectedIndex = monIdx >= 0 ? monIdx : 0;
 
-            txtSaldoInicial.Text = cuenta.SaldoInicial.ToString("F" + cuenta.NumeroDecimales);
+            txtSaldoInicial.Text = cuenta.SaldoInicial.ToString(cuenta.EsCripto ? "F8" : "F2");
             dtpFechaSaldo.Value  = cuenta.FechaSaldoInicial;
 
             if (cuenta.EsTarjetaCredito)

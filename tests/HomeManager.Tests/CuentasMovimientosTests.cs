@@ -1,3 +1,4 @@
+using HomeManager.Avalonia.ViewModels;
 using HomeManager.Models;
 using HomeManager.Services;
 
@@ -43,6 +44,24 @@ public class CuentasMovimientosTests
 
         Assert.Equal(1150m, CuentaService.CalcularSaldoActual(idCuenta));
         Assert.Equal(1150m, CuentaService.ObtenerTodasConSaldo(bd.IdAmbito).Single().SaldoActual);
+    }
+
+    [Fact]
+    public void Cuenta_cripto_editada_en_Avalonia_conserva_sus_ocho_decimales()
+    {
+        HiloInterfaz.Ejecutar(() =>
+        {
+            using var bd = new BaseDatosPrueba();
+            var main = PresupuestosMetasDeudasTests.SesionAvalonia(bd);
+            // EditarCuentaView: nueva cuenta cripto; después se abre y se guarda sin cambiar nada
+            var nueva = new EditarCuentaViewModel(main, null, () => { }) { Nombre = "Bitcoin", SaldoInicial = "0.12345678" };
+            nueva.TipoSeleccionado = nueva.Tipos.Single(t => t.Id == (int)TipoCuenta.Cripto);
+            nueva.GuardarCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+            var cuenta = CuentaService.ObtenerTodasConSaldo(bd.IdAmbito).Single();
+            new EditarCuentaViewModel(main, cuenta, () => { }).GuardarCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+
+            Assert.Equal(0.12345678m, CuentaService.ObtenerPorId(cuenta.IdCuenta)!.SaldoInicial);
+        });
     }
 
     [Fact]

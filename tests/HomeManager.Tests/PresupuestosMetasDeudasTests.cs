@@ -226,7 +226,7 @@ public class PresupuestosMetasDeudasTests
     }
 
     /// <summary>La ventana principal de Avalonia tras entrar como el administrador de la base de prueba.</summary>
-    private static MainWindowViewModel SesionAvalonia(BaseDatosPrueba bd) => new()
+    internal static MainWindowViewModel SesionAvalonia(BaseDatosPrueba bd) => new()
     {
         Usuario = new Usuario { IdUsuario = bd.IdUsuario, IdTenant = bd.IdTenant, Nombre = "Admin" },
         Ambito = new Ambito { IdAmbito = bd.IdAmbito, IdTenant = bd.IdTenant, Nombre = "Familia" }

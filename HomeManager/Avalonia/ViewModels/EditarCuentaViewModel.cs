@@ -209,7 +209,7 @@ public partial class EditarCuentaViewModel : ViewModelBase
         Entidad       = c.Entidad        ?? string.Empty;
         Iban          = c.IBAN           ?? string.Empty;
         UltimosDigitos = c.UltimosDigitos ?? string.Empty;
-        SaldoInicial  = c.SaldoInicial.ToString("N2", CultureInfo.CurrentCulture);
+        SaldoInicial  = c.SaldoInicial.ToString(c.EsCripto ? "N8" : "N2", CultureInfo.CurrentCulture);
         FechaSaldoInicial = c.FechaSaldoInicial;
         Moneda = c.Moneda;
         LimiteCredito         = c.LimiteCredito?.ToString("N2", CultureInfo.CurrentCulture) ?? string.Empty;
