@@ -571,6 +571,14 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
                     "Debes indicar nombre, email y " +
                     "contraseña para el nuevo administrador.");
             }
+            // ...y que UsuarioService.Crear los acepte (un email sin @ no deja el hogar sin datos ni administrador)
+            if (passHashAdmin == null)
+            {
+                var validacion = UsuarioService.Validar(new Usuario
+                    { Nombre = nuevoAdminNombre!.Trim(), Email = nuevoAdminEmail!.Trim() }, nuevoAdminPassword, esNuevo: true);
+                if (!validacion.Exitoso)
+                    return ResultadoOperacion.Fallo("Error al crear el administrador: " + validacion.Mensaje);
+            }
 
             // ── 2. Borrar todos los datos del tenant ──────────────
             BorrarTodosLosDatos(idTenant,

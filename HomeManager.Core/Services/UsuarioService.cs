@@ -508,7 +508,7 @@ namespace HomeManager.Services
         /// esNuevo indica si el usuario se está creando o editando,
         /// porque al crear la contraseña es obligatoria pero al editar no.
         /// </summary>
-        private static ResultadoOperacion Validar(Usuario usuario,
+        internal static ResultadoOperacion Validar(Usuario usuario,
                                                    string?  password,
                                                    bool     esNuevo)
         {

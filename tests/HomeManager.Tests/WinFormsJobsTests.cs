@@ -70,9 +70,11 @@ public class WinFormsJobsTests
         p.EjecutarComando("UPDATE Movimiento SET IdTenant = @t WHERE IdMovimiento IN (SELECT IdMovimientoOrigen FROM TransferenciaInterna);",
             new Dictionary<string, object> { ["@t"] = bd.IdTenant + 1 });
 
-        // Recrear el administrador sin sus datos falla antes de borrar nada
+        // Recrear el administrador sin sus datos, o con un email que no vale, falla antes de borrar nada
         Assert.False(InicializacionBDService.Reinicializar(bd.IdTenant, bd.IdAmbito,
             InicializacionBDService.OpcionAdmin.Recrear, InicializacionBDService.OpcionCategorias.Respetar).Exitoso);
+        Assert.False(InicializacionBDService.Reinicializar(bd.IdTenant, bd.IdAmbito, InicializacionBDService.OpcionAdmin.Recrear,
+            InicializacionBDService.OpcionCategorias.Respetar, "Nuevo", "nuevoadmin", BaseDatosPrueba.PasswordAdmin).Exitoso);
         Assert.NotNull(UsuarioService.Login(BaseDatosPrueba.EmailAdmin, BaseDatosPrueba.PasswordAdmin));
         Assert.NotNull(CuentaService.ObtenerPorId(cuenta));
 
