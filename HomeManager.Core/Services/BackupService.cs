@@ -43,13 +43,6 @@ namespace HomeManager.Services
             "FraccionamientoCredito", "CuotaDeuda", "Documento"
         };
 
-        // Ficheros del usuario
-        private static readonly string[] CarpetasFicherosPersonales =
-        {
-            "Documentos",
-            "Imagenes"
-        };
-
         // Ficheros de toda la aplicación (backup completo)
         private static readonly string[] CarpetasFicherosCompleto =
         {

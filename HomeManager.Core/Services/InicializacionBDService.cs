@@ -561,19 +561,18 @@ CREATE TABLE IF NOT EXISTS CierreCredito (
                     passHashAdmin = adminActual.PasswordHash;
             }
 
-            // Sin administrador que mantener hacen falta los datos del nuevo, antes de borrar nada
-            if (passHashAdmin == null &&
-                (string.IsNullOrWhiteSpace(nuevoAdminNombre) ||
-                 string.IsNullOrWhiteSpace(nuevoAdminEmail) ||
-                 string.IsNullOrWhiteSpace(nuevoAdminPassword)))
-            {
-                return ResultadoOperacion.Fallo(
-                    "Debes indicar nombre, email y " +
-                    "contraseña para el nuevo administrador.");
-            }
-            // ...y que UsuarioService.Crear los acepte (un email sin @ no deja el hogar sin datos ni administrador)
+            // Sin administrador que mantener hacen falta los datos del nuevo, y que UsuarioService.Crear
+            // los acepte, antes de borrar nada (un email sin @ no deja el hogar sin datos ni administrador)
             if (passHashAdmin == null)
             {
+                if (string.IsNullOrWhiteSpace(nuevoAdminNombre) ||
+                    string.IsNullOrWhiteSpace(nuevoAdminEmail) ||
+                    string.IsNullOrWhiteSpace(nuevoAdminPassword))
+                {
+                    return ResultadoOperacion.Fallo(
+                        "Debes indicar nombre, email y " +
+                        "contraseña para el nuevo administrador.");
+                }
                 var validacion = UsuarioService.Validar(new Usuario
                     { Nombre = nuevoAdminNombre!.Trim(), Email = nuevoAdminEmail!.Trim() }, nuevoAdminPassword, esNuevo: true);
                 if (!validacion.Exitoso)
